@@ -16,7 +16,7 @@ namespace Hunter_Legacy
         private static void GetAttackEitr_Postfix(Attack __instance, ref float __result)
         {
             // Only affect the two managed template prefabs
-            ItemDrop dropPrefab = __instance.m_weapon?.m_dropPrefab;
+            UnityEngine.GameObject dropPrefab = __instance.m_weapon?.m_dropPrefab;
             if (dropPrefab == null) return;
             // Matches on the drop prefab name, so any item built from these templates is affected.
             if (!ManagedPrefabs.Contains(dropPrefab.name)) return;

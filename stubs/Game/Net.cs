@@ -1,0 +1,138 @@
+// Stand-in of the host game's network objects (assembly_valheim): ZDOs (an object's shared
+// values and owner), ZNetView (an object's link to its ZDO), ZDOMan (this peer's session id),
+// ZPackage (a byte package) and ZNet (this peer's role).
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using UnityEngine;
+
+[Serializable]
+public struct ZDOID : IEquatable<ZDOID>
+{
+    public static readonly ZDOID None = new(0L, 0u);
+
+    public long UserID;
+    public uint ID;
+
+    public ZDOID(long userID, uint id)
+    {
+        UserID = userID;
+        ID = id;
+    }
+
+    public bool IsNone() => UserID == 0L && ID == 0u;
+    public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
+    public override bool Equals(object? obj) => obj is ZDOID other && Equals(other);
+    public override int GetHashCode() => (UserID, ID).GetHashCode();
+    public static bool operator ==(ZDOID a, ZDOID b) => a.Equals(b);
+    public static bool operator !=(ZDOID a, ZDOID b) => !a.Equals(b);
+}
+
+public class ZDO
+{
+    public ZDOID m_uid;
+    private long m_owner;
+    private readonly Dictionary<int, object> m_values = new();
+
+    public long GetOwner() => m_owner;
+    public void SetOwner(long uid) => m_owner = uid;
+    public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
+    public bool HasOwner() => m_owner != 0L;
+
+    public void Set(string name, int value) => m_values[name.GetStableHashCode()] = value;
+    public void Set(string name, float value) => m_values[name.GetStableHashCode()] = value;
+    public void Set(string name, long value) => m_values[name.GetStableHashCode()] = value;
+    public void Set(string name, bool value) => m_values[name.GetStableHashCode()] = value;
+    public void Set(string name, string value) => m_values[name.GetStableHashCode()] = value;
+    public void Set(int hash, int value) => m_values[hash] = value;
+    public void Set(int hash, float value) => m_values[hash] = value;
+    public void Set(int hash, string value) => m_values[hash] = value;
+
+    public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
+    public int GetInt(int hash, int defaultValue = 0) => m_values.TryGetValue(hash, out object? v) && v is int i ? i : defaultValue;
+    public float GetFloat(string name, float defaultValue = 0f) => m_values.TryGetValue(name.GetStableHashCode(), out object? v) && v is float f ? f : defaultValue;
+    public long GetLong(string name, long defaultValue = 0L) => m_values.TryGetValue(name.GetStableHashCode(), out object? v) && v is long l ? l : defaultValue;
+    public bool GetBool(string name, bool defaultValue = false) => m_values.TryGetValue(name.GetStableHashCode(), out object? v) && v is bool b ? b : defaultValue;
+    public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
+    public string GetString(int hash, string defaultValue = "") => m_values.TryGetValue(hash, out object? v) && v is string s ? s : defaultValue;
+}
+
+public class ZDOMan
+{
+    private static long s_sessionID = 1L;
+    private static uint s_nextId = 1u;
+
+    public static ZDOMan? instance;
+
+    public static long GetSessionID() => s_sessionID;
+
+    public static void SetSessionID(long id) => s_sessionID = id;
+
+    public static ZDO CreateNewZDO() => new() { m_uid = new ZDOID(s_sessionID, s_nextId++) };
+}
+
+public class ZNetView : MonoBehaviour
+{
+    public bool m_persistent = true;
+    public ZDO? m_zdo;
+
+    /// <summary>A new object gets its own ZDO, owned by this peer.</summary>
+    public void Awake()
+    {
+        if (m_zdo != null) return;
+        m_zdo = ZDOMan.CreateNewZDO();
+        m_zdo.SetOwner(ZDOMan.GetSessionID());
+    }
+
+    public bool IsValid() => m_zdo != null;
+    public ZDO? GetZDO() => m_zdo;
+    public bool IsOwner() => m_zdo != null && m_zdo.IsOwner();
+    public void ClaimOwnership() => m_zdo?.SetOwner(ZDOMan.GetSessionID());
+}
+
+/// <summary>A byte package: values written in order and read back in the same order.</summary>
+public class ZPackage
+{
+    private readonly MemoryStream m_stream;
+    private readonly BinaryWriter m_writer;
+    private readonly BinaryReader m_reader;
+
+    public ZPackage()
+    {
+        m_stream = new MemoryStream();
+        m_writer = new BinaryWriter(m_stream, Encoding.UTF8);
+        m_reader = new BinaryReader(m_stream, Encoding.UTF8);
+    }
+
+    public ZPackage(byte[] data) : this()
+    {
+        m_writer.Write(data);
+        m_stream.Position = 0;
+    }
+
+    public void Write(int value) => m_writer.Write(value);
+    public void Write(long value) => m_writer.Write(value);
+    public void Write(float value) => m_writer.Write(value);
+    public void Write(bool value) => m_writer.Write(value);
+    public void Write(string value) => m_writer.Write(value);
+    public void Write(byte[] value)
+    {
+        m_writer.Write(value.Length);
+        m_writer.Write(value);
+    }
+    public void Write(ZPackage pkg) => Write(pkg.GetArray());
+
+    public int ReadInt() => m_reader.ReadInt32();
+    public long ReadLong() => m_reader.ReadInt64();
+    public float ReadSingle() => m_reader.ReadSingle();
+    public bool ReadBool() => m_reader.ReadBoolean();
+    public string ReadString() => m_reader.ReadString();
+    public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
+    public ZPackage ReadPackage() => new(ReadByteArray());
+
+    public byte[] GetArray() => m_stream.ToArray();
+    public int Size() => (int)m_stream.Length;
+    public void SetPos(int pos) => m_stream.Position = pos;
+    public int GetPos() => (int)m_stream.Position;
+}

@@ -1,0 +1,150 @@
+// Stand-in of the engine's animation and audio parts (UnityEngine, UnityEngine.Audio): an
+// Animator holds its controller, speed, parameters and the state the caller puts it in; clips
+// hold their events. Nothing is evaluated or played.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public class AnimationEvent
+    {
+        public string functionName = "";
+        public float time;
+        public string stringParameter = "";
+    }
+
+    public class AnimationClip : Object
+    {
+        public AnimationEvent[] events { get; set; } = Array.Empty<AnimationEvent>();
+        public float length { get; set; } = 1f;
+    }
+
+    public class RuntimeAnimatorController : Object
+    {
+        public List<AnimationClip> Clips = new();
+        public AnimationClip[] animationClips => Clips.ToArray();
+    }
+
+    public class AnimatorOverrideController : RuntimeAnimatorController { }
+
+    public struct AnimatorStateInfo
+    {
+        public int fullPathHash { get; set; }
+        public int shortNameHash { get; set; }
+        public int tagHash { get; set; }
+        public float normalizedTime { get; set; }
+        public float length { get; set; }
+        public bool IsName(string name) => Animator.StringToHash(name) == shortNameHash || Animator.StringToHash(name) == fullPathHash;
+        public bool IsTag(string tag) => Animator.StringToHash(tag) == tagHash;
+    }
+
+    public struct AnimatorClipInfo
+    {
+        public AnimationClip clip { get; set; }
+        public float weight { get; set; }
+    }
+
+    public class Animator : Behaviour
+    {
+        private readonly Dictionary<int, float> _floats = new();
+        private readonly Dictionary<int, int> _ints = new();
+        private readonly Dictionary<int, bool> _bools = new();
+        private readonly Dictionary<HumanBodyBones, Transform> _bones = new();
+
+        public RuntimeAnimatorController? runtimeAnimatorController { get; set; }
+        public float speed { get; set; } = 1f;
+        public bool isHuman { get; set; } = true;
+        public int layerCount { get; set; } = 1;
+
+        /// <summary>The state each layer is in, its next state while in transition, and the clips it plays: set by the caller.</summary>
+        public AnimatorStateInfo[] CurrentState = new AnimatorStateInfo[4];
+        public AnimatorStateInfo?[] NextState = new AnimatorStateInfo?[4];
+        public List<AnimatorClipInfo> CurrentClips = new();
+        public readonly List<(int layer, int hash, float duration)> CrossFades = new();
+        public readonly List<string> Triggers = new();
+
+        public static int StringToHash(string name)
+        {
+            unchecked
+            {
+                int h = (int)2166136261;
+                foreach (char c in name) h = (h ^ c) * 16777619;
+                return h;
+            }
+        }
+
+        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layer) => CurrentState[layer];
+        public AnimatorStateInfo GetNextAnimatorStateInfo(int layer) => NextState[layer] ?? default;
+        public bool IsInTransition(int layer) => NextState[layer] != null;
+        public AnimatorClipInfo[] GetCurrentAnimatorClipInfo(int layer) => CurrentClips.ToArray();
+
+        public void CrossFadeInFixedTime(int stateHashName, float fixedTransitionDuration, int layer)
+        {
+            CrossFades.Add((layer, stateHashName, fixedTransitionDuration));
+            CurrentState[layer] = new AnimatorStateInfo { fullPathHash = stateHashName, shortNameHash = stateHashName };
+            NextState[layer] = null;
+        }
+
+        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer) =>
+            CrossFadeInFixedTime(StringToHash(stateName), fixedTransitionDuration, layer);
+
+        public void CrossFadeInFixedTime(int stateHashName, float fixedTransitionDuration, int layer, float fixedTimeOffset) =>
+            CrossFadeInFixedTime(stateHashName, fixedTransitionDuration, layer);
+
+        public void SetBoneTransform(HumanBodyBones bone, Transform t) => _bones[bone] = t;
+        public Transform? GetBoneTransform(HumanBodyBones bone) => _bones.TryGetValue(bone, out Transform t) && t != null ? t : null;
+
+        public void SetFloat(int id, float value) => _floats[id] = value;
+        public void SetFloat(string name, float value) => SetFloat(StringToHash(name), value);
+        public float GetFloat(int id) => _floats.TryGetValue(id, out float v) ? v : 0f;
+        public float GetFloat(string name) => GetFloat(StringToHash(name));
+        public void SetInteger(int id, int value) => _ints[id] = value;
+        public void SetInteger(string name, int value) => SetInteger(StringToHash(name), value);
+        public int GetInteger(int id) => _ints.TryGetValue(id, out int v) ? v : 0;
+        public int GetInteger(string name) => GetInteger(StringToHash(name));
+        public void SetBool(int id, bool value) => _bools[id] = value;
+        public void SetBool(string name, bool value) => SetBool(StringToHash(name), value);
+        public bool GetBool(int id) => _bools.TryGetValue(id, out bool v) && v;
+        public bool GetBool(string name) => GetBool(StringToHash(name));
+        public void SetTrigger(string name) => Triggers.Add(name);
+        public void SetTrigger(int id) => Triggers.Add(id.ToString());
+        public void ResetTrigger(string name) => Triggers.Remove(name);
+        public void Update(float deltaTime) { }
+        public void Rebind() { }
+    }
+
+    public class AudioSource : Behaviour
+    {
+        public Audio.AudioMixerGroup? outputAudioMixerGroup { get; set; }
+        public float volume { get; set; } = 1f;
+        public float pitch { get; set; } = 1f;
+        public bool isPlaying { get; private set; }
+        public void Play() => isPlaying = true;
+        public void Stop() => isPlaying = false;
+    }
+}
+
+namespace UnityEngine.Audio
+{
+    public class AudioMixer : Object
+    {
+        public readonly List<AudioMixerGroup> Groups = new();
+
+        public AudioMixerGroup AddGroup(string name)
+        {
+            var group = new AudioMixerGroup { name = name, audioMixer = this };
+            Groups.Add(group);
+            return group;
+        }
+
+        /// <summary>Groups whose name contains the sub-path ("Master" matches every group when the path is the root).</summary>
+        public AudioMixerGroup[] FindMatchingGroups(string subPath) =>
+            Groups.Where(g => string.IsNullOrEmpty(subPath) || g.name.IndexOf(subPath, StringComparison.OrdinalIgnoreCase) >= 0).ToArray();
+    }
+
+    public class AudioMixerGroup : Object
+    {
+        public AudioMixer audioMixer { get; set; } = null!;
+    }
+}

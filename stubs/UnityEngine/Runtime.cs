@@ -1,0 +1,95 @@
+// Stand-in of the engine's runtime services (UnityEngine): time, input, logging, the application.
+// Time and Input hold state that the caller sets, the way the engine would between frames.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public static class Time
+    {
+        public static float time { get; set; }
+        public static float unscaledTime { get; set; }
+        public static float deltaTime { get; set; } = 0.02f;
+        public static float fixedDeltaTime { get; set; } = 0.02f;
+        public static float timeScale { get; set; } = 1f;
+        public static int frameCount { get; set; }
+    }
+
+    public static class Input
+    {
+        /// <summary>Keys held down now, and keys pressed this frame; the caller sets both.</summary>
+        public static readonly HashSet<KeyCode> Held = new();
+        public static readonly HashSet<KeyCode> Pressed = new();
+
+        public static bool GetKey(KeyCode key) => Held.Contains(key);
+        public static bool GetKeyDown(KeyCode key) => Pressed.Contains(key);
+        public static bool GetKeyUp(KeyCode key) => false;
+        public static bool GetMouseButton(int button) => Held.Contains(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonDown(int button) => Pressed.Contains(KeyCode.Mouse0 + button);
+    }
+
+    public static class Debug
+    {
+        public static void Log(object message) => Console.WriteLine(message);
+        public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
+        public static void LogError(object message) => Console.WriteLine("Error: " + message);
+        public static void LogException(Exception exception) => Console.WriteLine("Exception: " + exception);
+    }
+
+    public static class Application
+    {
+        public static bool isPlaying => true;
+        public static bool isBatchMode => true;
+        public static string version => "0";
+        public static string dataPath => AppDomain.CurrentDomain.BaseDirectory;
+        public static string persistentDataPath => System.IO.Path.GetTempPath();
+    }
+
+    public static class Screen
+    {
+        public static int width { get; set; } = 1920;
+        public static int height { get; set; } = 1080;
+    }
+
+    public enum HumanBodyBones
+    {
+        Hips = 0, LeftUpperLeg = 1, RightUpperLeg = 2, LeftLowerLeg = 3, RightLowerLeg = 4,
+        LeftFoot = 5, RightFoot = 6, Spine = 7, Chest = 8, Neck = 9, Head = 10,
+        LeftShoulder = 11, RightShoulder = 12, LeftUpperArm = 13, RightUpperArm = 14,
+        LeftLowerArm = 15, RightLowerArm = 16, LeftHand = 17, RightHand = 18
+    }
+
+    public enum KeyCode
+    {
+        None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32,
+        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
+        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
+        Delete = 127, KeypadEnter = 271,
+        UpArrow = 273, DownArrow, RightArrow, LeftArrow, Insert, Home, End, PageUp, PageDown,
+        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12, F13, F14, F15,
+        RightShift = 303, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt,
+        Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4, Mouse5, Mouse6
+    }
+}
+
+namespace UnityEngine.Profiling
+{
+    public static class Profiler
+    {
+        public static long GetTotalReservedMemoryLong() => GC.GetTotalMemory(false);
+        public static long GetTotalAllocatedMemoryLong() => GC.GetTotalMemory(false);
+    }
+}
+
+namespace UnityEngine.SceneManagement
+{
+    public struct Scene
+    {
+        public string name { get; set; }
+    }
+
+    public static class SceneManager
+    {
+        public static Scene GetActiveScene() => new() { name = "main" };
+    }
+}
