@@ -33,8 +33,16 @@ namespace ItemManager
 
     public static class PrefabManager
     {
-        public static AssetBundle RegisterAssetBundle(string assetBundleFileName, string folderName = "assets") =>
-            AssetBundle.LoadFromMemory(new byte[0]);
+        private static readonly Dictionary<string, AssetBundle> Bundles = new();
+
+        /// <summary>Loads the bundle embedded in the plugin as "folder.file", once per name.</summary>
+        public static AssetBundle RegisterAssetBundle(string assetBundleFileName, string folderName = "assets")
+        {
+            if (Bundles.TryGetValue(assetBundleFileName, out AssetBundle bundle)) return bundle;
+            System.Reflection.Assembly assembly = typeof(PrefabManager).Assembly;
+            string resource = System.Linq.Enumerable.Single(assembly.GetManifestResourceNames(), n => n.EndsWith(folderName + "." + assetBundleFileName));
+            return Bundles[assetBundleFileName] = AssetBundle.LoadFromStream(assembly.GetManifestResourceStream(resource)!);
+        }
 
         public static GameObject RegisterPrefab(AssetBundle assets, string prefabName, bool addToObjectDb = false) => new(prefabName);
     }
