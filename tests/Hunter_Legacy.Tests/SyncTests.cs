@@ -1,6 +1,10 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Threading;
 using BepInEx.Configuration;
+using BepInEx.Logging;
 using ServerSync;
 using UnityEngine;
 using Xunit;
@@ -92,5 +96,44 @@ public sealed class SyncTests : IDisposable
         Assert.Empty(client.GetPeers());
         Assert.Empty(server.GetPeers());
         Assert.Equal(ownArcher, archer.Value);
+    }
+}
+
+[Collection("Game")]
+public sealed class ConfigReloadTests(GameFixture game)
+{
+    private static void WaitFor(Func<bool> done)
+    {
+        var clock = Stopwatch.StartNew();
+        while (!done() && clock.ElapsedMilliseconds < 5000) Thread.Sleep(20);
+        Assert.True(done());
+    }
+
+    [Fact]
+    public void AFileEditIsReloadedAndAMalformedFileKeepsTheValues()
+    {
+        string original = File.ReadAllText(game.ConfigFile);
+        Assert.True(game.Plugin.Config.TryGetEntry("Hunter Technique System - General", "Archer Base Max Progress", out ConfigEntry<int> archer));
+        Assert.True(game.Plugin.Config.TryGetEntry("General", "Enable Generated Configs", out ConfigEntry<Toggle> generated));
+        int own = archer.Value;
+        string edited = original.Replace($"Archer Base Max Progress = {own}", $"Archer Base Max Progress = {own + 1}")
+            .Replace("Enable Generated Configs = Off", "Enable Generated Configs = On");
+        try
+        {
+            File.WriteAllText(game.ConfigFile, edited);
+            WaitFor(() => archer.Value == own + 1 && generated.Value == Toggle.On);
+            Assert.False(Hunter_LegacyPlugin.EnableGeneratedConfigs);
+
+            int logged = Logger.Entries.Length;
+            File.WriteAllText(game.ConfigFile, "not a setting\n" + edited.Replace($"= {own + 1}", $"= {own + 2}"));
+            WaitFor(() => Logger.Entries.Skip(logged).Any(e => e.Level == LogLevel.Error && $"{e.Data}" == "Please check your config entries for spelling and format!"));
+            Assert.Contains(Logger.Entries.Skip(logged), e => $"{e.Data}" == "There was an issue loading your Solrirex.Hunter_Legacy.cfg");
+            Assert.Equal(own + 1, archer.Value);
+        }
+        finally
+        {
+            File.WriteAllText(game.ConfigFile, original);
+            WaitFor(() => archer.Value == own && generated.Value == Toggle.Off);
+        }
     }
 }
