@@ -115,14 +115,14 @@ public sealed class ConfigReloadTests(GameFixture game)
         string original = File.ReadAllText(game.ConfigFile);
         Assert.True(game.Plugin.Config.TryGetEntry("Hunter Technique System - General", "Archer Base Max Progress", out ConfigEntry<int> archer));
         Assert.True(game.Plugin.Config.TryGetEntry("General", "Enable Generated Configs", out ConfigEntry<Toggle> generated));
-        int own = archer.Value;
+        (int own, bool readAtStart) = (archer.Value, Hunter_LegacyPlugin.EnableGeneratedConfigs);
         string edited = original.Replace($"Archer Base Max Progress = {own}", $"Archer Base Max Progress = {own + 1}")
             .Replace("Enable Generated Configs = Off", "Enable Generated Configs = On");
         try
         {
             File.WriteAllText(game.ConfigFile, edited);
             WaitFor(() => archer.Value == own + 1 && generated.Value == Toggle.On);
-            Assert.False(Hunter_LegacyPlugin.EnableGeneratedConfigs);
+            Assert.Equal(readAtStart, Hunter_LegacyPlugin.EnableGeneratedConfigs);
 
             int logged = Logger.Entries.Length;
             File.WriteAllText(game.ConfigFile, "not a setting\n" + edited.Replace($"= {own + 1}", $"= {own + 2}"));
