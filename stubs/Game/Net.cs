@@ -1,6 +1,6 @@
 // Stand-in of the host game's network objects (assembly_valheim): ZDOs (an object's shared
-// values and owner), ZNetView (an object's link to its ZDO), ZDOMan (this peer's session id),
-// ZPackage (a byte package) and ZNet (this peer's role).
+// values and owner), ZNetView (an object's link to its ZDO), ZDOMan (this peer's session id)
+// and ZPackage (a byte package). ZNet and its peers are in Network.cs.
 using System;
 using System.Collections.Generic;
 using System.IO;
