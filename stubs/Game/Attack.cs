@@ -1,7 +1,8 @@
 // Stand-in of the host game's attacks (assembly_valheim): an Attack is the weapon's attack data,
 // cloned and started per swing or shot. Start checks ammo, reload and costs and starts the
 // animation; the animation's trigger event (raised by the caller, as the engine would) fires the
-// projectiles; the attack is done when stopped or when its animation has run out.
+// projectiles; the attack is done when stopped, when its time has run out or when the animator has
+// left its attack state.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -57,6 +58,7 @@ public class Attack
     [NonSerialized] public float m_time;
     [NonSerialized] public bool m_abortAttack;
     [NonSerialized] public bool m_attackDone;
+    [NonSerialized] public bool m_wasInAttack;
     [NonSerialized] public List<GameObject> m_firedProjectiles = new();
 
     public Attack Clone()
@@ -115,10 +117,13 @@ public class Attack
 
     public float GetAttackHealth() => m_attackHealth + m_character.GetMaxHealth() * m_attackHealthPercentage / 100f;
 
+    /// <summary>The attack is done when its time has run out, or when the animator has left the attack state it was in.</summary>
     public void Update(float dt)
     {
         m_time += dt;
-        if (m_time >= m_attackLength) Stop();
+        bool inAttack = m_character.IsAnimatorInAttack();
+        if (m_time >= m_attackLength || (m_wasInAttack && !inAttack)) Stop();
+        m_wasInAttack |= inAttack;
     }
 
     public bool IsDone() => m_attackDone;

@@ -163,7 +163,8 @@ public class CraftingStation : MonoBehaviour
     /// <summary>One level for the station itself, one more for each extension attached to it.</summary>
     public int GetLevel(bool checkExtensions = true) => 1 + GetExtentionCount(checkExtensions);
 
-    public int GetExtentionCount(bool checkExtensions = true) => checkExtensions ? m_attachedExtensions.Count : 0;
+    /// <summary>The attached extensions (checkExtensions makes the game look for them anew first; here they are kept in the list).</summary>
+    public int GetExtentionCount(bool checkExtensions = true) => m_attachedExtensions.Count;
 }
 
 public class Localization

@@ -12,17 +12,17 @@ public class Game : MonoBehaviour
 
     public void Awake() => instance = this;
 
-    /// <summary>Builds and wakes the main scene: network prefabs, then the item database, then the HUD.</summary>
+    /// <summary>Builds and wakes the main scene: the audio manager (up from the game's start scene), network prefabs, then the item database, then the HUD.</summary>
     public static Game StartGame()
     {
         var root = new GameObject("_GameMain");
         root.SetActive(false);
+        AudioMan audio = root.AddComponent<AudioMan>();
+        audio.m_masterMixer = VanillaContent.CreateMasterMixer();
         ZNetScene scene = root.AddComponent<ZNetScene>();
         ObjectDB db = root.AddComponent<ObjectDB>();
         root.AddComponent<Hud>();
         root.AddComponent<MessageHud>();
-        AudioMan audio = root.AddComponent<AudioMan>();
-        audio.m_masterMixer = VanillaContent.CreateMasterMixer();
         Game game = root.AddComponent<Game>();
         game.m_playerPrefab = VanillaContent.CreatePlayerPrefab();
         scene.m_prefabs.Add(game.m_playerPrefab);
