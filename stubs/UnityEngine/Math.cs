@@ -109,6 +109,20 @@ namespace UnityEngine
         public override string ToString() => $"RGBA({r:F3}, {g:F3}, {b:F3}, {a:F3})";
     }
 
+    public static class ColorUtility
+    {
+        /// <summary>Reads "#RRGGBB" or "#RRGGBBAA".</summary>
+        public static bool TryParseHtmlString(string htmlString, out Color color)
+        {
+            color = Color.white;
+            string hex = htmlString?.TrimStart('#') ?? "";
+            if (hex.Length != 6 && hex.Length != 8 || !uint.TryParse(hex, System.Globalization.NumberStyles.HexNumber, null, out uint v)) return false;
+            if (hex.Length == 6) v = v << 8 | 0xFF;
+            color = new Color((v >> 24) / 255f, (v >> 16 & 0xFF) / 255f, (v >> 8 & 0xFF) / 255f, (v & 0xFF) / 255f);
+            return true;
+        }
+    }
+
     [Serializable]
     public struct Rect
     {
