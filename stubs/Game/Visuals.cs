@@ -108,7 +108,7 @@ public class VisEquipment : MonoBehaviour
     }
 
     /// <summary>Instantiates the item prefab's "attach_skin" children onto the body.</summary>
-    public List<GameObject> AttachArmor(int itemHash, int variant, int? rightHandItemHash = null)
+    public List<GameObject> AttachArmor(int itemHash, int variant, int rightHandItemHash = -1)
     {
         var instances = new List<GameObject>();
         GameObject? prefab = ObjectDB.instance?.GetItemPrefab(itemHash);

@@ -50,7 +50,7 @@ namespace UnityEngine
         private readonly Dictionary<int, float> _floats = new();
         private readonly Dictionary<int, int> _ints = new();
         private readonly Dictionary<int, bool> _bools = new();
-        private readonly Dictionary<HumanBodyBones, Transform> _bones = new();
+        [SerializeField] private Transform?[] _bones = new Transform?[(int)HumanBodyBones.RightHand + 1]; // copied (and remapped) by Instantiate, as the avatar's bones are
 
         public RuntimeAnimatorController? runtimeAnimatorController { get; set; }
         public float speed { get; set; } = 1f;
@@ -92,8 +92,8 @@ namespace UnityEngine
         public void CrossFadeInFixedTime(int stateHashName, float fixedTransitionDuration, int layer, float fixedTimeOffset) =>
             CrossFadeInFixedTime(stateHashName, fixedTransitionDuration, layer);
 
-        public void SetBoneTransform(HumanBodyBones bone, Transform t) => _bones[bone] = t;
-        public Transform? GetBoneTransform(HumanBodyBones bone) => _bones.TryGetValue(bone, out Transform t) && t != null ? t : null;
+        public void SetBoneTransform(HumanBodyBones bone, Transform t) => _bones[(int)bone] = t;
+        public Transform? GetBoneTransform(HumanBodyBones bone) => _bones[(int)bone] is { } t && t != null ? t : null;
 
         public void SetFloat(int id, float value) => _floats[id] = value;
         public void SetFloat(string name, float value) => SetFloat(StringToHash(name), value);

@@ -18,7 +18,7 @@ namespace UnityEngine
         private readonly int _id = _nextId++;
         internal bool _destroyed;
 
-        public string name { get; set; } = "";
+        public virtual string name { get; set; } = "";
         public HideFlags hideFlags { get; set; }
 
         public int GetInstanceID() => _id;
@@ -158,6 +158,8 @@ namespace UnityEngine
         private GameObject? _gameObject;
 
         public GameObject gameObject => _gameObject!;
+        /// <summary>A component's name is its game object's name.</summary>
+        public override string name { get => _gameObject is not null ? _gameObject.name : base.name; set { if (_gameObject is not null) _gameObject.name = value; else base.name = value; } }
         public virtual Transform transform => _gameObject!.transform;
         public string tag { get => gameObject.tag; set => gameObject.tag = value; }
 
