@@ -61,14 +61,18 @@ public sealed class QuiverTests(GameFixture game)
         }
     }
 
-    [Fact]
-    public void APlayerSavedWithAQuiverHasItInTheSlotAfterLoadAndSpawn()
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)] // saved without the equipped flag: the spawn restores it from the saved item id
+    public void APlayerSavedWithAQuiverHasItInTheSlotAfterLoadAndSpawn(bool savedAsEquipped)
     {
         Player saved = NewPlayer(), loaded = NewPlayer();
         try
         {
             saved.OnSpawned(false);
-            saved.EquipItem(Add(saved, Frost));
+            ItemDrop.ItemData worn = Add(saved, Frost);
+            saved.EquipItem(worn);
+            worn.m_equipped = savedAsEquipped;
             var pkg = new ZPackage();
             saved.Save(pkg);
             pkg.SetPos(0);
@@ -80,6 +84,29 @@ public sealed class QuiverTests(GameFixture game)
             Assert.True(quiver.m_equipped && loaded.GetSEMan().HaveStatusEffect(QuiverSE));
         }
         finally { Remove(saved.gameObject, loaded.gameObject); }
+    }
+
+    [Fact]
+    public void TheSlotActsOnlyForPlayersAndOnlyOnTheLocalPlayersGrave()
+    {
+        Player p = game.Player;
+        ItemDrop.ItemData quiver = Add(p, Forest);
+        Humanoid npc = new GameObject("QuiverTestNpc").AddComponent<Humanoid>();
+        try
+        {
+            ItemDrop.ItemData npcQuiver = npc.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(Forest)!, 1)!;
+            Assert.True(npc.EquipItem(npcQuiver));
+            Assert.Same(npcQuiver, npc.m_utilityItem);
+
+            p.EquipItem(quiver);
+            new Inventory("Grave", null, 8, 4).MoveInventoryToGrave(npc.GetInventory());
+            Assert.Same(quiver, Slot(p));
+        }
+        finally
+        {
+            p.GetInventory().RemoveItem(quiver);
+            Remove(npc.gameObject);
+        }
     }
 
     [Fact]
