@@ -75,6 +75,8 @@ public class Hunter_LegacyPlugin : BaseUnityPlugin
     internal static bool EnableGeneratedConfigs = false;
 
     private ConfigEntry<Toggle> _enableGeneratedConfigs = null!;
+    // Held so that the config file watcher is not collected, which would end the live reload.
+    private FileSystemWatcher _watcher = null!;
     private ConfigEntry<Toggle> _useCustomResources = null!;
 
     /// <summary>
@@ -1880,7 +1882,7 @@ public class Hunter_LegacyPlugin : BaseUnityPlugin
     {
         // The filter is the exact file name, so other .cfg files in the folder do not trigger a
         // reload.
-        FileSystemWatcher watcher = new FileSystemWatcher(BepInEx.Paths.ConfigPath, ConfigFileName);
+        FileSystemWatcher watcher = _watcher = new FileSystemWatcher(BepInEx.Paths.ConfigPath, ConfigFileName);
         watcher.Changed += ReadConfigValues;
         watcher.Created += ReadConfigValues;
         // Renamed is handled because editors that save by writing a temporary file and renaming it

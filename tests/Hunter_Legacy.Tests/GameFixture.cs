@@ -24,7 +24,14 @@ public sealed class GameFixture
         Chainloader.Start();
         Game = Game.StartGame();
         Player = Game.SpawnPlayer(Vector3.zero);
+        ConfigWatcher.EnableRaisingEvents = false;
     }
+
+    /// <summary>
+    /// The plugin's config file watcher. Its reloads run on the watcher's thread, so it is off
+    /// while the other tests set values; the live reload test turns it on for its run.
+    /// </summary>
+    public FileSystemWatcher ConfigWatcher => (FileSystemWatcher)HarmonyLib.AccessTools.Field(typeof(Hunter_LegacyPlugin), "_watcher").GetValue(Plugin)!;
 
     public Hunter_LegacyPlugin Plugin => (Hunter_LegacyPlugin)Chainloader.PluginInfos["Solrirex.Hunter_Legacy"].Instance;
 

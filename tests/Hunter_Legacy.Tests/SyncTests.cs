@@ -118,8 +118,11 @@ public sealed class ConfigReloadTests(GameFixture game)
         (int own, bool readAtStart) = (archer.Value, Hunter_LegacyPlugin.EnableGeneratedConfigs);
         string edited = original.Replace($"Archer Base Max Progress = {own}", $"Archer Base Max Progress = {own + 1}")
             .Replace("Enable Generated Configs = Off", "Enable Generated Configs = On");
+        game.ConfigWatcher.EnableRaisingEvents = true;
         try
         {
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
             File.WriteAllText(game.ConfigFile, edited);
             WaitFor(() => archer.Value == own + 1 && generated.Value == Toggle.On);
             Assert.Equal(readAtStart, Hunter_LegacyPlugin.EnableGeneratedConfigs);
@@ -134,6 +137,7 @@ public sealed class ConfigReloadTests(GameFixture game)
         {
             File.WriteAllText(game.ConfigFile, original);
             WaitFor(() => archer.Value == own && generated.Value == Toggle.Off);
+            game.ConfigWatcher.EnableRaisingEvents = false;
         }
     }
 }
