@@ -172,7 +172,20 @@ public class Localization
     private readonly Dictionary<string, string> m_translations = new();
     private static readonly Regex Word = new(@"\$([A-Za-z0-9_]+)");
 
-    public static Localization instance => m_instance ??= new Localization();
+    /// <summary>Made on first use, when the game sets up the selected language.</summary>
+    public static Localization instance
+    {
+        get
+        {
+            if (m_instance != null) return m_instance;
+            m_instance = new Localization();
+            m_instance.LoadCSV(m_instance.GetSelectedLanguage());
+            return m_instance;
+        }
+    }
+
+    /// <summary>Loads the game's own translations of the language (none in the stand-in); mods add theirs after it.</summary>
+    public bool LoadCSV(string language) => true;
 
     public string GetSelectedLanguage() => "English";
 

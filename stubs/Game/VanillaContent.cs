@@ -13,7 +13,10 @@ public static class VanillaContent
         "Wood", "Bronze", "BronzeNails", "LeatherScraps", "Feathers", "Iron", "Barley", "YggdrasilWood", "LinenThread",
         "Blackwood", "FlametalNew", "CelestialFeather", "Silver", "BlackMetal", "Thistle", "Dandelion", "Resin", "DeerHide",
         "TrollHide", "RawMeat", "WolfPelt", "FreezeGland", "LoxPelt", "Tar", "ScaleHide", "Sap", "AskHide", "CharcoalResin",
-        "AncientSeed", "RoundLog", "ElderBark", "Carapace", "Eitr", "MorgenSinew", "Hammer"
+        "AncientSeed", "RoundLog", "ElderBark", "Carapace", "Eitr", "MorgenSinew", "Hammer",
+        "BlackCore", "BlackMarble", "Coins", "Crystal", "FineWood", "Flint", "GemstoneBlue", "GemstoneGreen", "GemstoneRed",
+        "Grausten", "Guck", "Needle", "Obsidian", "Ooze", "ProustitePowder", "Stone", "TrophyCultist", "TrophyFallenValkyrie",
+        "TrophyGjall", "TrophyGreydwarfShaman", "TrophyMorgen", "TrophyWolf", "UndeadBjornRibcage", "WolfClaw", "WolfFang"
     };
 
     /// <summary>The game's crafting stations, by prefab name and station name.</summary>

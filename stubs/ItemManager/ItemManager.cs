@@ -1,9 +1,10 @@
 // Replacement of the ItemManager library, which mods compile in as source: loads the plugin's
-// embedded asset bundle, and registers its items and prefabs with the game when ZNetScene and
-// ObjectDB wake (through its own Harmony patches, under the library's Harmony id).
+// embedded asset bundle, and registers its items, their recipes and prefabs with the game when
+// ZNetScene and ObjectDB wake (through its own Harmony patches, under the library's Harmony id).
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using Distant_Origins.Shared;
 using HarmonyLib;
 using UnityEngine;
 
@@ -46,6 +47,44 @@ namespace ItemManager
             Prefab = PrefabManager.RegisterPrefab(bundle, prefabName, true);
             RegisteredItems.Add(this);
         }
+
+        /// <summary>
+        /// One recipe per crafting station, with the station's minimum level; each required item
+        /// (after the custom resource fallback) costs its amount to craft and its upgrade amount per
+        /// quality level. A station the game does not have leaves its recipe out.
+        /// </summary>
+        internal IEnumerable<Recipe> CreateRecipes(ObjectDB db)
+        {
+            var resources = new List<Piece.Requirement>();
+            foreach ((string itemName, int amount, bool upgrade) in RequiredItems.Requirements.Select(r => (r.itemName, r.amount, false))
+                         .Concat(RequiredUpgradeItems.Requirements.Select(r => (r.itemName, r.amount, true))))
+            {
+                ItemDrop? resItem = db.GetItemPrefab(RecipeResourceFallback.Resolve(itemName, db))?.GetComponent<ItemDrop>();
+                if (resItem == null) continue;
+                Piece.Requirement? requirement = resources.FirstOrDefault(r => r.m_resItem == resItem);
+                if (requirement == null) resources.Add(requirement = new Piece.Requirement { m_resItem = resItem, m_amount = 0, m_amountPerLevel = 0 });
+                if (upgrade) requirement.m_amountPerLevel += amount;
+                else requirement.m_amount += amount;
+            }
+            foreach ((CraftingTable table, string? custom, int level) in Crafting.Stations)
+            {
+                if (table == CraftingTable.Disabled) continue;
+                CraftingStation? station = null;
+                if (table != CraftingTable.Inventory)
+                {
+                    station = ZNetScene.instance?.GetPrefab(custom ?? PrefabManager.VanillaStations[table.ToString()])?.GetComponent<CraftingStation>();
+                    if (station == null) continue;
+                }
+                Recipe recipe = ScriptableObject.CreateInstance<Recipe>();
+                recipe.name = "Recipe_" + Prefab.name;
+                recipe.m_item = Prefab.GetComponent<ItemDrop>()!;
+                recipe.m_amount = CraftAmount;
+                recipe.m_craftingStation = station;
+                recipe.m_minStationLevel = level;
+                recipe.m_resources = resources.ToArray();
+                yield return recipe;
+            }
+        }
     }
 
     public static class PrefabManager
@@ -53,6 +92,13 @@ namespace ItemManager
         private static readonly Dictionary<string, AssetBundle> Bundles = new();
         private static readonly List<GameObject> ScenePrefabs = new();
         private static readonly List<GameObject> ObjectDbPrefabs = new();
+
+        /// <summary>The game's crafting station prefabs, by CraftingTable name.</summary>
+        internal static readonly Dictionary<string, string> VanillaStations = new()
+        {
+            ["Workbench"] = "piece_workbench", ["Cauldron"] = "piece_cauldron", ["Forge"] = "forge", ["ArtisanTable"] = "piece_artisanstation",
+            ["StoneCutter"] = "piece_stonecutter", ["MageTable"] = "piece_magetable", ["BlackForge"] = "blackforge"
+        };
 
         static PrefabManager()
         {
@@ -95,6 +141,9 @@ namespace ItemManager
                 if (drop != null) drop.m_itemData.m_dropPrefab = prefab;
             }
             __instance.UpdateRegisters();
+            foreach (Item item in Item.RegisteredItems)
+                if (!__instance.m_recipes.Any(r => r != null && r.m_item == item.Prefab.GetComponent<ItemDrop>()))
+                    __instance.m_recipes.AddRange(item.CreateRecipes(__instance));
         }
     }
 }
