@@ -20,8 +20,13 @@ namespace PieceManager
     public class RequiredResourcesList
     {
         public readonly List<(string itemName, int amount, bool recover)> Requirements = new();
+        internal BuildPiece? Owner;
 
-        public void Add(string itemName, int amount, bool recover) => Requirements.Add((itemName, amount, recover));
+        public void Add(string itemName, int amount, bool recover)
+        {
+            Requirements.Add((itemName, amount, recover));
+            if (BuildPiece.ConfigurationEnabled) Owner?.BindRequirementConfig(Requirements.Count - 1);
+        }
     }
 
     public class BuildingPieceCategory
@@ -47,7 +52,7 @@ namespace PieceManager
         public readonly RequiredResourcesList RequiredItems = new();
         public readonly BuildingPieceCategory Category = new();
         public readonly CraftingStationList Crafting = new();
-        private List<(ConfigEntry<string> item, ConfigEntry<int> amount, ConfigEntry<bool> recover)>? _requirementConfigs;
+        private readonly List<(ConfigEntry<string> item, ConfigEntry<int> amount, ConfigEntry<bool> recover)> _requirementConfigs = new();
 
         static BuildPiece()
         {
@@ -59,6 +64,7 @@ namespace PieceManager
         public BuildPiece(string assetBundleFileName, string prefabName, string folderName = "assets")
         {
             Prefab = ItemManager.PrefabManager.RegisterAssetBundle(assetBundleFileName, folderName).LoadAsset<GameObject>(prefabName)!;
+            RequiredItems.Owner = this;
             RegisteredPieces.Add(this);
         }
 
@@ -80,7 +86,6 @@ namespace PieceManager
                 if (piece.Category.Custom.Length > 0) component.m_category = CategoryOf(hammer, piece.Category.Custom);
                 if (ItemManager.PrefabManager.VanillaStations.TryGetValue(piece.Crafting.Table.ToString(), out string station))
                     component.m_craftingStation = ZNetScene.instance?.GetPrefab(station)?.GetComponent<CraftingStation>();
-                if (ConfigurationEnabled && piece._requirementConfigs == null) piece.BindRequirementConfigs();
                 piece.ApplyRequirements(__instance);
             }
         }
@@ -97,31 +102,34 @@ namespace PieceManager
             return category;
         }
 
-        /// <summary>Entries in the plugin's config file for each requirement (item, amount, recover), applied when they change.</summary>
-        private void BindRequirementConfigs()
+        /// <summary>
+        /// Entries in the plugin's config file for the requirement (item, amount, recover), bound as
+        /// the plugin adds it and applied to the piece when they change.
+        /// </summary>
+        internal void BindRequirementConfig(int index)
         {
             ConfigFile config = Chainloader.ManagerObject.GetComponents<BaseUnityPlugin>().First(p => p.GetType().Assembly == typeof(BuildPiece).Assembly).Config;
-            _requirementConfigs = new();
-            for (int i = 0; i < RequiredItems.Requirements.Count; i++)
-            {
-                (string itemName, int amount, bool recover) = RequiredItems.Requirements[i];
-                string key = $"Requirement {i + 1} ";
-                _requirementConfigs.Add((config.Bind(Prefab.name, key + "Item", itemName, $"Prefab name of the item required to build {Prefab.name}."),
-                    config.Bind(Prefab.name, key + "Amount", amount, "Amount of that item the piece costs."),
-                    config.Bind(Prefab.name, key + "Recover", recover, "Whether that item is given back when the piece is deconstructed.")));
-            }
-            foreach (var entries in _requirementConfigs)
-            {
-                entries.item.SettingChanged += (_, _) => ApplyRequirements(ObjectDB.instance);
-                entries.amount.SettingChanged += (_, _) => ApplyRequirements(ObjectDB.instance);
-                entries.recover.SettingChanged += (_, _) => ApplyRequirements(ObjectDB.instance);
-            }
+            (string itemName, int amount, bool recover) = RequiredItems.Requirements[index];
+            string key = $"Requirement {index + 1} ";
+            (ConfigEntry<string> item, ConfigEntry<int> amount, ConfigEntry<bool> recover) entries = (config.Bind(Prefab.name, key + "Item", itemName, $"Prefab name of the item required to build {Prefab.name}."),
+                config.Bind(Prefab.name, key + "Amount", amount, "Amount of that item the piece costs."),
+                config.Bind(Prefab.name, key + "Recover", recover, "Whether that item is given back when the piece is deconstructed."));
+            _requirementConfigs.Add(entries);
+            entries.item.SettingChanged += ApplyRequirements;
+            entries.amount.SettingChanged += ApplyRequirements;
+            entries.recover.SettingChanged += ApplyRequirements;
+        }
+
+        private void ApplyRequirements(object? sender, EventArgs e)
+        {
+            if (ObjectDB.instance != null) ApplyRequirements(ObjectDB.instance);
         }
 
         /// <summary>The piece's requirements, from its config entries when it has them, after the custom resource fallback.</summary>
         private void ApplyRequirements(ObjectDB db)
         {
-            IEnumerable<(string itemName, int amount, bool recover)> requirements = _requirementConfigs?.Select(c => (c.item.Value, c.amount.Value, c.recover.Value)) ?? RequiredItems.Requirements;
+            IEnumerable<(string itemName, int amount, bool recover)> requirements = _requirementConfigs.Count > 0
+                ? _requirementConfigs.Select(c => (c.item.Value, c.amount.Value, c.recover.Value)) : RequiredItems.Requirements;
             Prefab.GetComponent<Piece>()!.m_resources = requirements
                 .Select(r => (item: db.GetItemPrefab(RecipeResourceFallback.Resolve(r.itemName, db))?.GetComponent<ItemDrop>(), r.amount, r.recover))
                 .Where(r => r.item != null)

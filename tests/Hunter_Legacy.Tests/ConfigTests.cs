@@ -43,6 +43,7 @@ public sealed class ConfigTests(GameFixture game)
         Isolated.Start("[General]\nEnable Generated Configs = On\n");
         Assert.Contains("[HunterTable_DO]", File.ReadAllText(ConfigFile));
         ConfigFile config = Plugin.Config;
+        config.SaveOnConfigSet = false; // no saves, so the plugin's file watcher reloads nothing under the edits
         ((ConfigEntry<int>)config["HunterTable_DO", "Requirement 1 Amount"]).Value = 3;
         ((ConfigEntry<string>)config["HunterTable_DO", "Requirement 2 Item"]).Value = "FineWood";
         ((ConfigEntry<bool>)config["HunterTable_DO", "Requirement 2 Recover"]).Value = false;
