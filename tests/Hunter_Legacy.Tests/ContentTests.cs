@@ -92,7 +92,7 @@ public sealed class ContentTests(GameFixture game)
         Isolated.Start("[General]\nUse Custom Resources = Off\n");
         ObjectDB db = WakeObjectDBWith("FittingsBronze_DO");
         Assert.Equal(new[] { ("Bronze", 14, 0), ("LeatherResined_DO", 2, 0) }, Costs(Assert.Single(RecipesOf(db, "DrawLever_DO"))));
-        db = WakeObjectDBWith("WoodResined_DO");
+        WakeObjectDBWith("WoodResined_DO");
         Assert.Equal(("Wood", 20, true), Costs("MunitionsBench_DO")[1]);
     }
 
