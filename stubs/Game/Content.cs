@@ -172,7 +172,18 @@ public class Localization
     private readonly Dictionary<string, string> m_translations = new();
     private static readonly Regex Word = new(@"\$([A-Za-z0-9_]+)");
 
-    public static Localization instance => m_instance ??= new Localization();
+    public static Localization instance => m_instance ?? Initialize();
+
+    /// <summary>The first use makes the instance and loads the selected language.</summary>
+    private static Localization Initialize()
+    {
+        m_instance = new Localization();
+        m_instance.LoadCSV(m_instance.GetSelectedLanguage());
+        return m_instance;
+    }
+
+    /// <summary>Loads the language's translations from the game's own table, which the stand-in has none of.</summary>
+    public void LoadCSV(string language) { }
 
     public string GetSelectedLanguage() => "English";
 

@@ -121,12 +121,13 @@ public class VisEquipment : MonoBehaviour
 
     public void UpdateLodgroup() => m_lodGroup?.RecalculateBounds();
 
+    /// <summary>Turns the right-hand item's weapon trails on or off (every trail of the character with m_useAllTrails).</summary>
     public void SetWeaponTrails(bool enabled)
     {
-        foreach (GameObject? instance in new[] { m_leftItemInstance, m_rightItemInstance })
-            if (instance != null)
-                foreach (MeleeWeaponTrail trail in instance.GetComponentsInChildren<MeleeWeaponTrail>())
-                    trail.Emit = enabled;
+        GameObject? owner = m_useAllTrails ? gameObject : m_rightItemInstance;
+        if (owner != null)
+            foreach (MeleeWeaponTrail trail in owner.GetComponentsInChildren<MeleeWeaponTrail>())
+                trail.Emit = enabled;
     }
 }
 
