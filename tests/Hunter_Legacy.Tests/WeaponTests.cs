@@ -133,6 +133,10 @@ public sealed class WeaponTests(GameFixture game) : IDisposable
     {
         Time.time += 10f;
         ItemDrop.ItemData bow = Wield("BowSapphireFalcon_DO");
+        InventoryGui.s_visible = true;
+        PressSecondary();
+        InventoryGui.s_visible = false;
+        Assert.Null(P.m_currentAttack);
         PressSecondary();
         Attack first = P.m_currentAttack!;
         Assert.True(P.m_currentAttackIsSecondary);
