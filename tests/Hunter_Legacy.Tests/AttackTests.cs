@@ -64,6 +64,7 @@ public sealed class AttackTests(GameFixture game)
         (float level, float eitr, float stamina) = (skill.m_level, p.m_eitr, p.m_stamina);
         skill.m_level = skillLevel;
         p.m_eitr = 100f;
+        ItemDrop.ItemData arrows = p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("ArrowStone_DO")!, 10)!; // the bows fire arrows
         try
         {
             Assert.True(attack.Start(p, p.m_body, p.m_zanim, p.m_animEvent, p.m_visEquipment, weapon, null!, 0f, 0f));
@@ -72,6 +73,8 @@ public sealed class AttackTests(GameFixture game)
         finally
         {
             (skill.m_level, p.m_eitr, p.m_stamina) = (level, eitr, stamina);
+            p.UnequipItem(arrows, false);
+            p.GetInventory().RemoveItem(arrows);
         }
     }
 }

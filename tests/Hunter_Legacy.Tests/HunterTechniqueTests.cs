@@ -123,6 +123,7 @@ public sealed class HunterTechniqueTests : IDisposable
         GiveEffect("SE_ForestSentinelArmor_DO");
         Equip("ArmorFrostpeakHarrierTrinket_DO"); // on-proc source: Any -> SE_FrostpeakHarrierTrinket_DO
         Equip("BowForestSentinel_DO");
+        _items.Add(_player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("ArrowStone_DO")!, 10)!);
         Assert.True(_player.StartAttack(null!, false));
         Assert.False(_player.GetSEMan().HaveStatusEffect(trinketEffect)); // not ready yet
         _player.m_currentAttack = null;
