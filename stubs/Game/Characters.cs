@@ -259,6 +259,7 @@ public class Humanoid : Character
     public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
         if (item == null) return;
+        if ((m_rightItem == item || m_leftItem == item) && this is Player player) player.ResetLoadedWeapon();
         if (m_rightItem == item) m_rightItem = null;
         if (m_leftItem == item) m_leftItem = null;
         if (m_chestItem == item) m_chestItem = null;
@@ -524,11 +525,8 @@ public class Player : Humanoid
 
     public void ResetLoadedWeapon() => SetWeaponLoaded(null);
 
-    public bool IsWeaponLoaded()
-    {
-        ItemDrop.ItemData? weapon = GetCurrentWeapon();
-        return weapon != null && (!weapon.m_shared.m_attack.m_requiresReload || m_weaponLoaded == weapon);
-    }
+    /// <summary>The one loaded state the player has (the game keeps it as a single flag), whichever weapon loaded it.</summary>
+    public bool IsWeaponLoaded() => m_weaponLoaded != null;
 
     /// <summary>Sums the base values and the eaten foods.</summary>
     public void GetTotalFoodValue(out float hp, out float stamina, out float eitr)

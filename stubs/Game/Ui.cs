@@ -66,10 +66,11 @@ public class ZInput
     private static ButtonDef Def(string name) =>
         instance?.GetButtonDef(name) ?? throw new KeyNotFoundException("No input button " + name);
 
+    /// <summary>False for a button that is not bound (the game logs and answers false).</summary>
     public static bool GetButtonDown(string name)
     {
-        ButtonDef def = Def(name);
-        return def.ButtonAction.enabled && Input.GetKeyDown(def.Key);
+        ButtonDef? def = instance?.GetButtonDef(name);
+        return def != null && def.ButtonAction.enabled && Input.GetKeyDown(def.Key);
     }
 
     public static bool GetButton(string name)
