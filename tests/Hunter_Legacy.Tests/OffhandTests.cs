@@ -287,3 +287,24 @@ public sealed class OffhandTests : IDisposable
         Assert.True(P.StartAttack(null!, false));
     }
 }
+
+public sealed class OffhandIsolatedTests
+{
+    internal static void StartWithSecondaryKeyNone()
+    {
+        Player player = Isolated.Start("[General]\nOffhand Attack Secondary Key = None\n");
+        Assert.Null(ZInput.instance!.GetButtonDef("DO_OffhandAttackSecondary"));
+        ItemDrop.ItemData crossbow = player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("OffhandCrossbowBlackforest_DO")!, 1)!;
+        player.EquipItem(crossbow);
+        player.SetWeaponLoaded(crossbow);
+        Input.Held.UnionWith(new[] { KeyCode.Mouse1, KeyCode.LeftAlt });
+        Input.Pressed.UnionWith(new[] { KeyCode.Mouse1, KeyCode.LeftAlt });
+        player.Update();
+        player.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false);
+        Assert.Same(crossbow, player.m_currentAttack!.m_weapon);
+    }
+
+    [Fact]
+    public void ASecondaryKeyOfNoneAtStartBindsNoButtonAndThePrimaryKeyStillFires() =>
+        Isolated.Run(typeof(OffhandIsolatedTests), nameof(StartWithSecondaryKeyNone));
+}
