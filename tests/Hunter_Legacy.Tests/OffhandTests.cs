@@ -40,6 +40,7 @@ public sealed class OffhandTests : IDisposable
         P.ResetLoadedWeapon();
         P.m_stamina = _stamina;
         P.m_health = _health;
+        UnityEngine.Object.Destroy(_shot);
     }
 
     private Player P => _game.Player;
@@ -271,6 +272,32 @@ public sealed class OffhandTests : IDisposable
         {
             Anim.runtimeAnimatorController = before;
         }
+    }
+
+    [Fact]
+    public void APressDuringAMainHandAttackWaitsForTheAnimatorToLeaveTheAttackThenFires()
+    {
+        Sword();
+        ItemDrop.ItemData crossbow = Equip(Crossbow);
+        P.SetWeaponLoaded(crossbow);
+        Assert.True(P.StartAttack(null!, false));
+        Attack main = P.m_currentAttack!;
+        Press(KeyCode.Mouse1, KeyCode.LeftAlt);
+        P.Update();
+        Assert.Same(main, P.m_currentAttack);
+        Anim.CurrentState[0] = new AnimatorStateInfo { tagHash = Animator.StringToHash("attack") };
+        Anim.NextState[0] = new AnimatorStateInfo();
+        try
+        {
+            P.Update();
+        }
+        finally
+        {
+            Anim.CurrentState[0] = default;
+            Anim.NextState[0] = null;
+        }
+        Assert.Same(crossbow, P.m_currentAttack!.m_weapon);
+        Assert.True(main.IsDone());
     }
 
     [Fact]
