@@ -62,7 +62,7 @@ namespace Hunter_Legacy
         public static void ForceRefreshPlayer(Player player)
         {
             Animator? animator = player != null ? player.GetComponentInChildren<Animator>() : null;
-            if (animator == null)
+            if (player == null || animator == null)
             {
                 return;
             }
@@ -72,12 +72,12 @@ namespace Hunter_Legacy
             RuntimeAnimatorController? current = animator.runtimeAnimatorController;
             if (current == null || !Controllers.ContainsValue(current))
             {
-                OwnControllers[player!] = current;
+                OwnControllers[player] = current;
             }
 
-            RuntimeAnimatorController? target = Controllers.TryGetValue(GetProfile(player!), out RuntimeAnimatorController controller)
+            RuntimeAnimatorController? target = Controllers.TryGetValue(GetProfile(player), out RuntimeAnimatorController controller)
                 ? controller
-                : OwnControllers[player!];
+                : OwnControllers[player];
             if (current != target)
             {
                 animator.runtimeAnimatorController = target;
