@@ -138,6 +138,7 @@ public sealed class StatsTests(GameFixture game)
         sword.m_shared.m_attack.m_attackAnimation = "swing";
         sword.m_shared.m_attack.m_attackLength = 1f;
         player.GetInventory().AddItem(sword);
+        float stamina = player.m_stamina;
         try
         {
             Assert.NotNull(player.GetSEMan().AddStatusEffect(SEMan.s_statusEffectWet));
@@ -150,7 +151,8 @@ public sealed class StatsTests(GameFixture game)
         }
         finally
         {
-            player.m_currentAttack = null;
+            player.CustomFixedUpdate(1f); // the attack runs out
+            player.m_stamina = stamina;
             Remove(player, quiver, sword);
             player.GetSEMan().RemoveAllStatusEffects(true);
             ObjectDB.instance.m_StatusEffects.Remove(wet);
