@@ -11,7 +11,6 @@ namespace UnityEngine
     {
         public string functionName = "";
         public float time;
-        public string stringParameter = "";
     }
 
     public class AnimationClip : Object
@@ -33,10 +32,7 @@ namespace UnityEngine
         public int fullPathHash { get; set; }
         public int shortNameHash { get; set; }
         public int tagHash { get; set; }
-        public float normalizedTime { get; set; }
         public float length { get; set; }
-        public bool IsName(string name) => Animator.StringToHash(name) == shortNameHash || Animator.StringToHash(name) == fullPathHash;
-        public bool IsTag(string tag) => Animator.StringToHash(tag) == tagHash;
     }
 
     public struct AnimatorClipInfo
@@ -109,7 +105,6 @@ namespace UnityEngine
         public bool GetBool(string name) => GetBool(StringToHash(name));
         public void SetTrigger(string name) => Triggers.Add(name);
         public void SetTrigger(int id) => Triggers.Add(id.ToString());
-        public void ResetTrigger(string name) => Triggers.Remove(name);
         public void Update(float deltaTime) { }
         public void Rebind() { }
     }
@@ -120,7 +115,6 @@ namespace UnityEngine
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
         public bool isPlaying { get; private set; }
-        public void Play() => isPlaying = true;
         public void Stop() => isPlaying = false;
     }
 }

@@ -51,7 +51,6 @@ namespace UnityEngine
         public static readonly List<string> Labels = new();
 
         public static GUILayoutOption Width(float width) => new() { Width = width };
-        public static GUILayoutOption ExpandWidth(bool expand) => new();
 
         public static void Label(string text, params GUILayoutOption[] options) => Labels.Add(text);
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => Labels.Add(text);

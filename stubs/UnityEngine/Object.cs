@@ -10,8 +10,6 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideAndDontSave = 61, DontSave = 52 }
-
     public class Object
     {
         private static int _nextId = 1;
@@ -19,7 +17,6 @@ namespace UnityEngine
         internal bool _destroyed;
 
         public virtual string name { get; set; } = "";
-        public HideFlags hideFlags { get; set; }
 
         public int GetInstanceID() => _id;
 
@@ -61,8 +58,6 @@ namespace UnityEngine
 
         public static void Destroy(Object? obj, float t) => Destroy(obj);
 
-        public static void DestroyImmediate(Object? obj) => Destroy(obj);
-
         public static void DontDestroyOnLoad(Object target) { }
 
         public static T Instantiate<T>(T original) where T : Object => (T)Engine.Clone(original, null);
@@ -87,8 +82,6 @@ namespace UnityEngine
             ((clone as GameObject)?.transform ?? (clone as Component)?.transform)?.SetParent(parent);
             return clone;
         }
-
-        public static T? FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
 
         public static T[] FindObjectsOfType<T>() where T : Object =>
             GameObject.All.Where(g => g.activeInHierarchy).SelectMany(g => g.Components.OfType<T>()).ToArray();
@@ -201,13 +194,6 @@ namespace UnityEngine
             }
             return default;
         }
-
-        public T[] GetComponentsInParent<T>()
-        {
-            var found = new List<T>();
-            for (Transform? t = transform; t != null; t = t.parent) found.AddRange(t.gameObject.GetComponents<T>());
-            return found.ToArray();
-        }
     }
 
     public class Behaviour : Component
@@ -218,8 +204,6 @@ namespace UnityEngine
 
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class SerializeField : Attribute { }
-
-    public class Coroutine { }
 
     public class YieldInstruction { }
 
@@ -235,19 +219,9 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        /// <summary>Runs the routine to its end at once: the stand-in has no frames to spread it over.</summary>
-        public Coroutine StartCoroutine(IEnumerator routine)
-        {
-            while (routine.MoveNext()) { }
-            return new Coroutine();
-        }
-
-        public void StopCoroutine(Coroutine routine) { }
-        public void StopAllCoroutines() { }
         public void Invoke(string methodName, float time) => Engine.Invoke(this, methodName);
         public void CancelInvoke() { }
         public void CancelInvoke(string methodName) { }
-        public bool IsInvoking(string methodName) => false;
     }
 
     public class Transform : Component, IEnumerable
@@ -266,11 +240,9 @@ namespace UnityEngine
         }
 
         public Transform root => _parent == null ? this : _parent.root;
-        public int childCount => Children.Count;
         public Vector3 localPosition { get; set; }
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
-        public Vector3 lossyScale => localScale;
 
         public Vector3 position
         {
@@ -284,7 +256,6 @@ namespace UnityEngine
             set => localRotation = value;
         }
 
-        public Vector3 eulerAngles { get; set; }
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
@@ -298,14 +269,6 @@ namespace UnityEngine
             newParent?.Children.Add(this);
         }
 
-        public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
-        {
-            this.position = position;
-            this.rotation = rotation;
-        }
-
-        public Transform GetChild(int index) => Children[index];
-
         public Transform? Find(string path)
         {
             Transform? t = this;
@@ -317,8 +280,6 @@ namespace UnityEngine
             return t;
         }
 
-        public int GetSiblingIndex() => _parent?.Children.IndexOf(this) ?? 0;
-        public void SetAsLastSibling() { }
         public bool IsChildOf(Transform other) => this == other || (_parent != null && _parent.IsChildOf(other));
 
         public IEnumerator GetEnumerator() => Children.ToList().GetEnumerator();

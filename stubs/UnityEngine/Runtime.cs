@@ -11,8 +11,6 @@ namespace UnityEngine
         public static float unscaledTime { get; set; }
         public static float deltaTime { get; set; } = 0.02f;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float timeScale { get; set; } = 1f;
-        public static int frameCount { get; set; }
     }
 
     public static class Input
@@ -23,9 +21,6 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) => Held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => Pressed.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => false;
-        public static bool GetMouseButton(int button) => Held.Contains(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => Pressed.Contains(KeyCode.Mouse0 + button);
     }
 
     public static class Debug
@@ -33,16 +28,12 @@ namespace UnityEngine
         public static void Log(object message) => Console.WriteLine(message);
         public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
         public static void LogError(object message) => Console.WriteLine("Error: " + message);
-        public static void LogException(Exception exception) => Console.WriteLine("Exception: " + exception);
     }
 
     public static class Application
     {
         public static bool isPlaying => true;
-        public static bool isBatchMode => true;
         public static string version => "0";
-        public static string dataPath => AppDomain.CurrentDomain.BaseDirectory;
-        public static string persistentDataPath => System.IO.Path.GetTempPath();
     }
 
     public static class Screen
@@ -77,19 +68,12 @@ namespace UnityEngine.Profiling
     public static class Profiler
     {
         public static long GetTotalReservedMemoryLong() => GC.GetTotalMemory(false);
-        public static long GetTotalAllocatedMemoryLong() => GC.GetTotalMemory(false);
     }
 }
 
 namespace UnityEngine.SceneManagement
 {
-    public struct Scene
-    {
-        public string name { get; set; }
-    }
-
     public static class SceneManager
     {
-        public static Scene GetActiveScene() => new() { name = "main" };
     }
 }
