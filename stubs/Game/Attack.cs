@@ -14,33 +14,24 @@ public class Attack
 
     public AttackType m_attackType = AttackType.Horizontal;
     public string m_attackAnimation = "";
-    public int m_attackRandomAnimations;
-    public int m_attackChainLevels;
     public bool m_loopingAttack;
-    public bool m_consumeItem;
     public float m_attackStamina = 20f;
     public float m_attackEitr;
     public float m_attackHealth;
     public float m_attackHealthPercentage;
-    public float m_speedFactor = 0.2f;
     public float m_damageMultiplier = 1f;
     public float m_attackCooldown;
     public float m_attackLength = 1f;
 
     public GameObject? m_attackProjectile;
     public float m_projectileVel = 10f;
-    public float m_projectileAccuracy = 10f;
     public int m_projectiles = 1;
-    public int m_projectileBursts = 1;
-    public float m_burstInterval;
     public bool m_bowDraw;
     public float m_drawDurationMin;
     public float m_drawStaminaDrain;
     public string m_drawAnimationState = "";
     public bool m_requiresReload;
-    public string m_reloadAnimation = "";
     public float m_reloadTime = 2f;
-    public float m_reloadStaminaDrain;
     public float m_spawnOnHitChance;
     public EffectList m_triggerEffect = new();
     public EffectList m_trailStartEffect = new();
@@ -135,8 +126,6 @@ public class Attack
         m_abortAttack = true;
         Stop();
     }
-
-    public bool CanStartChainAttack() => false;
 
     public void OnTrailStart() => m_trailStartEffect.Create(m_character.transform.position, m_character.transform.rotation);
 

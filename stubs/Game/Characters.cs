@@ -13,7 +13,6 @@ public class Character : MonoBehaviour
 
     public string m_name = "";
     public float m_health = 100f;
-    public bool m_tolerateWater = true;
     public EffectList m_deathEffects = new();
 
     public Rigidbody m_body = null!;
@@ -22,7 +21,6 @@ public class Character : MonoBehaviour
     public Animator m_animator = null!;
     public ZNetView m_nview = null!;
     public SEMan m_seman = null!;
-    public float m_staggerDamage;
     public bool m_dead;
 
     private static readonly int s_animatorTagAttack = Animator.StringToHash("attack");
@@ -44,12 +42,10 @@ public class Character : MonoBehaviour
 
     public SEMan GetSEMan() => m_seman;
     public virtual Skills? GetSkills() => null;
-    public ZNetView GetNView() => m_nview;
     public virtual bool IsPlayer() => false;
     public bool IsOwner() => m_nview != null && m_nview.IsOwner();
     public bool IsDead() => m_dead;
     public float GetHealth() => m_health;
-    public void SetHealth(float health) => m_health = health;
     public virtual float GetMaxHealth() => 100f;
     public Vector3 GetCenterPoint() => transform.position + Vector3.up;
     public virtual bool InAttack() => false;
@@ -58,7 +54,6 @@ public class Character : MonoBehaviour
     public virtual bool IsStaggering() => false;
     public virtual bool IsKnockedBack() => false;
     public virtual bool CanMove() => !m_dead;
-    public virtual bool IsBlocking() => false;
     public virtual float GetSkillFactor(Skills.SkillType skill) => 0f;
     public virtual float GetSkillLevel(Skills.SkillType skill) => 0f;
     public virtual void RaiseSkill(Skills.SkillType skill, float value = 1f) { }
@@ -101,7 +96,6 @@ public class Humanoid : Character
 {
     public ItemDrop? m_unarmedWeapon;
     public ItemDrop[] m_defaultItems = Array.Empty<ItemDrop>();
-    public EffectList m_equipEffects = new();
 
     public VisEquipment m_visEquipment = null!;
     public Inventory m_inventory = new("Inventory", null, 8, 4);
@@ -200,8 +194,6 @@ public class Humanoid : Character
     public void OnAttackTrigger() => m_currentAttack?.OnAttackTrigger();
 
     public void OnWeaponTrailStart() => m_currentAttack?.OnTrailStart();
-
-    public void OnStopMoving() { }
 
     /// <summary>Puts the item in the slot of its type (both hands for two-handed weapons and bows).</summary>
     public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)

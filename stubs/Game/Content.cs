@@ -79,9 +79,6 @@ public class ObjectDB : MonoBehaviour
     public GameObject? GetItemPrefab(int hash) => m_itemByHash.TryGetValue(hash, out GameObject? item) ? item : null;
 
     public StatusEffect? GetStatusEffect(int nameHash) => m_StatusEffects.FirstOrDefault(se => se != null && se.NameHash() == nameHash);
-
-    public Recipe? GetRecipe(ItemDrop.ItemData item) =>
-        m_recipes.FirstOrDefault(r => r != null && r.m_item != null && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name);
 }
 
 public class ZNetScene : MonoBehaviour
@@ -109,11 +106,8 @@ public class Recipe : ScriptableObject
     public ItemDrop m_item = null!;
     public int m_amount = 1;
     public bool m_enabled = true;
-    public float m_qualityResultAmountMultiplier = 1f;
     public CraftingStation? m_craftingStation;
-    public CraftingStation? m_repairStation;
     public int m_minStationLevel = 1;
-    public bool m_requireOnlyOneIngredient;
     public Piece.Requirement[] m_resources = Array.Empty<Piece.Requirement>();
 }
 
@@ -126,11 +120,8 @@ public class Piece : MonoBehaviour
     {
         public ItemDrop m_resItem = null!;
         public int m_amount = 1;
-        public int m_extraAmountOnlyOneIngredient;
         public int m_amountPerLevel = 1;
         public bool m_recover = true;
-
-        public int GetAmount(int qualityLevel) => qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
     }
 
     public string m_name = "";
@@ -157,7 +148,6 @@ public class StationExtension : MonoBehaviour
 public class CraftingStation : MonoBehaviour
 {
     public string m_name = "";
-    public bool m_useDistance = true;
     public List<StationExtension> m_attachedExtensions = new();
 
     /// <summary>One level for the station itself, one more for each extension attached to it.</summary>
@@ -202,6 +192,4 @@ public class Localization
         for (int i = 0; i < words.Length; i++) localized = localized.Replace("$" + (i + 1), Localize(words[i]));
         return localized;
     }
-
-    public bool TryTranslate(string word, out string translated) => m_translations.TryGetValue(word.TrimStart('$'), out translated!);
 }

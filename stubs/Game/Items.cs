@@ -35,7 +35,6 @@ public class ItemDrop : MonoBehaviour
         }
 
         public int m_stack = 1;
-        public float m_durability = 100f;
         public int m_quality = 1;
         public int m_variant;
         public int m_worldLevel;
@@ -54,11 +53,6 @@ public class ItemDrop : MonoBehaviour
 
         public bool IsWeapon() => m_shared.m_itemType is ItemType.OneHandedWeapon or ItemType.Bow or ItemType.TwoHandedWeapon
             or ItemType.TwoHandedWeaponLeft or ItemType.Torch;
-
-        public bool IsEquipable() => m_shared.m_itemType is not (ItemType.None or ItemType.Material or ItemType.Consumable
-            or ItemType.Trophy or ItemType.Misc or ItemType.Fish or ItemType.AmmoNonEquipable);
-
-        public bool HavePrimaryAttack() => !string.IsNullOrEmpty(m_shared.m_attack.m_attackAnimation);
 
         public bool HaveSecondaryAttack() => !string.IsNullOrEmpty(m_shared.m_secondaryAttack.m_attackAnimation);
 
@@ -165,35 +159,19 @@ public class ItemDrop : MonoBehaviour
         {
             public string m_name = "";
             public string m_description = "";
-            public string m_dlc = "";
             public ItemType m_itemType = ItemType.Misc;
-            public Sprite[] m_icons = Array.Empty<Sprite>();
-            public ItemType m_attachOverride;
-            public GameObject? m_trophyPos;
             public int m_maxStackSize = 1;
-            public bool m_autoStack = true;
             public int m_maxQuality = 1;
-            public float m_scaleByQuality;
             public float m_weight = 1f;
             public int m_value;
-            public bool m_teleportable = true;
-            public bool m_questItem;
-            public float m_equipDuration = 1f;
-            public int m_variants;
             public PieceTable? m_buildPieces;
-            public bool m_centerCamera;
-            public ItemSetData? m_setData;
-            public string m_setName = "";
             public int m_setSize;
             public StatusEffect? m_setStatusEffect;
             public StatusEffect? m_equipStatusEffect;
-            public float m_movementModifier;
             public float m_eitrRegenModifier;
             public float m_armor;
             public float m_armorPerLevel = 1f;
             public bool m_useDurability;
-            public float m_useDurabilityDrain = 1f;
-            public float m_durabilityDrain;
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;
             public int m_toolTier;
@@ -210,10 +188,7 @@ public class ItemDrop : MonoBehaviour
             public Attack m_secondaryAttack = new();
             public string m_ammoType = "";
             public StatusEffect? m_attackStatusEffect;
-            public float m_attackStatusEffectChance = 1f;
             public StatusEffect? m_fullAdrenalineSE;
-            public EffectList m_hitEffect = new();
-            public EffectList m_blockEffect = new();
             public EffectList m_triggerEffect = new();
             public EffectList m_trailStartEffect = new();
             public EffectList m_equipEffect = new();
@@ -254,11 +229,6 @@ public class Inventory
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
 
     public int NrOfItems() => m_inventory.Count;
-
-    public int CountItems(string name, int quality = -1, bool matchWorldLevel = true) =>
-        m_inventory.Where(i => i.m_shared.m_name == name && (quality < 0 || i.m_quality == quality)).Sum(i => i.m_stack);
-
-    public bool HaveItem(string name, bool matchWorldLevel = true) => m_inventory.Any(i => i.m_shared.m_name == name);
 
     public ItemDrop.ItemData? GetItem(string name, int quality = -1, bool isPrefabName = false) =>
         m_inventory.FirstOrDefault(i => (isPrefabName ? i.m_dropPrefab?.name : i.m_shared.m_name) == name && (quality < 0 || i.m_quality == quality));

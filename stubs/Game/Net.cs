@@ -21,7 +21,6 @@ public struct ZDOID : IEquatable<ZDOID>
         ID = id;
     }
 
-    public bool IsNone() => UserID == 0L && ID == 0u;
     public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
     public override bool Equals(object? obj) => obj is ZDOID other && Equals(other);
     public override int GetHashCode() => (UserID, ID).GetHashCode();
@@ -35,10 +34,8 @@ public class ZDO
     private long m_owner;
     private readonly Dictionary<int, object> m_values = new();
 
-    public long GetOwner() => m_owner;
     public void SetOwner(long uid) => m_owner = uid;
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
-    public bool HasOwner() => m_owner != 0L;
 
     public void Set(string name, int value) => m_values[name.GetStableHashCode()] = value;
     public void Set(string name, float value) => m_values[name.GetStableHashCode()] = value;
@@ -52,7 +49,6 @@ public class ZDO
     public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
     public int GetInt(int hash, int defaultValue = 0) => m_values.TryGetValue(hash, out object? v) && v is int i ? i : defaultValue;
     public float GetFloat(string name, float defaultValue = 0f) => m_values.TryGetValue(name.GetStableHashCode(), out object? v) && v is float f ? f : defaultValue;
-    public long GetLong(string name, long defaultValue = 0L) => m_values.TryGetValue(name.GetStableHashCode(), out object? v) && v is long l ? l : defaultValue;
     public bool GetBool(string name, bool defaultValue = false) => m_values.TryGetValue(name.GetStableHashCode(), out object? v) && v is bool b ? b : defaultValue;
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
     public string GetString(int hash, string defaultValue = "") => m_values.TryGetValue(hash, out object? v) && v is string s ? s : defaultValue;
@@ -67,14 +63,11 @@ public class ZDOMan
 
     public static long GetSessionID() => s_sessionID;
 
-    public static void SetSessionID(long id) => s_sessionID = id;
-
     public static ZDO CreateNewZDO() => new() { m_uid = new ZDOID(s_sessionID, s_nextId++) };
 }
 
 public class ZNetView : MonoBehaviour
 {
-    public bool m_persistent = true;
     public ZDO? m_zdo;
 
     /// <summary>A new object gets its own ZDO, owned by this peer.</summary>
@@ -88,7 +81,6 @@ public class ZNetView : MonoBehaviour
     public bool IsValid() => m_zdo != null;
     public ZDO? GetZDO() => m_zdo;
     public bool IsOwner() => m_zdo != null && m_zdo.IsOwner();
-    public void ClaimOwnership() => m_zdo?.SetOwner(ZDOMan.GetSessionID());
 }
 
 /// <summary>A byte package: values written in order and read back in the same order.</summary>
@@ -124,15 +116,12 @@ public class ZPackage
     public void Write(ZPackage pkg) => Write(pkg.GetArray());
 
     public int ReadInt() => m_reader.ReadInt32();
-    public long ReadLong() => m_reader.ReadInt64();
     public float ReadSingle() => m_reader.ReadSingle();
     public bool ReadBool() => m_reader.ReadBoolean();
     public string ReadString() => m_reader.ReadString();
     public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
-    public ZPackage ReadPackage() => new(ReadByteArray());
 
     public byte[] GetArray() => m_stream.ToArray();
     public int Size() => (int)m_stream.Length;
     public void SetPos(int pos) => m_stream.Position = pos;
-    public int GetPos() => (int)m_stream.Position;
 }

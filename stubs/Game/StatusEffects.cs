@@ -63,16 +63,12 @@ public class SE_Stats : StatusEffect
     public float m_staminaRegenMultiplier = 1f;
     public float m_eitrRegenMultiplier = 1f;
     public float m_addMaxCarryWeight;
-    public float m_runStaminaDrainModifier;
-    public float m_jumpStaminaUseModifier;
-    public float m_attackStaminaUseModifier;
     public float m_maxMaxFallSpeed;
     public float m_fallDamageModifier;
     public float m_speedModifier;
     public float m_adrenalineModifier;
     public Skills.SkillType m_modifyAttackSkill = Skills.SkillType.None;
     public float m_damageModifier = 1f;
-    public Vector3 m_jumpModifier;
 
     /// <summary>The tooltip text, then one "$key: value" line per stat the effect changes.</summary>
     public override string GetTooltipString()
@@ -273,10 +269,6 @@ public class HitData
 
     public DamageTypes m_damage;
     public Skills.SkillType m_skill;
-    public float m_pushForce;
-    public float m_staggerMultiplier = 1f;
-    public Vector3 m_point;
-    public Vector3 m_dir;
     public ZDOID m_attacker;
     private Character? m_attackerCharacter;
 

@@ -73,12 +73,6 @@ public class ZInput
         return def != null && def.ButtonAction.enabled && Input.GetKeyDown(def.Key);
     }
 
-    public static bool GetButton(string name)
-    {
-        ButtonDef def = Def(name);
-        return def.ButtonAction.enabled && Input.GetKey(def.Key);
-    }
-
     public static bool GetKey(KeyCode key, bool logWarning = true) => Input.GetKey(key);
 
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Input.GetKeyDown(key);
@@ -188,8 +182,6 @@ public class Terminal : MonoBehaviour
             m_tabOptionsFetcher = optionsFetcher;
             commands[command.ToLower()] = this;
         }
-
-        public List<string> GetTabOptions() => m_tabOptionsFetcher?.Invoke() ?? new List<string>();
     }
 
     public static readonly Dictionary<string, ConsoleCommand> commands = new();
@@ -207,13 +199,6 @@ public class Terminal : MonoBehaviour
         new ConsoleCommand("resetskill", "[skill] - reset a skill", args =>
             Player.m_localPlayer?.GetSkills().CheatResetSkill(args.Args[1]),
             () => Enum.GetNames(typeof(Skills.SkillType)).ToList());
-    }
-
-    /// <summary>Runs a command line as typed into the console.</summary>
-    public void TryRunCommand(string text)
-    {
-        string[] args = text.Split(' ');
-        if (commands.TryGetValue(args[0].ToLower(), out ConsoleCommand? command)) command.Action(new ConsoleEventArgs { Args = args, Context = this });
     }
 
     public void Print(string text) => m_lines.Add(text);

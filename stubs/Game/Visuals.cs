@@ -13,9 +13,6 @@ public class VisEquipment : MonoBehaviour
     public SkinnedMeshRenderer? m_bodyModel;
     public Transform? m_leftHand;
     public Transform? m_rightHand;
-    public Transform? m_helmet;
-    public Transform? m_backShield;
-    public Transform? m_backMelee;
     public bool m_isPlayer;
     public bool m_isArmorStand;
 
@@ -29,7 +26,6 @@ public class VisEquipment : MonoBehaviour
     public GameObject? m_leftItemInstance;
     public GameObject? m_rightItemInstance;
     public List<GameObject>? m_chestItemInstances, m_legItemInstances, m_shoulderItemInstances, m_utilityItemInstances, m_trinketItemInstances;
-    public GameObject? m_helmetItemInstance;
     public bool m_useAllTrails;
 
     public void Awake()
@@ -211,8 +207,6 @@ public class EffectList
     }
 
     public EffectData[] m_effectPrefabs = Array.Empty<EffectData>();
-
-    public bool HasEffects() => m_effectPrefabs.Any(e => e.m_enabled && e.m_prefab != null);
 
     /// <summary>Spawns each enabled effect prefab at the point (under the parent when it attaches).</summary>
     public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform? baseParent = null, float scale = 1f, int variant = -1)

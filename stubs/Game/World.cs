@@ -74,8 +74,6 @@ public class Trader : MonoBehaviour
     {
         public ItemDrop m_prefab = null!;
         public int m_stack = 1;
-        public int m_price = 100;
-        public string m_requiredGlobalKey = "";
     }
 
     public List<TradeItem> m_items = new();
