@@ -204,9 +204,6 @@ public struct Vector2i
     public Vector2i(int x, int y) { this.x = x; this.y = y; }
 }
 
-/// <summary>The equip-set grouping of armour pieces; only a name here.</summary>
-public class ItemSetData : ScriptableObject { }
-
 /// <summary>An item container: a grid of item data, with the callbacks the game hangs on changes.</summary>
 public class Inventory
 {

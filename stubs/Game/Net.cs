@@ -119,7 +119,6 @@ public class ZPackage
     public float ReadSingle() => m_reader.ReadSingle();
     public bool ReadBool() => m_reader.ReadBoolean();
     public string ReadString() => m_reader.ReadString();
-    public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
 
     public byte[] GetArray() => m_stream.ToArray();
     public int Size() => (int)m_stream.Length;

@@ -63,9 +63,6 @@ public class ZInput
 
     public ButtonDef? GetButtonDef(string name) => m_buttons.TryGetValue(name, out ButtonDef? def) ? def : null;
 
-    private static ButtonDef Def(string name) =>
-        instance?.GetButtonDef(name) ?? throw new KeyNotFoundException("No input button " + name);
-
     /// <summary>False for a button that is not bound (the game logs and answers false).</summary>
     public static bool GetButtonDown(string name)
     {
@@ -164,7 +161,6 @@ public class Terminal : MonoBehaviour
     public class ConsoleEventArgs
     {
         public string[] Args = Array.Empty<string>();
-        public Terminal Context = null!;
     }
 
     public class ConsoleCommand

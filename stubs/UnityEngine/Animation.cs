@@ -25,8 +25,6 @@ namespace UnityEngine
         public AnimationClip[] animationClips => Clips.ToArray();
     }
 
-    public class AnimatorOverrideController : RuntimeAnimatorController { }
-
     public struct AnimatorStateInfo
     {
         public int fullPathHash { get; set; }
