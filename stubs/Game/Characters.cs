@@ -104,7 +104,6 @@ public class Humanoid : Character
     public bool m_currentAttackIsSecondary;
     public float m_attackDrawTime;
     public float m_timeSinceLastAttack = 999f;
-    public float m_lastCombatTimer = 999f;
 
     public ItemDrop.ItemData? m_rightItem;
     public ItemDrop.ItemData? m_leftItem;
@@ -115,8 +114,6 @@ public class Humanoid : Character
     public ItemDrop.ItemData? m_shoulderItem;
     public ItemDrop.ItemData? m_utilityItem;
     public ItemDrop.ItemData? m_trinketItem;
-    public ItemDrop.ItemData? m_hiddenLeftItem;
-    public ItemDrop.ItemData? m_hiddenRightItem;
     public readonly HashSet<StatusEffect> m_eqipmentStatusEffects = new();
     public ItemDrop.ItemData.AnimationState m_animationState;
 
@@ -143,7 +140,6 @@ public class Humanoid : Character
     public void UpdateAttack(float dt)
     {
         m_timeSinceLastAttack += dt;
-        m_lastCombatTimer += dt;
         if (m_currentAttack == null) return;
         m_currentAttack.Update(dt);
         if (m_currentAttack.IsDone())
@@ -186,7 +182,6 @@ public class Humanoid : Character
             return false;
         m_currentAttack = attack;
         m_currentAttackIsSecondary = secondaryAttack;
-        m_lastCombatTimer = 0f;
         m_timeSinceLastAttack = 0f;
         return true;
     }
@@ -261,8 +256,6 @@ public class Humanoid : Character
         if (m_shoulderItem == item) m_shoulderItem = null;
         if (m_utilityItem == item) m_utilityItem = null;
         if (m_trinketItem == item) m_trinketItem = null;
-        if (m_hiddenLeftItem == item) m_hiddenLeftItem = null;
-        if (m_hiddenRightItem == item) m_hiddenRightItem = null;
         item.m_equipped = false;
         SetupEquipment();
         if (triggerEquipEffects) item.m_shared.m_unequipEffect.Create(transform.position, Quaternion.identity);
@@ -353,10 +346,8 @@ public class Player : Humanoid
     public bool m_secondaryAttack;
     public bool m_secondaryAttackHold;
     public bool m_blocking;
-    public Vector3 m_moveDir;
     public ItemDrop.ItemData? m_weaponLoaded;
     public float m_reloadTimer;
-    public bool m_reloadActionQueued;
     public string m_playerName = "Player";
     public Dictionary<string, string> m_customData = new();
     public readonly List<Food> m_foods = new();
@@ -435,7 +426,6 @@ public class Player : Humanoid
 
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge = false)
     {
-        m_moveDir = movedir;
         m_attack = attack;
         m_attackHold = attackHold;
         m_secondaryAttack = secondaryAttack;
@@ -497,19 +487,16 @@ public class Player : Humanoid
             m_reloadTimer = 0f;
             return;
         }
-        m_reloadActionQueued = true;
         m_reloadTimer += dt;
         if (m_reloadTimer >= weapon.m_shared.m_attack.m_reloadTime)
         {
             m_reloadTimer = 0f;
-            m_reloadActionQueued = false;
             SetWeaponLoaded(GetCurrentWeapon());
         }
     }
 
     public void CancelReloadAction()
     {
-        m_reloadActionQueued = false;
         m_reloadTimer = 0f;
     }
 

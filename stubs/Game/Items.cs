@@ -39,7 +39,6 @@ public class ItemDrop : MonoBehaviour
         public int m_variant;
         public int m_worldLevel;
         public bool m_equipped;
-        public Vector2i m_gridPos;
         public SharedData m_shared = new();
         public Dictionary<string, string> m_customData = new();
         [NonSerialized] public GameObject? m_dropPrefab;
@@ -55,8 +54,6 @@ public class ItemDrop : MonoBehaviour
             or ItemType.TwoHandedWeaponLeft or ItemType.Torch;
 
         public bool HaveSecondaryAttack() => !string.IsNullOrEmpty(m_shared.m_secondaryAttack.m_attackAnimation);
-
-        public float GetMaxDurability() => GetMaxDurability(m_quality);
 
         public float GetMaxDurability(int quality) => m_shared.m_maxDurability + Mathf.Max(0, quality - 1) * m_shared.m_durabilityPerLevel;
 
@@ -197,13 +194,6 @@ public class ItemDrop : MonoBehaviour
     }
 }
 
-[Serializable]
-public struct Vector2i
-{
-    public int x, y;
-    public Vector2i(int x, int y) { this.x = x; this.y = y; }
-}
-
 /// <summary>An item container: a grid of item data, with the callbacks the game hangs on changes.</summary>
 public class Inventory
 {
@@ -244,7 +234,6 @@ public class Inventory
             stack.m_stack += item.m_stack;
         else if (m_inventory.Count < m_width * m_height)
         {
-            item.m_gridPos = new Vector2i(m_inventory.Count % m_width, m_inventory.Count / m_width);
             m_inventory.Add(item);
         }
         else return false;

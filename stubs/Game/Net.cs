@@ -48,10 +48,6 @@ public class ZDO
 
     public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
     public int GetInt(int hash, int defaultValue = 0) => m_values.TryGetValue(hash, out object? v) && v is int i ? i : defaultValue;
-    public float GetFloat(string name, float defaultValue = 0f) => m_values.TryGetValue(name.GetStableHashCode(), out object? v) && v is float f ? f : defaultValue;
-    public bool GetBool(string name, bool defaultValue = false) => m_values.TryGetValue(name.GetStableHashCode(), out object? v) && v is bool b ? b : defaultValue;
-    public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
-    public string GetString(int hash, string defaultValue = "") => m_values.TryGetValue(hash, out object? v) && v is string s ? s : defaultValue;
 }
 
 public class ZDOMan
@@ -116,7 +112,6 @@ public class ZPackage
     public void Write(ZPackage pkg) => Write(pkg.GetArray());
 
     public int ReadInt() => m_reader.ReadInt32();
-    public float ReadSingle() => m_reader.ReadSingle();
     public bool ReadBool() => m_reader.ReadBoolean();
     public string ReadString() => m_reader.ReadString();
 

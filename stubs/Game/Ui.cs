@@ -165,14 +165,12 @@ public class Terminal : MonoBehaviour
 
     public class ConsoleCommand
     {
-        public string Command;
         public string Description;
         public ConsoleOptionsFetcher? m_tabOptionsFetcher;
         public readonly ConsoleEvent Action;
 
         public ConsoleCommand(string command, string description, ConsoleEvent action, ConsoleOptionsFetcher? optionsFetcher = null)
         {
-            Command = command;
             Description = description;
             Action = action;
             m_tabOptionsFetcher = optionsFetcher;

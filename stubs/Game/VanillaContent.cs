@@ -105,7 +105,6 @@ public static class VanillaContent
         }
         go.AddComponent<ZSyncAnimation>();
         VisEquipment vis = go.AddComponent<VisEquipment>();
-        vis.m_isPlayer = true;
         vis.m_bodyModel = bodyModel;
         vis.m_leftHand = animator.GetBoneTransform(HumanBodyBones.LeftHand);
         vis.m_rightHand = animator.GetBoneTransform(HumanBodyBones.RightHand);

@@ -13,14 +13,13 @@ public class VisEquipment : MonoBehaviour
     public SkinnedMeshRenderer? m_bodyModel;
     public Transform? m_leftHand;
     public Transform? m_rightHand;
-    public bool m_isPlayer;
     public bool m_isArmorStand;
 
     public ZNetView m_nview = null!;
     public LODGroup? m_lodGroup;
 
     public string m_leftItem = "", m_rightItem = "", m_chestItem = "", m_legItem = "", m_helmetItem = "", m_shoulderItem = "", m_utilityItem = "", m_trinketItem = "";
-    public int m_leftItemVariant, m_shoulderItemVariant;
+    public int m_leftItemVariant;
     public int m_currentLeftItemHash, m_currentRightItemHash, m_currentChestItemHash, m_currentLegItemHash, m_currentHelmetItemHash,
         m_currentShoulderItemHash, m_currentUtilityItemHash, m_currentTrinketItemHash;
     public GameObject? m_leftItemInstance;
@@ -46,7 +45,7 @@ public class VisEquipment : MonoBehaviour
     public void SetChestItem(string name) { m_chestItem = name; m_nview?.GetZDO()?.Set("ChestItem", Hash(name)); UpdateEquipmentVisuals(); }
     public void SetLegItem(string name) { m_legItem = name; m_nview?.GetZDO()?.Set("LegItem", Hash(name)); UpdateEquipmentVisuals(); }
     public void SetHelmetItem(string name) { m_helmetItem = name; m_nview?.GetZDO()?.Set("HelmetItem", Hash(name)); UpdateEquipmentVisuals(); }
-    public void SetShoulderItem(string name, int variant) { m_shoulderItem = name; m_shoulderItemVariant = variant; m_nview?.GetZDO()?.Set("ShoulderItem", Hash(name)); UpdateEquipmentVisuals(); }
+    public void SetShoulderItem(string name, int variant) { m_shoulderItem = name; m_nview?.GetZDO()?.Set("ShoulderItem", Hash(name)); UpdateEquipmentVisuals(); }
     public void SetUtilityItem(string name) { m_utilityItem = name; m_nview?.GetZDO()?.Set("UtilityItem", Hash(name)); UpdateEquipmentVisuals(); }
     public void SetTrinketItem(string name) { m_trinketItem = name; m_nview?.GetZDO()?.Set("TrinketItem", Hash(name)); UpdateEquipmentVisuals(); }
 
@@ -146,7 +145,6 @@ public class ZSyncAnimation : MonoBehaviour
     public void SetFloat(string name, float value) => m_animator?.SetFloat(name, value);
     public void SetFloat(int hash, float value) => m_animator?.SetFloat(hash, value);
     public void SetInt(string name, int value) => m_animator?.SetInteger(name, value);
-    public void SetInt(int hash, int value) => m_animator?.SetInteger(hash, value);
 
     public void SetSpeed(float speed)
     {

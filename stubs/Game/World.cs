@@ -130,9 +130,7 @@ public class Projectile : MonoBehaviour
 {
     public Character? m_owner;
     public HitData.DamageTypes m_damage;
-    public Vector3 m_vel;
     public ItemDrop.ItemData? m_weapon;
-    public ItemDrop.ItemData? m_ammo;
     public Skills.SkillType m_skill;
 
     public void Awake() { }
@@ -140,10 +138,8 @@ public class Projectile : MonoBehaviour
     public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData? ammo)
     {
         m_owner = owner;
-        m_vel = velocity;
         m_damage = hitData.m_damage;
         m_skill = hitData.m_skill;
         m_weapon = item;
-        m_ammo = ammo;
     }
 }

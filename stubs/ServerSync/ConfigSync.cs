@@ -26,7 +26,6 @@ namespace ServerSync
 
     public class SyncedConfigEntry<T> : OwnConfigEntryBase
     {
-        public ConfigEntry<T> SourceConfig = null!;
     }
 
     public class ConfigSync
@@ -64,7 +63,7 @@ namespace ServerSync
         public SyncedConfigEntry<T> AddConfigEntry<T>(ConfigEntry<T> configEntry)
         {
             if (entries.TryGetValue(configEntry, out OwnConfigEntryBase? known)) return (SyncedConfigEntry<T>)known;
-            SyncedConfigEntry<T> synced = new() { SourceConfig = configEntry, BaseConfig = configEntry };
+            SyncedConfigEntry<T> synced = new() { BaseConfig = configEntry };
             entries[configEntry] = synced;
             configEntry.SettingChanged += (_, _) => OnSettingChanged(synced);
             return synced;

@@ -28,7 +28,6 @@ namespace UnityEngine
     public struct AnimatorStateInfo
     {
         public int fullPathHash { get; set; }
-        public int shortNameHash { get; set; }
         public int tagHash { get; set; }
         public float length { get; set; }
     }
@@ -76,7 +75,7 @@ namespace UnityEngine
         public void CrossFadeInFixedTime(int stateHashName, float fixedTransitionDuration, int layer)
         {
             CrossFades.Add((layer, stateHashName, fixedTransitionDuration));
-            CurrentState[layer] = new AnimatorStateInfo { fullPathHash = stateHashName, shortNameHash = stateHashName };
+            CurrentState[layer] = new AnimatorStateInfo { fullPathHash = stateHashName };
             NextState[layer] = null;
         }
 
@@ -91,16 +90,10 @@ namespace UnityEngine
 
         public void SetFloat(int id, float value) => _floats[id] = value;
         public void SetFloat(string name, float value) => SetFloat(StringToHash(name), value);
-        public float GetFloat(int id) => _floats.TryGetValue(id, out float v) ? v : 0f;
-        public float GetFloat(string name) => GetFloat(StringToHash(name));
         public void SetInteger(int id, int value) => _ints[id] = value;
         public void SetInteger(string name, int value) => SetInteger(StringToHash(name), value);
-        public int GetInteger(int id) => _ints.TryGetValue(id, out int v) ? v : 0;
-        public int GetInteger(string name) => GetInteger(StringToHash(name));
         public void SetBool(int id, bool value) => _bools[id] = value;
         public void SetBool(string name, bool value) => SetBool(StringToHash(name), value);
-        public bool GetBool(int id) => _bools.TryGetValue(id, out bool v) && v;
-        public bool GetBool(string name) => GetBool(StringToHash(name));
         public void SetTrigger(string name) => Triggers.Add(name);
         public void SetTrigger(int id) => Triggers.Add(id.ToString());
         public void Update(float deltaTime) { }

@@ -135,7 +135,6 @@ namespace UnityEngine
         public T? GetComponent<T>() => Components.OfType<T>().FirstOrDefault();
         public Component? GetComponent(Type type) => Components.FirstOrDefault(type.IsInstanceOfType);
         public Component? GetComponent(string type) => Components.FirstOrDefault(c => c.GetType().Name == type);
-        public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()!) != null;
         public T[] GetComponents<T>() => Components.OfType<T>().ToArray();
         public T? GetComponentInChildren<T>() => transform.GetComponentInChildren<T>();
         public T? GetComponentInChildren<T>(bool includeInactive) => transform.GetComponentInChildren<T>(includeInactive);
@@ -165,7 +164,6 @@ namespace UnityEngine
 
         public T? GetComponent<T>() => gameObject.GetComponent<T>();
         public Component? GetComponent(Type type) => gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T? GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T? GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
@@ -212,16 +210,9 @@ namespace UnityEngine
         public WaitForSecondsRealtime(float seconds) { }
     }
 
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        public WaitForSeconds(float seconds) { }
-    }
-
     public class MonoBehaviour : Behaviour
     {
         public void Invoke(string methodName, float time) => Engine.Invoke(this, methodName);
-        public void CancelInvoke() { }
-        public void CancelInvoke(string methodName) { }
     }
 
     public class Transform : Component, IEnumerable
@@ -279,8 +270,6 @@ namespace UnityEngine
             }
             return t;
         }
-
-        public bool IsChildOf(Transform other) => this == other || (_parent != null && _parent.IsChildOf(other));
 
         public IEnumerator GetEnumerator() => Children.ToList().GetEnumerator();
     }
