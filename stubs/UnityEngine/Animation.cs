@@ -16,7 +16,6 @@ namespace UnityEngine
     public class AnimationClip : Object
     {
         public AnimationEvent[] events { get; set; } = Array.Empty<AnimationEvent>();
-        public float length { get; set; } = 1f;
     }
 
     public class RuntimeAnimatorController : Object
@@ -29,7 +28,6 @@ namespace UnityEngine
     {
         public int fullPathHash { get; set; }
         public int tagHash { get; set; }
-        public float length { get; set; }
     }
 
     public struct AnimatorClipInfo

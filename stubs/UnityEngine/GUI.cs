@@ -31,7 +31,6 @@ namespace UnityEngine
     public sealed class GUISkin
     {
         public GUIStyle label { get; } = new();
-        public GUIStyle button { get; } = new();
         public GUIStyle box { get; } = new();
     }
 

@@ -31,6 +31,5 @@ namespace UnityEngine
     {
         public Vector2 anchoredPosition { get; set; }
         public Vector2 sizeDelta { get; set; }
-        public Vector2 pivot { get; set; }
     }
 }
