@@ -111,12 +111,6 @@ namespace BepInEx.Configuration
         public override string ToDescriptionString() => "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(x => Str(x)).ToArray());
     }
 
-    public sealed class SettingChangedEventArgs : EventArgs
-    {
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) { ChangedSetting = changedSetting; }
-        public ConfigEntryBase ChangedSetting { get; }
-    }
-
     public abstract class ConfigEntryBase
     {
         protected internal ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType, object? defaultValue, ConfigDescription? configDescription)
@@ -238,14 +232,9 @@ namespace BepInEx.Configuration
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
 
-        public event EventHandler? ConfigReloaded;
-        public event EventHandler<SettingChangedEventArgs>? SettingChanged;
-
         public ConfigEntryBase this[ConfigDefinition key] { get { lock (_ioLock) return _entries[key]; } }
         public ConfigEntryBase this[string section, string key] => this[new ConfigDefinition(section, key)];
         public ICollection<ConfigDefinition> Keys { get { lock (_ioLock) return _entries.Keys.ToList(); } }
-        public int Count { get { lock (_ioLock) return _entries.Count; } }
-        public bool ContainsKey(ConfigDefinition key) { lock (_ioLock) return _entries.ContainsKey(key); }
 
         public bool TryGetEntry<T>(ConfigDefinition configDefinition, out ConfigEntry<T> entry)
         {
@@ -328,7 +317,6 @@ namespace BepInEx.Configuration
                 try { foreach (var pair in values) pair.Key.BoxedValue = pair.Value; }
                 finally { _reloadingThread = 0; }
             }
-            Safe(() => ConfigReloaded?.Invoke(this, EventArgs.Empty), "ConfigReloaded");
         }
 
         public void Save()
@@ -363,7 +351,6 @@ namespace BepInEx.Configuration
         internal void OnSettingChanged(object sender, ConfigEntryBase changed)
         {
             Safe(() => changed.RaiseSettingChanged(sender), changed.Definition + " SettingChanged");
-            Safe(() => SettingChanged?.Invoke(sender, new SettingChangedEventArgs(changed)), "SettingChanged");
             if (SaveOnConfigSet && _reloadingThread != Thread.CurrentThread.ManagedThreadId) Save();
         }
 

@@ -65,8 +65,6 @@ namespace BepInEx.Configuration
         public static object ConvertToValue(string value, Type valueType) =>
             (GetConverter(valueType) ?? throw new InvalidOperationException("Cannot convert to type " + valueType)).ConvertToObject(value, valueType);
 
-        public static T ConvertToValue<T>(string value) => (T)ConvertToValue(value, typeof(T));
-
         private static string Escape(string text)
         {
             var sb = new StringBuilder(text.Length);

@@ -337,7 +337,6 @@ public class Player : Humanoid
     public float m_maxCarryWeight = 300f;
     public float m_stamina = 50f;
     public float m_eitr;
-    public float m_reloadTime;
 
     public Skills m_skills = null!;
     public bool m_isLoading;

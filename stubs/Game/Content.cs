@@ -126,7 +126,6 @@ public class Piece : MonoBehaviour
 
     public string m_name = "";
     public string m_description = "";
-    public Sprite? m_icon;
     public PieceCategory m_category;
     public CraftingStation? m_craftingStation;
     public Requirement[] m_resources = Array.Empty<Requirement>();
@@ -185,11 +184,4 @@ public class Localization
     /// <summary>Replaces each $key with its translation; a key with none stays as it is.</summary>
     public string Localize(string text) =>
         string.IsNullOrEmpty(text) ? text : Word.Replace(text, m => m_translations.TryGetValue(m.Groups[1].Value, out string? word) ? word : m.Value);
-
-    public string Localize(string text, params string[] words)
-    {
-        string localized = Localize(text);
-        for (int i = 0; i < words.Length; i++) localized = localized.Replace("$" + (i + 1), Localize(words[i]));
-        return localized;
-    }
 }

@@ -57,8 +57,6 @@ public class ItemDrop : MonoBehaviour
 
         public float GetMaxDurability(int quality) => m_shared.m_maxDurability + Mathf.Max(0, quality - 1) * m_shared.m_durabilityPerLevel;
 
-        public float GetArmor() => GetArmor(m_quality, m_worldLevel);
-
         public float GetArmor(int quality, float worldLevel) => m_shared.m_armor + Mathf.Max(0, quality - 1) * m_shared.m_armorPerLevel;
 
         public float GetWeight() => m_shared.m_weight * m_stack;
@@ -90,8 +88,6 @@ public class ItemDrop : MonoBehaviour
             se.SetLevel(quality, skillLevel);
             return "\n\n$item_seteffect (" + m_shared.m_setSize + " $item_parts):" + se.GetTooltipString();
         }
-
-        public string GetTooltip(int stackOverride = -1) => GetTooltip(this, m_quality, false, m_worldLevel, stackOverride, false);
 
         /// <summary>
         /// One "$token: value" line per stat the item has, with raw $keys (the game localizes the
@@ -217,9 +213,6 @@ public class Inventory
 
     public int NrOfItems() => m_inventory.Count;
 
-    public ItemDrop.ItemData? GetItem(string name, int quality = -1, bool isPrefabName = false) =>
-        m_inventory.FirstOrDefault(i => (isPrefabName ? i.m_dropPrefab?.name : i.m_shared.m_name) == name && (quality < 0 || i.m_quality == quality));
-
     public ItemDrop.ItemData? GetAmmoItem(string ammoName, string? matchPrefabName = null) =>
         m_inventory.FirstOrDefault(i => (i.m_shared.m_itemType is ItemDrop.ItemData.ItemType.Ammo or ItemDrop.ItemData.ItemType.Consumable
                                          or ItemDrop.ItemData.ItemType.AmmoNonEquipable)
@@ -285,6 +278,4 @@ public class Inventory
     }
 
     public void Changed() => m_onChanged?.Invoke();
-
-    public string GetName() => m_name;
 }

@@ -24,8 +24,6 @@ public struct ZDOID : IEquatable<ZDOID>
     public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
     public override bool Equals(object? obj) => obj is ZDOID other && Equals(other);
     public override int GetHashCode() => (UserID, ID).GetHashCode();
-    public static bool operator ==(ZDOID a, ZDOID b) => a.Equals(b);
-    public static bool operator !=(ZDOID a, ZDOID b) => !a.Equals(b);
 }
 
 public class ZDO
@@ -38,13 +36,7 @@ public class ZDO
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
 
     public void Set(string name, int value) => m_values[name.GetStableHashCode()] = value;
-    public void Set(string name, float value) => m_values[name.GetStableHashCode()] = value;
-    public void Set(string name, long value) => m_values[name.GetStableHashCode()] = value;
-    public void Set(string name, bool value) => m_values[name.GetStableHashCode()] = value;
-    public void Set(string name, string value) => m_values[name.GetStableHashCode()] = value;
     public void Set(int hash, int value) => m_values[hash] = value;
-    public void Set(int hash, float value) => m_values[hash] = value;
-    public void Set(int hash, string value) => m_values[hash] = value;
 
     public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
     public int GetInt(int hash, int defaultValue = 0) => m_values.TryGetValue(hash, out object? v) && v is int i ? i : defaultValue;
@@ -100,8 +92,6 @@ public class ZPackage
     }
 
     public void Write(int value) => m_writer.Write(value);
-    public void Write(long value) => m_writer.Write(value);
-    public void Write(float value) => m_writer.Write(value);
     public void Write(bool value) => m_writer.Write(value);
     public void Write(string value) => m_writer.Write(value);
     public void Write(byte[] value)
@@ -109,13 +99,11 @@ public class ZPackage
         m_writer.Write(value.Length);
         m_writer.Write(value);
     }
-    public void Write(ZPackage pkg) => Write(pkg.GetArray());
 
     public int ReadInt() => m_reader.ReadInt32();
     public bool ReadBool() => m_reader.ReadBoolean();
     public string ReadString() => m_reader.ReadString();
 
     public byte[] GetArray() => m_stream.ToArray();
-    public int Size() => (int)m_stream.Length;
     public void SetPos(int pos) => m_stream.Position = pos;
 }

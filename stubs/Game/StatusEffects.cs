@@ -12,7 +12,6 @@ public class StatusEffect : ScriptableObject
 {
     public string m_name = "";
     public string m_category = "";
-    public Sprite? m_icon;
     public string m_tooltip = "";
     public float m_ttl;
     public EffectList m_startEffects = new();
@@ -115,8 +114,6 @@ public class SEMan
         m_nview = nview;
     }
 
-    public Character Character => m_character;
-
     public List<StatusEffect> GetStatusEffects() => m_statusEffects;
 
     public StatusEffect? GetStatusEffect(int nameHash) => m_statusEffects.FirstOrDefault(se => se.NameHash() == nameHash);
@@ -155,8 +152,6 @@ public class SEMan
         m_statusEffects.Remove(se);
         return true;
     }
-
-    public bool RemoveStatusEffect(StatusEffect se, bool quiet = false) => se != null && RemoveStatusEffect(se.NameHash(), quiet);
 
     public void RemoveAllStatusEffects(bool quiet = false)
     {

@@ -30,7 +30,6 @@ public class ZInput
     public class InputAction
     {
         public bool enabled { get; private set; } = true;
-        public void Enable() => enabled = true;
         public void Disable() => enabled = false;
     }
 
@@ -71,8 +70,6 @@ public class ZInput
     }
 
     public static bool GetKey(KeyCode key, bool logWarning = true) => Input.GetKey(key);
-
-    public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Input.GetKeyDown(key);
 
     private static readonly Dictionary<string, KeyCode> NamedPaths = new(StringComparer.OrdinalIgnoreCase)
     {

@@ -20,7 +20,7 @@ public class VisEquipment : MonoBehaviour
 
     public string m_leftItem = "", m_rightItem = "", m_chestItem = "", m_legItem = "", m_helmetItem = "", m_shoulderItem = "", m_utilityItem = "", m_trinketItem = "";
     public int m_leftItemVariant;
-    public int m_currentLeftItemHash, m_currentRightItemHash, m_currentChestItemHash, m_currentLegItemHash, m_currentHelmetItemHash,
+    public int m_currentLeftItemHash, m_currentRightItemHash, m_currentChestItemHash, m_currentLegItemHash,
         m_currentShoulderItemHash, m_currentUtilityItemHash, m_currentTrinketItemHash;
     public GameObject? m_leftItemInstance;
     public GameObject? m_rightItemInstance;
@@ -141,9 +141,7 @@ public class ZSyncAnimation : MonoBehaviour
 
     public void SetTrigger(string name) => m_animator?.SetTrigger(name);
     public void SetBool(string name, bool value) => m_animator?.SetBool(name, value);
-    public void SetBool(int hash, bool value) => m_animator?.SetBool(hash, value);
     public void SetFloat(string name, float value) => m_animator?.SetFloat(name, value);
-    public void SetFloat(int hash, float value) => m_animator?.SetFloat(hash, value);
     public void SetInt(string name, int value) => m_animator?.SetInteger(name, value);
 
     public void SetSpeed(float speed)
@@ -167,8 +165,6 @@ public class CharacterAnimEvent : MonoBehaviour
         m_animator = GetComponent<Animator>()!;
     }
 
-    public void CustomFixedUpdate() => UpdateFreezeFrame(Time.fixedDeltaTime);
-
     public void FreezeFrame(float delay)
     {
         if (delay <= 0f) return;
@@ -185,8 +181,6 @@ public class CharacterAnimEvent : MonoBehaviour
     }
 
     public bool CanChain() => m_chain;
-
-    public void Chain() => m_chain = true;
 
     public void OnAttackTrigger() => (m_character as Humanoid)?.OnAttackTrigger();
 

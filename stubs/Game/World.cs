@@ -121,7 +121,6 @@ public class ArcheryTarget : MonoBehaviour
 public class Aoe : MonoBehaviour
 {
     public Character? m_owner;
-    public HitData.DamageTypes m_damage;
 
     public void Awake() { }
 }

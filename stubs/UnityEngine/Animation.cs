@@ -10,7 +10,6 @@ namespace UnityEngine
     public class AnimationEvent
     {
         public string functionName = "";
-        public float time;
     }
 
     public class AnimationClip : Object
@@ -77,9 +76,6 @@ namespace UnityEngine
             NextState[layer] = null;
         }
 
-        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer) =>
-            CrossFadeInFixedTime(StringToHash(stateName), fixedTransitionDuration, layer);
-
         public void CrossFadeInFixedTime(int stateHashName, float fixedTransitionDuration, int layer, float fixedTimeOffset) =>
             CrossFadeInFixedTime(stateHashName, fixedTransitionDuration, layer);
 
@@ -93,16 +89,13 @@ namespace UnityEngine
         public void SetBool(int id, bool value) => _bools[id] = value;
         public void SetBool(string name, bool value) => SetBool(StringToHash(name), value);
         public void SetTrigger(string name) => Triggers.Add(name);
-        public void SetTrigger(int id) => Triggers.Add(id.ToString());
         public void Update(float deltaTime) { }
-        public void Rebind() { }
     }
 
     public class AudioSource : Behaviour
     {
         public Audio.AudioMixerGroup? outputAudioMixerGroup { get; set; }
         public float volume { get; set; } = 1f;
-        public float pitch { get; set; } = 1f;
         public bool isPlaying { get; private set; }
         public void Stop() => isPlaying = false;
     }

@@ -31,15 +31,11 @@ namespace UnityEngine
     public sealed class GUISkin
     {
         public GUIStyle label { get; } = new();
-        public GUIStyle box { get; } = new();
     }
 
     public static class GUI
     {
         public static GUISkin skin { get; } = new();
-        public static bool changed { get; set; }
-        public static bool enabled { get; set; } = true;
-        public static Color color { get; set; } = Color.white;
     }
 
     public static class GUILayout
@@ -65,7 +61,6 @@ namespace UnityEngine
         public static void BeginHorizontal(params GUILayoutOption[] options) { }
         public static void BeginHorizontal(string style, params GUILayoutOption[] options) { }
         public static void EndHorizontal() { }
-        public static void BeginVertical(params GUILayoutOption[] options) { }
         public static void BeginVertical(string style, params GUILayoutOption[] options) { }
         public static void EndVertical() { }
         public static void Space(float pixels) { }

@@ -56,8 +56,6 @@ namespace UnityEngine
             obj._destroyed = true;
         }
 
-        public static void Destroy(Object? obj, float t) => Destroy(obj);
-
         public static void DontDestroyOnLoad(Object target) { }
 
         public static T Instantiate<T>(T original) where T : Object => (T)Engine.Clone(original, null);
@@ -73,13 +71,6 @@ namespace UnityEngine
                 t.position = position;
                 t.rotation = rotation;
             }
-            return clone;
-        }
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-        {
-            T clone = Instantiate(original, position, rotation);
-            ((clone as GameObject)?.transform ?? (clone as Component)?.transform)?.SetParent(parent);
             return clone;
         }
 
@@ -109,7 +100,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get; }
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool activeSelf => _active;
@@ -134,15 +124,12 @@ namespace UnityEngine
 
         public T? GetComponent<T>() => Components.OfType<T>().FirstOrDefault();
         public Component? GetComponent(Type type) => Components.FirstOrDefault(type.IsInstanceOfType);
-        public Component? GetComponent(string type) => Components.FirstOrDefault(c => c.GetType().Name == type);
         public T[] GetComponents<T>() => Components.OfType<T>().ToArray();
         public T? GetComponentInChildren<T>() => transform.GetComponentInChildren<T>();
         public T? GetComponentInChildren<T>(bool includeInactive) => transform.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => transform.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => transform.GetComponentsInChildren<T>(includeInactive);
         public T? GetComponentInParent<T>() => transform.GetComponentInParent<T>();
-
-        public static GameObject? Find(string name) => All.FirstOrDefault(g => !g._destroyed && g.activeInHierarchy && g.name == name);
     }
 
     public class Component : Object
@@ -153,7 +140,6 @@ namespace UnityEngine
         /// <summary>A component's name is its game object's name.</summary>
         public override string name { get => _gameObject is not null ? _gameObject.name : base.name; set { if (_gameObject is not null) _gameObject.name = value; else base.name = value; } }
         public virtual Transform transform => _gameObject!.transform;
-        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
 
         internal virtual void Attach(GameObject go)
         {
@@ -163,8 +149,6 @@ namespace UnityEngine
         }
 
         public T? GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component? GetComponent(Type type) => gameObject.GetComponent(type);
-        public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T? GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T? GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
@@ -248,8 +232,6 @@ namespace UnityEngine
         }
 
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         public void SetParent(Transform? newParent) => SetParent(newParent, true);
 

@@ -9,7 +9,6 @@ namespace UnityEngine
     {
         public static float time { get; set; }
         public static float unscaledTime { get; set; }
-        public static float deltaTime { get; set; } = 0.02f;
         public static float fixedDeltaTime { get; set; } = 0.02f;
     }
 
