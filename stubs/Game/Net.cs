@@ -94,11 +94,6 @@ public class ZPackage
     public void Write(int value) => m_writer.Write(value);
     public void Write(bool value) => m_writer.Write(value);
     public void Write(string value) => m_writer.Write(value);
-    public void Write(byte[] value)
-    {
-        m_writer.Write(value.Length);
-        m_writer.Write(value);
-    }
 
     public int ReadInt() => m_reader.ReadInt32();
     public bool ReadBool() => m_reader.ReadBoolean();
