@@ -43,7 +43,6 @@ public class Character : MonoBehaviour
     public SEMan GetSEMan() => m_seman;
     public virtual Skills? GetSkills() => null;
     public virtual bool IsPlayer() => false;
-    public bool IsOwner() => m_nview != null && m_nview.IsOwner();
     public bool IsDead() => m_dead;
     public float GetHealth() => m_health;
     public virtual float GetMaxHealth() => 100f;

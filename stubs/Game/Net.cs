@@ -47,8 +47,6 @@ public class ZDOMan
     private static long s_sessionID = 1L;
     private static uint s_nextId = 1u;
 
-    public static ZDOMan? instance;
-
     public static long GetSessionID() => s_sessionID;
 
     public static ZDO CreateNewZDO() => new() { m_uid = new ZDOID(s_sessionID, s_nextId++) };

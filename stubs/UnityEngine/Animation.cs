@@ -89,15 +89,12 @@ namespace UnityEngine
         public void SetBool(int id, bool value) => _bools[id] = value;
         public void SetBool(string name, bool value) => SetBool(StringToHash(name), value);
         public void SetTrigger(string name) => Triggers.Add(name);
-        public void Update(float deltaTime) { }
     }
 
     public class AudioSource : Behaviour
     {
         public Audio.AudioMixerGroup? outputAudioMixerGroup { get; set; }
         public float volume { get; set; } = 1f;
-        public bool isPlaying { get; private set; }
-        public void Stop() => isPlaying = false;
     }
 }
 

@@ -196,7 +196,6 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        public void Invoke(string methodName, float time) => Engine.Invoke(this, methodName);
     }
 
     public class Transform : Component, IEnumerable
