@@ -47,7 +47,6 @@ public class Attack
     [NonSerialized] public ItemDrop.ItemData? m_lastUsedAmmo;
     [NonSerialized] public float m_attackDrawPercentage;
     [NonSerialized] public float m_time;
-    [NonSerialized] public bool m_abortAttack;
     [NonSerialized] public bool m_attackDone;
     [NonSerialized] public bool m_wasInAttack;
     [NonSerialized] public List<GameObject> m_firedProjectiles = new();
@@ -123,7 +122,6 @@ public class Attack
 
     public void Abort()
     {
-        m_abortAttack = true;
         Stop();
     }
 

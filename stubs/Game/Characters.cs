@@ -11,7 +11,6 @@ public class Character : MonoBehaviour
 {
     public static readonly List<Character> s_characters = new();
 
-    public string m_name = "";
     public float m_health = 100f;
     public EffectList m_deathEffects = new();
 
@@ -94,7 +93,6 @@ public class Character : MonoBehaviour
 public class Humanoid : Character
 {
     public ItemDrop? m_unarmedWeapon;
-    public ItemDrop[] m_defaultItems = Array.Empty<ItemDrop>();
 
     public VisEquipment m_visEquipment = null!;
     public Inventory m_inventory = new("Inventory", null, 8, 4);
@@ -352,7 +350,6 @@ public class Player : Humanoid
 
     public class Food
     {
-        public string m_name = "";
         public float m_health;
         public float m_stamina;
         public float m_eitr;

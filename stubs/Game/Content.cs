@@ -105,7 +105,6 @@ public class Recipe : ScriptableObject
 {
     public ItemDrop m_item = null!;
     public int m_amount = 1;
-    public bool m_enabled = true;
     public CraftingStation? m_craftingStation;
     public int m_minStationLevel = 1;
     public Piece.Requirement[] m_resources = Array.Empty<Piece.Requirement>();
@@ -125,11 +124,9 @@ public class Piece : MonoBehaviour
     }
 
     public string m_name = "";
-    public string m_description = "";
     public PieceCategory m_category;
     public CraftingStation? m_craftingStation;
     public Requirement[] m_resources = Array.Empty<Requirement>();
-    public bool m_enabled = true;
 }
 
 public class PieceTable : MonoBehaviour

@@ -182,8 +182,6 @@ public class ItemDrop : MonoBehaviour
             public string m_ammoType = "";
             public StatusEffect? m_attackStatusEffect;
             public StatusEffect? m_fullAdrenalineSE;
-            public EffectList m_triggerEffect = new();
-            public EffectList m_trailStartEffect = new();
             public EffectList m_equipEffect = new();
             public EffectList m_unequipEffect = new();
         }
@@ -194,13 +192,11 @@ public class ItemDrop : MonoBehaviour
 public class Inventory
 {
     private readonly List<ItemDrop.ItemData> m_inventory = new();
-    private readonly string m_name;
     private readonly int m_width, m_height;
     public Action? m_onChanged;
 
     public Inventory(string name, Sprite? bkg, int w, int h)
     {
-        m_name = name;
         m_width = w;
         m_height = h;
     }

@@ -11,7 +11,6 @@ using UnityEngine;
 public class StatusEffect : ScriptableObject
 {
     public string m_name = "";
-    public string m_category = "";
     public string m_tooltip = "";
     public float m_ttl;
     public EffectList m_startEffects = new();
@@ -106,12 +105,10 @@ public class SEMan
 
     public readonly List<StatusEffect> m_statusEffects = new();
     public readonly Character m_character;
-    public readonly ZNetView m_nview;
 
     public SEMan(Character character, ZNetView nview)
     {
         m_character = character;
-        m_nview = nview;
     }
 
     public List<StatusEffect> GetStatusEffects() => m_statusEffects;

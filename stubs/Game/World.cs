@@ -14,7 +14,6 @@ public class DropTable
         public GameObject m_item = null!;
         public int m_stackMin = 1;
         public int m_stackMax = 1;
-        public float m_weight = 1f;
     }
 
     public List<DropData> m_drops = new();
@@ -73,7 +72,6 @@ public class Trader : MonoBehaviour
     public class TradeItem
     {
         public ItemDrop m_prefab = null!;
-        public int m_stack = 1;
     }
 
     public List<TradeItem> m_items = new();
@@ -129,8 +127,6 @@ public class Projectile : MonoBehaviour
 {
     public Character? m_owner;
     public HitData.DamageTypes m_damage;
-    public ItemDrop.ItemData? m_weapon;
-    public Skills.SkillType m_skill;
 
     public void Awake() { }
 
@@ -138,7 +134,5 @@ public class Projectile : MonoBehaviour
     {
         m_owner = owner;
         m_damage = hitData.m_damage;
-        m_skill = hitData.m_skill;
-        m_weapon = item;
     }
 }
