@@ -138,7 +138,6 @@ public class PieceTable : MonoBehaviour
 
 public class StationExtension : MonoBehaviour
 {
-    public CraftingStation m_craftingStation = null!;
 }
 
 public class CraftingStation : MonoBehaviour

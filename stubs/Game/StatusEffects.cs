@@ -18,8 +18,6 @@ public class StatusEffect : ScriptableObject
 
     [NonSerialized] public Character m_character = null!;
     [NonSerialized] public float m_time;
-    [NonSerialized] public int m_level = 1;
-    [NonSerialized] public float m_skillLevel;
 
     public int NameHash() => name.GetStableHashCode();
 
@@ -33,8 +31,6 @@ public class StatusEffect : ScriptableObject
 
     public virtual void SetLevel(int itemLevel, float skillLevel)
     {
-        m_level = itemLevel;
-        m_skillLevel = skillLevel;
     }
 
     public virtual void UpdateStatusEffect(float dt) => m_time += dt;

@@ -15,7 +15,6 @@ public class ZInput
     /// <summary>A named button and the key path it is bound to ("&lt;Keyboard&gt;/x", "&lt;Mouse&gt;/leftButton").</summary>
     public class ButtonDef
     {
-        public string Name = "";
         public string Path = "";
         public InputAction ButtonAction { get; } = new();
 
@@ -55,7 +54,7 @@ public class ZInput
 
     public ButtonDef AddButton(string name, string path, bool altKey = false, bool showHints = true, bool rebindable = true, float repeatDelay = 0f, float repeatInterval = 0f)
     {
-        var def = new ButtonDef { Name = name, Path = path };
+        var def = new ButtonDef { Path = path };
         m_buttons[name] = def;
         return def;
     }
@@ -162,14 +161,10 @@ public class Terminal : MonoBehaviour
 
     public class ConsoleCommand
     {
-        public string Description;
         public ConsoleOptionsFetcher? m_tabOptionsFetcher;
-        public readonly ConsoleEvent Action;
 
         public ConsoleCommand(string command, string description, ConsoleEvent action, ConsoleOptionsFetcher? optionsFetcher = null)
         {
-            Description = description;
-            Action = action;
             m_tabOptionsFetcher = optionsFetcher;
             commands[command.ToLower()] = this;
         }

@@ -18,7 +18,7 @@ public class VisEquipment : MonoBehaviour
     public ZNetView m_nview = null!;
     public LODGroup? m_lodGroup;
 
-    public string m_leftItem = "", m_rightItem = "", m_chestItem = "", m_legItem = "", m_helmetItem = "", m_shoulderItem = "", m_utilityItem = "", m_trinketItem = "";
+    public string m_leftItem = "", m_rightItem = "", m_chestItem = "", m_legItem = "", m_shoulderItem = "", m_utilityItem = "", m_trinketItem = "";
     public int m_leftItemVariant;
     public int m_currentLeftItemHash, m_currentRightItemHash, m_currentChestItemHash, m_currentLegItemHash,
         m_currentShoulderItemHash, m_currentUtilityItemHash, m_currentTrinketItemHash;
@@ -44,7 +44,7 @@ public class VisEquipment : MonoBehaviour
     public void SetRightItem(string name) { m_rightItem = name; m_nview?.GetZDO()?.Set("RightItem", Hash(name)); UpdateEquipmentVisuals(); }
     public void SetChestItem(string name) { m_chestItem = name; m_nview?.GetZDO()?.Set("ChestItem", Hash(name)); UpdateEquipmentVisuals(); }
     public void SetLegItem(string name) { m_legItem = name; m_nview?.GetZDO()?.Set("LegItem", Hash(name)); UpdateEquipmentVisuals(); }
-    public void SetHelmetItem(string name) { m_helmetItem = name; m_nview?.GetZDO()?.Set("HelmetItem", Hash(name)); UpdateEquipmentVisuals(); }
+    public void SetHelmetItem(string name) { m_nview?.GetZDO()?.Set("HelmetItem", Hash(name)); UpdateEquipmentVisuals(); }
     public void SetShoulderItem(string name, int variant) { m_shoulderItem = name; m_nview?.GetZDO()?.Set("ShoulderItem", Hash(name)); UpdateEquipmentVisuals(); }
     public void SetUtilityItem(string name) { m_utilityItem = name; m_nview?.GetZDO()?.Set("UtilityItem", Hash(name)); UpdateEquipmentVisuals(); }
     public void SetTrinketItem(string name) { m_trinketItem = name; m_nview?.GetZDO()?.Set("TrinketItem", Hash(name)); UpdateEquipmentVisuals(); }

@@ -10,7 +10,6 @@ namespace UnityEngine
 
     public sealed class GUILayoutOption
     {
-        public float Width;
     }
 
     public class GUIStyle
@@ -45,7 +44,7 @@ namespace UnityEngine
         public static readonly Queue<string> TextInputs = new();
         public static readonly List<string> Labels = new();
 
-        public static GUILayoutOption Width(float width) => new() { Width = width };
+        public static GUILayoutOption Width(float width) => new();
 
         public static void Label(string text, params GUILayoutOption[] options) => Labels.Add(text);
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => Labels.Add(text);
