@@ -1,4 +1,4 @@
-// Stand-in of the engine's runtime services (UnityEngine): time, input, logging, the application.
+// Stand-in of the engine's runtime services (UnityEngine): time, input, logging.
 // Time and Input hold state that the caller sets, the way the engine would between frames.
 using System;
 using System.Collections.Generic;
