@@ -9,8 +9,6 @@ using UnityEngine;
 
 public class Character : MonoBehaviour
 {
-    public static readonly List<Character> s_characters = new();
-
     public float m_health = 100f;
     public EffectList m_deathEffects = new();
 
@@ -26,7 +24,6 @@ public class Character : MonoBehaviour
 
     public virtual void Awake()
     {
-        s_characters.Add(this);
         m_nview = GetComponent<ZNetView>()!;
         m_body = GetComponent<Rigidbody>()!;
         m_zanim = GetComponent<ZSyncAnimation>()!;
@@ -35,7 +32,7 @@ public class Character : MonoBehaviour
         m_seman = new SEMan(this, m_nview);
     }
 
-    public virtual void OnDestroy() => s_characters.Remove(this);
+    public virtual void OnDestroy() { }
 
     public virtual void CustomFixedUpdate(float fixedDeltaTime) => m_seman.Update(fixedDeltaTime);
 
@@ -327,7 +324,6 @@ public class Humanoid : Character
 public class Player : Humanoid
 {
     public static Player? m_localPlayer;
-    public static readonly List<Player> s_players = new();
 
     public float m_baseHP = 25f;
     public float m_baseStamina = 50f;
@@ -358,7 +354,6 @@ public class Player : Humanoid
     public override void Awake()
     {
         base.Awake();
-        s_players.Add(this);
         m_skills = GetComponent<Skills>()!;
         m_inventory.m_onChanged = OnInventoryChanged;
     }
@@ -366,7 +361,6 @@ public class Player : Humanoid
     public override void OnDestroy()
     {
         base.OnDestroy();
-        s_players.Remove(this);
         if (m_localPlayer == this) m_localPlayer = null;
     }
 

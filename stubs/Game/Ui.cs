@@ -1,6 +1,6 @@
 // Stand-in of the host game's input and interface parts (assembly_valheim): ZInput's named
 // buttons bound to key paths (pressed and held state read from the engine's Input, which the
-// caller sets), the HUD's crosshair, the open/closed state of menus and consoles, messages, and
+// caller sets), the HUD's crosshair, the open/closed state of menus and consoles, and
 // the console's command table.
 using System;
 using System.Collections.Generic;
@@ -96,7 +96,6 @@ public class Hud : MonoBehaviour
     public Image m_crosshairBow = null!;
     public bool m_pieceSelectionVisible;
     public bool m_radialOpen;
-    public int m_healthFlashes, m_staminaFlashes, m_eitrFlashes;
 
     public void Awake()
     {
@@ -124,9 +123,9 @@ public class Hud : MonoBehaviour
 
     public static bool IsPieceSelectionVisible() => instance != null && instance.m_pieceSelectionVisible;
     public static bool InRadial() => instance != null && instance.m_radialOpen;
-    public void FlashHealthBar() => m_healthFlashes++;
-    public void StaminaBarEmptyFlash() => m_staminaFlashes++;
-    public void EitrBarEmptyFlash() => m_eitrFlashes++;
+    public void FlashHealthBar() { }
+    public void StaminaBarEmptyFlash() { }
+    public void EitrBarEmptyFlash() { }
 }
 
 public class MessageHud : MonoBehaviour
@@ -134,11 +133,10 @@ public class MessageHud : MonoBehaviour
     public enum MessageType { TopLeft = 1, Center = 2 }
 
     public static MessageHud? instance;
-    public readonly List<string> m_messages = new();
 
     public void Awake() => instance = this;
 
-    public void ShowMessage(MessageType type, string text, int amount = 0, Sprite? icon = null) => m_messages.Add(text);
+    public void ShowMessage(MessageType type, string text, int amount = 0, Sprite? icon = null) { }
 }
 
 /// <summary>Whether each of the game's windows is open; the caller opens and closes them.</summary>
@@ -172,7 +170,6 @@ public class Terminal : MonoBehaviour
 
     public static readonly Dictionary<string, ConsoleCommand> commands = new();
     public static bool m_terminalInitialized;
-    public readonly List<string> m_lines = new();
 
     /// <summary>Registers the game's console commands once.</summary>
     public static void InitTerminal()
@@ -187,7 +184,7 @@ public class Terminal : MonoBehaviour
             () => Enum.GetNames(typeof(Skills.SkillType)).ToList());
     }
 
-    public void Print(string text) => m_lines.Add(text);
+    public void Print(string text) { }
 }
 
 public class Console : Terminal

@@ -1,5 +1,5 @@
 // Stand-in of the engine's animation and audio parts (UnityEngine, UnityEngine.Audio): an
-// Animator holds its controller, speed, parameters and the state the caller puts it in; clips
+// Animator holds its controller, speed and the state the caller puts it in; clips
 // hold their events. Nothing is evaluated or played.
 using System;
 using System.Collections.Generic;
@@ -37,9 +37,6 @@ namespace UnityEngine
 
     public class Animator : Behaviour
     {
-        private readonly Dictionary<int, float> _floats = new();
-        private readonly Dictionary<int, int> _ints = new();
-        private readonly Dictionary<int, bool> _bools = new();
         [SerializeField] private Transform?[] _bones = new Transform?[(int)HumanBodyBones.RightHand + 1]; // copied (and remapped) by Instantiate, as the avatar's bones are
 
         public RuntimeAnimatorController? runtimeAnimatorController { get; set; }
@@ -51,8 +48,6 @@ namespace UnityEngine
         public AnimatorStateInfo[] CurrentState = new AnimatorStateInfo[4];
         public AnimatorStateInfo?[] NextState = new AnimatorStateInfo?[4];
         public List<AnimatorClipInfo> CurrentClips = new();
-        public readonly List<(int layer, int hash, float duration)> CrossFades = new();
-        public readonly List<string> Triggers = new();
 
         public static int StringToHash(string name)
         {
@@ -71,7 +66,6 @@ namespace UnityEngine
 
         public void CrossFadeInFixedTime(int stateHashName, float fixedTransitionDuration, int layer)
         {
-            CrossFades.Add((layer, stateHashName, fixedTransitionDuration));
             CurrentState[layer] = new AnimatorStateInfo { fullPathHash = stateHashName };
             NextState[layer] = null;
         }
@@ -82,13 +76,13 @@ namespace UnityEngine
         public void SetBoneTransform(HumanBodyBones bone, Transform t) => _bones[(int)bone] = t;
         public Transform? GetBoneTransform(HumanBodyBones bone) => _bones[(int)bone] is { } t && t != null ? t : null;
 
-        public void SetFloat(int id, float value) => _floats[id] = value;
+        public void SetFloat(int id, float value) { }
         public void SetFloat(string name, float value) => SetFloat(StringToHash(name), value);
-        public void SetInteger(int id, int value) => _ints[id] = value;
+        public void SetInteger(int id, int value) { }
         public void SetInteger(string name, int value) => SetInteger(StringToHash(name), value);
-        public void SetBool(int id, bool value) => _bools[id] = value;
+        public void SetBool(int id, bool value) { }
         public void SetBool(string name, bool value) => SetBool(StringToHash(name), value);
-        public void SetTrigger(string name) => Triggers.Add(name);
+        public void SetTrigger(string name) { }
     }
 
     public class AudioSource : Behaviour

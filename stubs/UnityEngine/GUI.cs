@@ -1,7 +1,7 @@
 // Stand-in of the engine's immediate-mode GUI (UnityEngine): nothing is drawn; each control
 // returns what the caller gives it. A caller clicks a button by putting its text in Clicks,
 // picks a grid cell through Selections, and types into text fields through TextInputs
-// (consumed in order). Labels drawn are recorded in Labels.
+// (consumed in order).
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -42,12 +42,11 @@ namespace UnityEngine
         public static readonly HashSet<string> Clicks = new();
         public static readonly Queue<int> Selections = new();
         public static readonly Queue<string> TextInputs = new();
-        public static readonly List<string> Labels = new();
 
         public static GUILayoutOption Width(float width) => new();
 
-        public static void Label(string text, params GUILayoutOption[] options) => Labels.Add(text);
-        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => Labels.Add(text);
+        public static void Label(string text, params GUILayoutOption[] options) { }
+        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { }
 
         public static bool Button(string text, params GUILayoutOption[] options) => Clicks.Remove(text);
 
