@@ -1,5 +1,5 @@
 // Stand-in of the mod loader's (BepInEx) logging: named log sources that write "[Level:Source] message"
-// lines to the console, and keep every entry where a test can read it (Logger.Entries, Logger.LogEvent).
+// lines to the console, and keep every entry where a test can read it (Logger.Entries).
 using System;
 using System.Collections.Generic;
 
@@ -38,9 +38,6 @@ namespace BepInEx.Logging
     {
         private static readonly List<LogEventArgs> _entries = new();
 
-        /// <summary>Raised for every entry logged by any source, on the thread that logged it.</summary>
-        public static event EventHandler<LogEventArgs>? LogEvent;
-
         /// <summary>A copy of every entry logged so far, oldest first.</summary>
         public static LogEventArgs[] Entries { get { lock (_entries) return _entries.ToArray(); } }
 
@@ -50,7 +47,6 @@ namespace BepInEx.Logging
         {
             lock (_entries) _entries.Add(entry);
             Console.WriteLine(entry.ToString());
-            LogEvent?.Invoke(entry.Source, entry);
         }
     }
 

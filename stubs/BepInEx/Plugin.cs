@@ -1,5 +1,5 @@
 // Stand-in of the mod loader's (BepInEx) plugin side: the loader's folders (Paths), the plugin
-// attributes, PluginInfo, BaseUnityPlugin (its Info, Logger and Config), and ThreadingHelper's
+// attributes, PluginInfo, BaseUnityPlugin (its Logger and Config), and ThreadingHelper's
 // synchronizing object, which here runs each call at once on the caller's thread.
 using System;
 using System.ComponentModel;
@@ -178,12 +178,10 @@ namespace BepInEx
             if (!Chainloader.PluginInfos.TryGetValue(metadata.GUID, out PluginInfo? info))
                 info = PluginInfo.FromType(type, type.Assembly.Location)!;
             info.Instance = this;
-            Info = info;
             Logger = Logging.Logger.CreateLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), true, metadata);
         }
 
-        public PluginInfo Info { get; }
         protected ManualLogSource Logger { get; }
         public ConfigFile Config { get; }
     }
