@@ -7,28 +7,8 @@ using System.IO;
 using System.Text;
 using UnityEngine;
 
-[Serializable]
-public struct ZDOID : IEquatable<ZDOID>
-{
-    public static readonly ZDOID None = new(0L, 0u);
-
-    public long UserID;
-    public uint ID;
-
-    public ZDOID(long userID, uint id)
-    {
-        UserID = userID;
-        ID = id;
-    }
-
-    public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
-    public override bool Equals(object? obj) => obj is ZDOID other && Equals(other);
-    public override int GetHashCode() => (UserID, ID).GetHashCode();
-}
-
 public class ZDO
 {
-    public ZDOID m_uid;
     private long m_owner;
     private readonly Dictionary<int, object> m_values = new();
 
@@ -45,11 +25,10 @@ public class ZDO
 public class ZDOMan
 {
     private static long s_sessionID = 1L;
-    private static uint s_nextId = 1u;
 
     public static long GetSessionID() => s_sessionID;
 
-    public static ZDO CreateNewZDO() => new() { m_uid = new ZDOID(s_sessionID, s_nextId++) };
+    public static ZDO CreateNewZDO() => new();
 }
 
 public class ZNetView : MonoBehaviour

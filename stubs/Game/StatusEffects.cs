@@ -257,7 +257,6 @@ public class HitData
 
     public DamageTypes m_damage;
     public Skills.SkillType m_skill;
-    public ZDOID m_attacker;
     private Character? m_attackerCharacter;
 
     public HitData Clone() => (HitData)MemberwiseClone();
@@ -265,7 +264,6 @@ public class HitData
     public void SetAttacker(Character? attacker)
     {
         m_attackerCharacter = attacker;
-        m_attacker = attacker != null && attacker.m_nview != null && attacker.m_nview.GetZDO() != null ? attacker.m_nview.GetZDO()!.m_uid : ZDOID.None;
     }
 
     public Character? GetAttacker() => m_attackerCharacter;
