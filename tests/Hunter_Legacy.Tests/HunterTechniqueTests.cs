@@ -20,9 +20,6 @@ public sealed class HunterTechniqueTests : IDisposable
     {
         _game = game;
         _player = game.Player;
-        // Unsaved, the edits raise no reload from the plugin's file watcher that could undo them
-        // on its own thread.
-        game.Plugin.Config.SaveOnConfigSet = false;
         // Switching the system off and on starts each test with no progress.
         Entry("General", "Enable Hunter Technique System").BoxedValue = false;
         Entry("General", "Enable Hunter Technique System").BoxedValue = true;
@@ -40,7 +37,6 @@ public sealed class HunterTechniqueTests : IDisposable
         _player.m_stamina = 50f;
         foreach (ConfigDefinition key in _game.Plugin.Config.Keys.Where(k => k.Section.StartsWith("Hunter Technique System")))
             _game.Plugin.Config[key].BoxedValue = _game.Plugin.Config[key].DefaultValue;
-        _game.Plugin.Config.SaveOnConfigSet = true;
         UnityEngine.Object.Destroy(_creature.gameObject);
     }
 

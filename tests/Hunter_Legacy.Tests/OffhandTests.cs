@@ -112,7 +112,6 @@ public sealed class OffhandTests : IDisposable
     {
         var entry = (ConfigEntry<KeyboardShortcut>)_game.Plugin.Config[new ConfigDefinition("General", "Offhand Attack Primary Key")];
         KeyboardShortcut before = entry.Value;
-        _game.Plugin.Config.SaveOnConfigSet = false; // no file write, so the plugin's file watcher does not reload behind the test
         try
         {
             entry.Value = KeyboardShortcut.Deserialize(key);
@@ -123,7 +122,6 @@ public sealed class OffhandTests : IDisposable
         finally
         {
             entry.Value = before;
-            _game.Plugin.Config.SaveOnConfigSet = true;
             ZInput.instance!.ResetKBMButtons();
         }
     }
