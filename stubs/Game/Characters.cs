@@ -394,11 +394,9 @@ public class Player : Humanoid
         SetupEquipment();
     }
 
-    /// <summary>The frame update: the game reads its inputs elsewhere (SetControls); here the owner's timers run.</summary>
+    /// <summary>The frame update, which mods hook; the stand-in has nothing of its own to do in it (inputs come through SetControls).</summary>
     public void Update()
     {
-        if (m_nview != null && !m_nview.IsOwner()) return;
-        m_timeSinceLastAttack += 0f;
     }
 
     public void FixedUpdate()
