@@ -188,6 +188,7 @@ namespace Hunter_Legacy
                 _text = new GameObject("Progress").AddComponent<Text>();
                 _text.transform.SetParent(_hudRoot.transform, false);
                 _text.alignment = TextAnchor.MiddleCenter;
+                _text.font = Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf");
             }
 
             _hudRoot.SetActive(def != null);

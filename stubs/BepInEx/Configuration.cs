@@ -1,6 +1,7 @@
 // Stand-in of the mod loader's (BepInEx) configuration. This part does the real work: a ConfigFile
 // binds entries, saves them to a real .cfg file in the loader's format, reads values back at bind
-// time, and Reload re-reads the file (a malformed file throws and leaves the values as they were).
+// time, and Reload re-reads the file (as the loader: a line without "=" is skipped, a value that
+// does not parse is logged and its entry keeps its value).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -278,7 +279,7 @@ namespace BepInEx.Configuration
             }
         }
 
-        /// <summary>Re-reads the file. Throws on a malformed file, and then no value changes.</summary>
+        /// <summary>Re-reads the file. A line without "=" is skipped; a value that does not parse is logged and kept.</summary>
         public void Reload()
         {
             lock (_ioLock)
@@ -296,17 +297,9 @@ namespace BepInEx.Configuration
                         continue;
                     }
                     int eq = line.IndexOf('=');
-                    if (eq <= 0) throw new FormatException($"{ConfigFilePath}:{i + 1}: expected \"key = value\", [section] or # comment, got: {line}");
+                    if (eq < 0) continue;
                     try { read[new ConfigDefinition(section, line.Substring(0, eq).Trim())] = line.Substring(eq + 1).Trim(); }
                     catch (ArgumentException e) { throw new FormatException($"{ConfigFilePath}:{i + 1}: {e.Message}", e); }
-                }
-
-                var values = new List<KeyValuePair<ConfigEntryBase, object?>>();
-                foreach (ConfigEntryBase entry in _entries.Values)
-                {
-                    if (!read.TryGetValue(entry.Definition, out string? text)) continue;
-                    try { values.Add(new KeyValuePair<ConfigEntryBase, object?>(entry, TomlTypeConverter.ConvertToValue(text, entry.SettingType))); }
-                    catch (Exception e) { throw new FormatException($"{ConfigFilePath}: value \"{text}\" of {entry.Definition} is not a valid {entry.SettingType.Name}", e); }
                 }
 
                 _orphaned.Clear();
@@ -314,7 +307,11 @@ namespace BepInEx.Configuration
                     if (!_entries.ContainsKey(pair.Key)) _orphaned[pair.Key] = pair.Value;
 
                 _reloadingThread = Thread.CurrentThread.ManagedThreadId;
-                try { foreach (var pair in values) pair.Key.BoxedValue = pair.Value; }
+                try
+                {
+                    foreach (ConfigEntryBase entry in _entries.Values)
+                        if (read.TryGetValue(entry.Definition, out string? text)) entry.SetSerializedValue(text);
+                }
                 finally { _reloadingThread = 0; }
             }
         }

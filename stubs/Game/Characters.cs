@@ -192,30 +192,30 @@ public class Humanoid : Character
         {
             case ItemDrop.ItemData.ItemType.OneHandedWeapon:
             case ItemDrop.ItemData.ItemType.Tool:
-                Swap(ref m_rightItem, item);
-                if (m_leftItem != null && m_leftItem.m_shared.m_itemType is ItemDrop.ItemData.ItemType.Bow or ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft) Unequip(ref m_leftItem);
+                Swap(ref m_rightItem, item, triggerEquipEffects);
+                if (m_leftItem != null && m_leftItem.m_shared.m_itemType is ItemDrop.ItemData.ItemType.Bow or ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft) Unequip(ref m_leftItem, triggerEquipEffects);
                 break;
             case ItemDrop.ItemData.ItemType.TwoHandedWeapon:
-                Unequip(ref m_leftItem);
-                Swap(ref m_rightItem, item);
+                Unequip(ref m_leftItem, triggerEquipEffects);
+                Swap(ref m_rightItem, item, triggerEquipEffects);
                 break;
             case ItemDrop.ItemData.ItemType.Bow:
             case ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft:
-                Unequip(ref m_rightItem);
-                Swap(ref m_leftItem, item);
+                Unequip(ref m_rightItem, triggerEquipEffects);
+                Swap(ref m_leftItem, item, triggerEquipEffects);
                 break;
             case ItemDrop.ItemData.ItemType.Shield:
             case ItemDrop.ItemData.ItemType.Torch:
-                if (m_rightItem != null && m_rightItem.m_shared.m_itemType == ItemDrop.ItemData.ItemType.TwoHandedWeapon) Unequip(ref m_rightItem);
-                Swap(ref m_leftItem, item);
+                if (m_rightItem != null && m_rightItem.m_shared.m_itemType == ItemDrop.ItemData.ItemType.TwoHandedWeapon) Unequip(ref m_rightItem, triggerEquipEffects);
+                Swap(ref m_leftItem, item, triggerEquipEffects);
                 break;
-            case ItemDrop.ItemData.ItemType.Chest: Swap(ref m_chestItem, item); break;
-            case ItemDrop.ItemData.ItemType.Legs: Swap(ref m_legItem, item); break;
-            case ItemDrop.ItemData.ItemType.Ammo: Swap(ref m_ammoItem, item); break;
-            case ItemDrop.ItemData.ItemType.Helmet: Swap(ref m_helmetItem, item); break;
-            case ItemDrop.ItemData.ItemType.Shoulder: Swap(ref m_shoulderItem, item); break;
-            case ItemDrop.ItemData.ItemType.Utility: Swap(ref m_utilityItem, item); break;
-            case ItemDrop.ItemData.ItemType.Trinket: Swap(ref m_trinketItem, item); break;
+            case ItemDrop.ItemData.ItemType.Chest: Swap(ref m_chestItem, item, triggerEquipEffects); break;
+            case ItemDrop.ItemData.ItemType.Legs: Swap(ref m_legItem, item, triggerEquipEffects); break;
+            case ItemDrop.ItemData.ItemType.Ammo: Swap(ref m_ammoItem, item, triggerEquipEffects); break;
+            case ItemDrop.ItemData.ItemType.Helmet: Swap(ref m_helmetItem, item, triggerEquipEffects); break;
+            case ItemDrop.ItemData.ItemType.Shoulder: Swap(ref m_shoulderItem, item, triggerEquipEffects); break;
+            case ItemDrop.ItemData.ItemType.Utility: Swap(ref m_utilityItem, item, triggerEquipEffects); break;
+            case ItemDrop.ItemData.ItemType.Trinket: Swap(ref m_trinketItem, item, triggerEquipEffects); break;
             default:
                 return false;
         }
@@ -225,15 +225,16 @@ public class Humanoid : Character
         return true;
     }
 
-    private static void Swap(ref ItemDrop.ItemData? slot, ItemDrop.ItemData item)
+    /// <summary>The item that a slot held is unequipped through UnequipItem, as the game does.</summary>
+    private void Swap(ref ItemDrop.ItemData? slot, ItemDrop.ItemData item, bool triggerEquipEffects)
     {
-        if (slot != null) slot.m_equipped = false;
+        Unequip(ref slot, triggerEquipEffects);
         slot = item;
     }
 
-    private static void Unequip(ref ItemDrop.ItemData? slot)
+    private void Unequip(ref ItemDrop.ItemData? slot, bool triggerEquipEffects)
     {
-        if (slot != null) slot.m_equipped = false;
+        if (slot != null) UnequipItem(slot, triggerEquipEffects);
         slot = null;
     }
 

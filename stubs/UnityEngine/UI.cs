@@ -19,6 +19,7 @@ namespace UnityEngine.UI
     {
         public string text { get; set; } = "";
         public int fontSize { get; set; } = 14;
+        public Font? font { get; set; }
         public TextAnchor alignment { get; set; }
     }
 }

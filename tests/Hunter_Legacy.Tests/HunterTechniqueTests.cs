@@ -146,6 +146,7 @@ public sealed class HunterTechniqueTests : IDisposable
         Assert.Equal(new Vector2(128f, 128f), icon.rectTransform.sizeDelta);
         Assert.Equal(new Vector2(105f, 40f), text.rectTransform.anchoredPosition);
         Assert.Equal(128, text.fontSize);
+        Assert.Equal("LegacyRuntime.ttf", text.font!.name);
         Assert.Equal(new Color(1f, 0f, 0f, 128f / 255f), text.color);
 
         Entry("UI", "Enable Custom UI").BoxedValue = false;

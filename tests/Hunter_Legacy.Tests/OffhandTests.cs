@@ -219,7 +219,7 @@ public sealed class OffhandTests : IDisposable
     }
 
     [Fact]
-    public void TheOffhandCrossbowReloadsThroughTheWeaponLoadingPathAndStaysLoadedWhenTheMainHandIsUnequipped()
+    public void TheOffhandCrossbowReloadsThroughTheWeaponLoadingPathAndStaysLoadedWhenTheMainHandIsUnequippedButNotWhenSwappedOff()
     {
         ItemDrop.ItemData sword = Sword();
         ItemDrop.ItemData crossbow = Equip(Crossbow);
@@ -229,6 +229,8 @@ public sealed class OffhandTests : IDisposable
         Assert.Same(crossbow, P.m_weaponLoaded);
         P.UnequipItem(sword);
         Assert.Same(crossbow, P.m_weaponLoaded);
+        Equip("OffhandCrossbowMountain_DO");
+        Assert.False(P.IsWeaponLoaded());
     }
 
     [Fact]

@@ -110,7 +110,7 @@ public sealed class ConfigReloadTests(GameFixture game)
     }
 
     [Fact]
-    public void AFileEditIsReloadedAndAMalformedFileKeepsTheValues()
+    public void AFileEditIsReloadedSkippingALineWithoutAValueAndKeepingAValueThatDoesNotParse()
     {
         string original = File.ReadAllText(game.ConfigFile);
         Assert.True(game.Plugin.Config.TryGetEntry("Hunter Technique System - General", "Archer Base Max Progress", out ConfigEntry<int> archer));
@@ -128,10 +128,11 @@ public sealed class ConfigReloadTests(GameFixture game)
             Assert.Equal(readAtStart, Hunter_LegacyPlugin.EnableGeneratedConfigs);
 
             int logged = Logger.Entries.Length;
-            File.WriteAllText(game.ConfigFile, "not a setting\n" + edited.Replace($"= {own + 1}", $"= {own + 2}"));
-            WaitFor(() => Logger.Entries.Skip(logged).Any(e => e.Level == LogLevel.Error && $"{e.Data}" == "Please check your config entries for spelling and format!"));
-            Assert.Contains(Logger.Entries.Skip(logged), e => $"{e.Data}" == "There was an issue loading your Solrirex.Hunter_Legacy.cfg");
-            Assert.Equal(own + 1, archer.Value);
+            File.WriteAllText(game.ConfigFile, "not a setting\n" + edited.Replace($"= {own + 1}", $"= {own + 2}")
+                .Replace("Enable Generated Configs = On", "Enable Generated Configs = maybe"));
+            WaitFor(() => archer.Value == own + 2);
+            Assert.Contains(Logger.Entries.Skip(logged), e => e.Level == LogLevel.Warning && $"{e.Data}".Contains("Value: maybe"));
+            Assert.Equal(Toggle.On, generated.Value);
         }
         finally
         {
