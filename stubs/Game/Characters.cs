@@ -290,19 +290,30 @@ public class Humanoid : Character
         visEq.SetTrinketItem(m_trinketItem?.m_dropPrefab != null ? m_trinketItem.m_dropPrefab.name : "");
     }
 
-    /// <summary>Keeps one status effect per equipped item's equip effect, and removes the rest.</summary>
+    private ItemDrop.ItemData?[] EquippedSlots() => new[] { m_leftItem, m_rightItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem, m_trinketItem };
+
+    /// <summary>
+    /// Keeps one status effect per equipped item's equip effect, and a set's effect while all its
+    /// pieces are worn, and removes the rest.
+    /// </summary>
     public void UpdateEquipmentStatusEffects()
     {
         var wanted = new HashSet<StatusEffect>();
-        foreach (ItemDrop.ItemData? item in new[] { m_leftItem, m_rightItem, m_chestItem, m_legItem, m_helmetItem, m_shoulderItem, m_utilityItem, m_trinketItem })
+        foreach (ItemDrop.ItemData? item in EquippedSlots())
+        {
             if (item?.m_shared.m_equipStatusEffect != null) wanted.Add(item.m_shared.m_equipStatusEffect);
+            if (item?.m_shared.m_setStatusEffect != null && item.m_shared.m_setName.Length > 0 && GetSetCount(item.m_shared.m_setName) >= item.m_shared.m_setSize)
+                wanted.Add(item.m_shared.m_setStatusEffect);
+        }
         foreach (StatusEffect se in m_eqipmentStatusEffects.Where(se => !wanted.Contains(se)).ToList())
             m_seman.RemoveStatusEffect(se.NameHash(), true);
         foreach (StatusEffect se in wanted.Where(se => !m_eqipmentStatusEffects.Contains(se)))
-            m_seman.AddStatusEffect(se.NameHash());
+            m_seman.AddStatusEffect(se);
         m_eqipmentStatusEffects.Clear();
         m_eqipmentStatusEffects.UnionWith(wanted);
     }
+
+    public int GetSetCount(string setName) => EquippedSlots().Count(item => item != null && item.m_shared.m_setName == setName);
 
     public void SetupAnimationState()
     {

@@ -158,6 +158,7 @@ public class ItemDrop : MonoBehaviour
             public float m_weight = 1f;
             public int m_value;
             public PieceTable? m_buildPieces;
+            public string m_setName = "";
             public int m_setSize;
             public StatusEffect? m_setStatusEffect;
             public StatusEffect? m_equipStatusEffect;

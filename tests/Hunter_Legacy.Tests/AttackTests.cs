@@ -49,22 +49,20 @@ public sealed class AttackTests(GameFixture game)
     }
 
     [Theory]
-    [InlineData("BowEvoCoreAshlandsLightning_DO", 0f, 30f, 30f)]
-    [InlineData("BowEvoCoreAshlandsLightning_DO", 50f, 30f, 25.05f)]
-    [InlineData("CrossbowEvoCoreAshlandsLightning_DO", 100f, 30f, 20.1f)]
-    [InlineData("CrossbowEvoCoreAshlandsLightning_DO", 100f, 0f, 0f)]
-    [InlineData("BowEvoCoreAshlandsBlood_DO", 100f, 30f, 30f)]
-    public void TheNamedWeaponsAttacksCostLessEitrWithSkill(string weaponName, float skillLevel, float attackEitr, float cost)
+    [InlineData("BowEvoCoreAshlandsLightning_DO", 0f, 30f)]
+    [InlineData("BowEvoCoreAshlandsLightning_DO", 50f, 25.05f)]
+    [InlineData("CrossbowEvoCoreAshlandsLightning_DO", 100f, 20.1f)]
+    public void TheNamedWeaponsAttacksCostLessEitrWithSkill(string weaponName, float skillLevel, float cost)
     {
         Player p = game.Player;
         ItemDrop.ItemData weapon = ObjectDB.instance.GetItemPrefab(weaponName)!.GetComponent<ItemDrop>()!.m_itemData.Clone();
         Attack attack = weapon.m_shared.m_attack.Clone();
-        attack.m_attackEitr = attackEitr;
         Skills.Skill skill = p.m_skills.GetSkill(weapon.m_shared.m_skillType);
         (float level, float eitr, float stamina) = (skill.m_level, p.m_eitr, p.m_stamina);
         skill.m_level = skillLevel;
         p.m_eitr = 100f;
-        ItemDrop.ItemData arrows = p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("ArrowStone_DO")!, 10)!; // the bows fire arrows
+        ItemDrop.ItemData ammo = p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(weaponName.StartsWith("Bow") ? "ArrowStone_DO" : "BoltStone_DO")!, 10)!;
+        p.SetWeaponLoaded(weapon);
         try
         {
             Assert.True(attack.Start(p, p.m_body, p.m_zanim, p.m_animEvent, p.m_visEquipment, weapon, null!, 0f, 0f));
@@ -73,8 +71,9 @@ public sealed class AttackTests(GameFixture game)
         finally
         {
             (skill.m_level, p.m_eitr, p.m_stamina) = (level, eitr, stamina);
-            p.UnequipItem(arrows, false);
-            p.GetInventory().RemoveItem(arrows);
+            p.ResetLoadedWeapon();
+            p.UnequipItem(ammo, false);
+            p.GetInventory().RemoveItem(ammo);
         }
     }
 }

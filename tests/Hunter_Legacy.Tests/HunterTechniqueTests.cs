@@ -50,12 +50,8 @@ public sealed class HunterTechniqueTests : IDisposable
         return item;
     }
 
-    private void GiveEffect(string name)
-    {
-        var se = ScriptableObject.CreateInstance<StatusEffect>();
-        se.name = name;
-        _player.GetSEMan().AddStatusEffect(se);
-    }
+    /// <summary>Wears the set's helmet, chest and legs.</summary>
+    private ItemDrop.ItemData[] WearSet(string set) => new[] { "Helmet", "Chest", "Legs" }.Select(piece => Equip($"Armor{set}{piece}_DO")).ToArray();
 
     private void Hit(Skills.SkillType skill, int times)
     {
@@ -77,15 +73,16 @@ public sealed class HunterTechniqueTests : IDisposable
     }
 
     [Fact]
-    public void AStatusEffectOrAnEquippedQuiverActivatesItsTechnique()
+    public void AWornArmourSetOrAnEquippedQuiverActivatesItsTechniqueAndTakingAPieceOffEndsIt()
     {
-        GiveEffect("SE_ForestSentinelArmor_DO");
+        ItemDrop.ItemData[] set = WearSet("ForestSentinel");
         var (root, icon, text) = Frame();
         Assert.True(root.activeSelf);
         Assert.Equal("Class_Archer_DO", icon.sprite!.name);
         Assert.Equal("0/5", text.text);
 
-        _player.GetSEMan().RemoveAllStatusEffects(true);
+        _player.UnequipItem(set[0]);
+        Assert.False(Frame().root.activeSelf);
         Entry("Sources", "Technique Sources Editor").BoxedValue = "Quiver|Item|ArmorGraveMercenaryQuiver_DO|Crossbowman";
         Equip("ArmorGraveMercenaryQuiver_DO");
         Assert.Null(_player.m_utilityItem); // it sits in the custom quiver slot
@@ -97,7 +94,7 @@ public sealed class HunterTechniqueTests : IDisposable
     [Fact]
     public void HitsWithTheTechniquesWeaponKindReadyItAtTheLoweredRequirement()
     {
-        GiveEffect("SE_ForestSentinelArmor_DO");
+        WearSet("ForestSentinel");
         Equip("ArmorNocturneArrowQuiver_DO"); // -2: 5 becomes 3
         Hit(Skills.SkillType.Bows, 2);
         Hit(Skills.SkillType.Crossbows, 1);
@@ -113,27 +110,29 @@ public sealed class HunterTechniqueTests : IDisposable
     }
 
     [Fact]
-    public void TheNextBowAttackOnceReadyGivesTheOnProcEffectAndResetsProgress()
+    public void TheNextCrossbowAttackOnceReadyGivesTheTrinketsOnProcEffectAndResetsProgress()
     {
-        int trinketEffect = "SE_FrostpeakHarrierTrinket_DO".GetStableHashCode();
-        GiveEffect("SE_ForestSentinelArmor_DO");
-        Equip("ArmorFrostpeakHarrierTrinket_DO"); // on-proc source: Any -> SE_FrostpeakHarrierTrinket_DO
-        Equip("BowForestSentinel_DO");
-        _items.Add(_player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("ArrowStone_DO")!, 10)!);
+        int trinketEffect = "SE_DemonHunterTrinket_DO".GetStableHashCode();
+        WearSet("DemonHunter");
+        Equip("ArmorDemonHunterTrinket_DO"); // on-proc source: Any -> SE_DemonHunterTrinket_DO
+        ItemDrop.ItemData crossbow = Equip("CrossbowDemonHunter_DO");
+        _items.Add(_player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("BoltStone_DO")!, 10)!);
+        _player.SetWeaponLoaded(crossbow);
         Assert.True(_player.StartAttack(null!, false));
         Assert.False(_player.GetSEMan().HaveStatusEffect(trinketEffect)); // not ready yet
         _player.m_currentAttack = null;
 
-        Hit(Skills.SkillType.Bows, 5);
+        Hit(Skills.SkillType.Crossbows, 5);
+        _player.SetWeaponLoaded(crossbow);
         Assert.True(_player.StartAttack(null!, false));
         Assert.True(_player.GetSEMan().HaveStatusEffect(trinketEffect));
         Assert.Equal("0/5", Frame().text.text);
     }
 
     [Fact]
-    public void TheHudFollowsTheUiSettingsAndHidesWithoutAnActiveTechnique()
+    public void TheHudFollowsTheUiSettingsAndHidesWithTheCustomUiOff()
     {
-        GiveEffect("SE_ForestSentinelArmor_DO");
+        WearSet("ForestSentinel");
         Entry("UI", "UI Position X").BoxedValue = 100f;
         Entry("UI", "UI Position Y").BoxedValue = 50f;
         Entry("UI", "UI Icon Scale").BoxedValue = 2f;
@@ -153,8 +152,6 @@ public sealed class HunterTechniqueTests : IDisposable
         Assert.False(Frame().root.activeSelf);
         Entry("UI", "Enable Custom UI").BoxedValue = true;
         Assert.True(Frame().root.activeSelf);
-        _player.GetSEMan().RemoveAllStatusEffects(true);
-        Assert.False(Frame().root.activeSelf);
     }
 
     [Fact]
@@ -173,7 +170,7 @@ public sealed class HunterTechniqueTests : IDisposable
         draw(entry);
 
         Assert.StartsWith("Forest Sentinel Armor|StatusEffect|SE_ForestSentinelArmor_DO|Crossbowman\n", (string)entry.BoxedValue!);
-        GiveEffect("SE_ForestSentinelArmor_DO");
+        WearSet("ForestSentinel");
         Assert.Equal("Class_Crossbowman_DO", Frame().icon.sprite!.name);
     }
 
@@ -182,12 +179,13 @@ public sealed class HunterTechniqueTests : IDisposable
     [InlineData(false)]
     public void DeathOrSwitchingTheSystemOffResetsProgress(bool death)
     {
-        GiveEffect("SE_ForestSentinelArmor_DO");
+        WearSet("ForestSentinel");
         Hit(Skills.SkillType.Bows, 2);
         Assert.Equal("2/5", Frame().text.text);
         if (death)
         {
             _player.OnDeath();
+            WearSet("ForestSentinel"); // the grave took the first
         }
         else
         {

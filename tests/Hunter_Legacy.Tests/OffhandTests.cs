@@ -23,6 +23,7 @@ public sealed class OffhandTests : IDisposable
     private readonly List<ItemDrop.ItemData> _items = new();
     private readonly float _stamina, _health;
     private readonly GameObject _shot = new GameObject("offhand_shot");
+    private readonly ItemDrop.ItemData _bolts;
 
     public OffhandTests(GameFixture game)
     {
@@ -30,6 +31,8 @@ public sealed class OffhandTests : IDisposable
         _stamina = P.m_stamina;
         _health = P.m_health;
         _shot.AddComponent<Shot>();
+        _bolts = P.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("BoltStone_DO")!, 10)!;
+        _items.Add(_bolts);
         Time.time += 10f; // past any reload pause an earlier attack left
     }
 
@@ -139,10 +142,9 @@ public sealed class OffhandTests : IDisposable
         Assert.True(OffhandAttack.IsAnimatedOffhandActive(P));
         Assert.Equal(Crossbow, Anim.runtimeAnimatorController!.name);
         Assert.False(P.IsWeaponLoaded());
-        attack.m_attackProjectile = _shot;
-        int fired = Shot.Fired;
         Trigger(2);
-        Assert.Equal(1, Shot.Fired - fired);
+        Assert.Equal("projectile_bolt_stone_DO(Clone)", Assert.Single(attack.m_firedProjectiles).name);
+        Assert.Equal(9, _bolts.m_stack);
         Assert.Same(sword, P.RightItem);
         Assert.False(P.StartAttack(null!, false));
         Assert.Same(attack, P.m_currentAttack);
@@ -160,10 +162,8 @@ public sealed class OffhandTests : IDisposable
         Anim.CurrentClips.Add(new AnimatorClipInfo { clip = clip, weight = 1f });
         try
         {
-            P.m_currentAttack!.m_attackProjectile = _shot;
-            int fired = Shot.Fired;
             Trigger(3);
-            Assert.Equal(2, Shot.Fired - fired);
+            Assert.Equal(8, _bolts.m_stack);
         }
         finally
         {
@@ -177,8 +177,10 @@ public sealed class OffhandTests : IDisposable
     [InlineData("not loaded")]
     [InlineData("inventory open")]
     [InlineData("main hand reloads too")]
+    [InlineData("no bolts")]
     public void TheOffhandAttackDoesNotStartWhen(string reason)
     {
+        if (reason == "no bolts") P.GetInventory().RemoveItem(_bolts);
         Sword(reason == "main hand reloads too");
         ItemDrop.ItemData crossbow = Equip(Crossbow);
         if (reason != "not loaded") P.SetWeaponLoaded(crossbow);
@@ -322,6 +324,7 @@ public sealed class OffhandIsolatedTests
         Player player = Isolated.Start("[General]\nOffhand Attack Secondary Key = None\n");
         Assert.Null(ZInput.instance!.GetButtonDef("DO_OffhandAttackSecondary"));
         ItemDrop.ItemData crossbow = player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("OffhandCrossbowBlackforest_DO")!, 1)!;
+        player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("BoltStone_DO")!, 10);
         player.EquipItem(crossbow);
         player.SetWeaponLoaded(crossbow);
         Input.Held.UnionWith(new[] { KeyCode.Mouse1, KeyCode.LeftAlt });

@@ -13,6 +13,7 @@ public sealed class WeaponTests(GameFixture game) : IDisposable
 {
     private static readonly string[] Slingshots = { "SlingshotMeadows_DO", "SlingshotBlackforest_DO", "SlingshotSwamp_DO", "SlingshotPlains_DO", "SlingshotAshlands_DO" };
     private readonly List<ItemDrop.ItemData> _given = new();
+    private readonly float _stamina = game.Player.m_stamina; // a crossbow's shot costs stamina
     private Player P => game.Player;
 
     private ItemDrop.ItemData Give(string prefab, int amount = 1)
@@ -61,6 +62,7 @@ public sealed class WeaponTests(GameFixture game) : IDisposable
         P.m_attackDrawTime = 0f;
         Controls(false, false);
         P.UpdateAttack(10f);
+        P.m_stamina = _stamina;
         foreach (ItemDrop.ItemData item in _given)
         {
             P.UnequipItem(item, false);
@@ -126,6 +128,19 @@ public sealed class WeaponTests(GameFixture game) : IDisposable
     {
         Wield(bow);
         Assert.False(P.StartAttack(null!, secondary));
+    }
+
+    [Fact]
+    public void ALoadedMainHandCrossbowFiresItsBoltsProjectileAndUsesOneAndRefusesWithoutBolts()
+    {
+        ItemDrop.ItemData crossbow = Wield("CrossbowEvoCoreBlackforest_DO");
+        P.SetWeaponLoaded(crossbow);
+        Assert.False(P.StartAttack(null!, false));
+        ItemDrop.ItemData bolts = Give("BoltFlint_DO", 10);
+        Assert.True(P.StartAttack(null!, false));
+        Assert.Equal("projectile_bolt_flint_DO(Clone)", Assert.Single(Trigger()).name);
+        Assert.Equal(9, bolts.m_stack);
+        Assert.False(P.IsWeaponLoaded());
     }
 
     [Fact]
