@@ -261,9 +261,7 @@ public class Humanoid : Character
         foreach (ItemDrop.ItemData item in m_inventory.GetEquippedItems()) UnequipItem(item, false);
     }
 
-    public bool IsItemEquiped(ItemDrop.ItemData item) =>
-        item != null && (m_rightItem == item || m_leftItem == item || m_chestItem == item || m_legItem == item || m_ammoItem == item
-                         || m_helmetItem == item || m_shoulderItem == item || m_utilityItem == item || m_trinketItem == item);
+    public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && (m_ammoItem == item || EquippedSlots().Contains(item));
 
     public void TriggerEquipEffect(ItemDrop.ItemData item) => item.m_shared.m_equipEffect.Create(transform.position, Quaternion.identity);
 

@@ -37,7 +37,7 @@ public class VisEquipment : MonoBehaviour
     {
         m_leftItem = name;
         m_leftItemVariant = variant;
-        m_nview?.GetZDO()?.Set("LeftItem", string.IsNullOrEmpty(name) ? 0 : name.GetStableHashCode());
+        m_nview?.GetZDO()?.Set("LeftItem", Hash(name));
         UpdateEquipmentVisuals();
     }
 
