@@ -41,6 +41,7 @@ public sealed class ConfigTests(GameFixture game)
     internal static void GeneratedEntriesChangeAPiecesRequirements()
     {
         Isolated.Start("[General]\nEnable Generated Configs = On\n");
+        Assert.True(Hunter_LegacyPlugin.EnableGeneratedConfigs); // the value in the file before the start
         Assert.Contains("[HunterTable_DO]", File.ReadAllText(ConfigFile));
         ConfigFile config = Plugin.Config;
         config.SaveOnConfigSet = false; // no saves, so the plugin's file watcher reloads nothing under the edits

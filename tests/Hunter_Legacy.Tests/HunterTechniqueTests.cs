@@ -33,6 +33,8 @@ public sealed class HunterTechniqueTests : IDisposable
             _player.GetInventory().RemoveItem(item);
         }
         _player.GetSEMan().RemoveAllStatusEffects(true);
+        if (_player.m_tombstone != null) UnityEngine.Object.Destroy(_player.m_tombstone.gameObject); // the death test's grave
+        _player.m_tombstone = null;
         _player.m_currentAttack = null;
         _player.m_stamina = 50f;
         foreach (ConfigDefinition key in _game.Plugin.Config.Keys.Where(k => k.Section.StartsWith("Hunter Technique System")))

@@ -14,16 +14,3 @@ public sealed class StartTests(GameFixture game)
         Assert.Same(game.Player, Player.m_localPlayer);
     }
 }
-
-public sealed class IsolatedStartTests
-{
-    internal static void ReadsTheConfigWrittenBeforeTheStart()
-    {
-        Isolated.Start("[General]\nEnable Generated Configs = On\n");
-        Assert.True(Hunter_LegacyPlugin.EnableGeneratedConfigs);
-    }
-
-    [Fact]
-    public void AValueEditedInTheFileBeforeAStartIsTheValueThePluginReads() =>
-        Isolated.Run(typeof(IsolatedStartTests), nameof(ReadsTheConfigWrittenBeforeTheStart));
-}
