@@ -1178,6 +1178,14 @@ namespace Hunter_Legacy
                     // closed.
                     rows.RemoveAt(i);
                     ExpandedActivationRows.Remove(rowKey);
+                    // The rows below move up one, and their expanded state with them.
+                    for (int j = i + 1; j <= rows.Count; j++)
+                    {
+                        if (ExpandedActivationRows.Remove("activation_" + j))
+                        {
+                            ExpandedActivationRows.Add("activation_" + (j - 1));
+                        }
+                    }
                     changed = true;
                     i--;
                     GUILayout.EndHorizontal();
@@ -1299,6 +1307,13 @@ namespace Hunter_Legacy
                 {
                     rows.RemoveAt(i);
                     ExpandedProgressModifierRows.Remove(rowKey);
+                    for (int j = i + 1; j <= rows.Count; j++)
+                    {
+                        if (ExpandedProgressModifierRows.Remove("progress_" + j))
+                        {
+                            ExpandedProgressModifierRows.Add("progress_" + (j - 1));
+                        }
+                    }
                     changed = true;
                     i--;
                     GUILayout.EndHorizontal();
@@ -1340,8 +1355,8 @@ namespace Hunter_Legacy
 
             if (changed)
             {
-                // Rows whose modifier normalizes to 0 are dropped here. Typing "0" or clearing the
-                // field removes the row from the saved value on that same frame.
+                // Rows whose modifier normalizes to 0 are kept, so clearing the field to retype it
+                // keeps the row; the definitions skip a 0 modifier.
                 entry.BoxedValue = SerializeEditableProgressModifierRows(rows);
             }
         }
@@ -1414,6 +1429,13 @@ namespace Hunter_Legacy
                 {
                     rows.RemoveAt(i);
                     ExpandedOnProcRows.Remove(rowKey);
+                    for (int j = i + 1; j <= rows.Count; j++)
+                    {
+                        if (ExpandedOnProcRows.Remove("onproc_" + j))
+                        {
+                            ExpandedOnProcRows.Add("onproc_" + (j - 1));
+                        }
+                    }
                     changed = true;
                     i--;
                     GUILayout.EndHorizontal();
@@ -2042,13 +2064,7 @@ namespace Hunter_Legacy
                     continue;
                 }
 
-                // Canonical text is compared with "0", so values such as "+0" or "-0" are also
-                // dropped.
                 string modifierText = NormalizeIntText(row.MaxProgressModifierRaw, "0");
-                if (modifierText == "0")
-                {
-                    continue;
-                }
 
                 string displayName = string.IsNullOrWhiteSpace(row.DisplayName)
                     ? sourceName

@@ -4,6 +4,7 @@ using HarmonyLib;
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 namespace Hunter_Legacy
@@ -737,8 +738,8 @@ namespace Hunter_Legacy
             }
         }
 
-        private static readonly Dictionary<Humanoid, OffhandState> States =
-            new Dictionary<Humanoid, OffhandState>();
+        private static readonly ConditionalWeakTable<Humanoid, OffhandState> States =
+            new ConditionalWeakTable<Humanoid, OffhandState>();
         private static bool _refsReady;
         private static AccessTools.FieldRef<Character, Rigidbody> _bodyRef;
         private static AccessTools.FieldRef<Character, ZSyncAnimation> _zanimRef;
@@ -1217,7 +1218,8 @@ namespace Hunter_Legacy
         }
 
         /// <summary>
-        /// State is created on first use and kept in a dictionary keyed by humanoid.
+        /// State is created on first use and kept in a table keyed by humanoid; an entry goes when its
+        /// humanoid is collected.
         /// </summary>
         private static OffhandState GetState(Humanoid humanoid)
         {
@@ -1230,7 +1232,7 @@ namespace Hunter_Legacy
             if (!States.TryGetValue(humanoid, out state))
             {
                 state = new OffhandState();
-                States[humanoid] = state;
+                States.Add(humanoid, state);
             }
 
             return state;

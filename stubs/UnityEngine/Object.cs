@@ -47,9 +47,11 @@ namespace UnityEngine
                     foreach (Transform child in go.transform.Children.ToArray()) Destroy(child.gameObject);
                     foreach (Component c in go.Components.ToArray()) Destroy(c);
                     go.transform.SetParent(null);
+                    GameObject.All.Remove(go);
                     break;
                 case Component c when c is not Transform:
                     c.gameObject.Components.Remove(c);
+                    Engine.Woken.Remove(c);
                     Engine.Invoke(c, "OnDestroy");
                     break;
             }
@@ -276,7 +278,7 @@ namespace UnityEngine
             }
         }
 
-        private static readonly HashSet<Component> Woken = new();
+        internal static readonly HashSet<Component> Woken = new();
 
         internal static void Wake(Component c)
         {

@@ -174,6 +174,16 @@ public sealed class HunterTechniqueTests : IDisposable
         Assert.StartsWith("Forest Sentinel Armor|StatusEffect|SE_ForestSentinelArmor_DO|Crossbowman\n", (string)entry.BoxedValue!);
         WearSet("ForestSentinel");
         Assert.Equal("Class_Crossbowman_DO", Frame().icon.sprite!.name);
+
+        // With no activation rows the first row is the first progress modifier; clearing its value to retype it keeps the row.
+        entry.BoxedValue = "";
+        GUILayout.Clicks.Add("▶");
+        draw(entry);
+        foreach (string text in new[] { "Forest Sentinel Quiver", "ArmorForestSentinelQuiver_DO", "" }) GUILayout.TextInputs.Enqueue(text);
+        draw(entry);
+        GUILayout.Clicks.Add("▼");
+        draw(entry);
+        Assert.StartsWith("Forest Sentinel Quiver|Item|ArmorForestSentinelQuiver_DO|Archer|0\n", (string)Entry("Sources", "Technique Progress Modifier Sources").BoxedValue!);
     }
 
     [Theory]

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.CompilerServices;
 using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
@@ -148,6 +149,21 @@ public sealed class OffhandTests : IDisposable
         Assert.Same(sword, P.RightItem);
         Assert.False(P.StartAttack(null!, false));
         Assert.Same(attack, P.m_currentAttack);
+
+        // A creature's trigger passes the same patch; nothing the patch keeps outlives the creature.
+        WeakReference creature = TriggerACreature();
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
+        Assert.False(creature.IsAlive);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static WeakReference TriggerACreature()
+    {
+        Humanoid creature = new GameObject("Skeleton").AddComponent<Humanoid>();
+        creature.OnAttackTrigger();
+        UnityEngine.Object.Destroy(creature.gameObject);
+        return new WeakReference(creature);
     }
 
     [Fact]
