@@ -116,11 +116,13 @@ public static class ItemTypeTooltip
         if (item.m_dropPrefab != null)
             return Utils.GetPrefabName(item.m_dropPrefab.name);
 
-        // Without a drop prefab, the shared m_name is tried as an ObjectDB prefab key; any miss
+        // Without a drop prefab, the ObjectDB item whose shared m_name matches is used; any miss
         // ends in an empty name, which the patch treats as no label.
         if (item.m_shared != null && !string.IsNullOrEmpty(item.m_shared.m_name))
         {
-            var prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(item.m_shared.m_name) : null;
+            var prefab = ObjectDB.instance != null
+                ? ObjectDB.instance.m_items.Find(p => p != null && p.GetComponent<ItemDrop>()?.m_itemData?.m_shared?.m_name == item.m_shared.m_name)
+                : null;
             if (prefab != null)
                 return Utils.GetPrefabName(prefab.name);
         }

@@ -5,9 +5,9 @@ using HarmonyLib;
 internal static class SSU_PlayerAttackInput_Patch
 {
 	/// <summary>
-	/// Takes over input only for the local player holding a whitelisted bow. Returning false skips
-	/// the game's PlayerAttackInput. Any other case, or an exception, lets the original run
-	/// unchanged.
+	/// Takes over input only for the local player holding a whitelisted bow with bow draw.
+	/// Returning false skips the game's PlayerAttackInput. Any other case, or an exception, lets
+	/// the original run unchanged.
 	/// </summary>
 	private static bool Prefix(Player __instance, float dt)
 	{
@@ -26,6 +26,10 @@ internal static class SSU_PlayerAttackInput_Patch
 					result = true;
 				}
 				else if (currentWeapon.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Bow)
+				{
+					result = true;
+				}
+				else if (!currentWeapon.m_shared.m_attack.m_bowDraw)
 				{
 					result = true;
 				}

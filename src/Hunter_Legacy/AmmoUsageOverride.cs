@@ -232,11 +232,14 @@ namespace Hunter_Legacy
 			
 			/// <summary>
 			/// The finalizer runs even when Start throws, so the scoped attack is always cleared
-			/// and later HaveAmmo calls outside Start are not bypassed.
+			/// and later HaveAmmo calls outside Start are not bypassed. An attack that did not
+			/// start never reaches Stop, so its state is dropped here.
 			/// </summary>
-			private static Exception Finalizer(Exception __exception)
+			private static Exception Finalizer(Attack __instance, bool __result, Exception __exception)
 			{
 				s_startingAttack = null;
+				if (!__result && __instance != null)
+					AttackStates.Remove(__instance);
 				return __exception;
 			}
 		}

@@ -388,7 +388,8 @@ namespace Hunter_Legacy
         {
             if (h == null || item?.m_shared == null) return false;
 
-            var secAttack = item.m_shared.m_secondaryAttack;
+            // A per-use copy, so Start does not change the item's shared template.
+            var secAttack = item.m_shared.m_secondaryAttack?.Clone();
             if (secAttack == null) return false;
 
             // Make the native system think this is our weapon/attack.

@@ -276,6 +276,7 @@ namespace Hunter_Legacy
         {
             public int ItemHash;
             public int Variant;
+            public int AttachedVariant;
             public List<GameObject> Instances;
             public string ItemName = "";
         }
@@ -715,7 +716,7 @@ namespace Hunter_Legacy
 
             VisCustomSlotState state = GetVisualState(visEquipment, definition.SlotId);
             // Returns false when unchanged so the caller does not rebuild the LOD group.
-            if (state.ItemHash == itemHash && state.Variant == variant)
+            if (state.ItemHash == itemHash && state.AttachedVariant == variant)
             {
                 return false;
             }
@@ -745,7 +746,7 @@ namespace Hunter_Legacy
             }
 
             state.ItemHash = itemHash;
-            state.Variant = variant;
+            state.AttachedVariant = variant;
 
             // Hash 0 means the slot is empty: old instances are removed and nothing is attached.
             if (itemHash != 0)
