@@ -121,7 +121,7 @@ public static class ItemTypeTooltip
         if (item.m_shared != null && !string.IsNullOrEmpty(item.m_shared.m_name))
         {
             var prefab = ObjectDB.instance != null
-                ? ObjectDB.instance.m_items.Find(p => p != null && p.GetComponent<ItemDrop>()?.m_itemData?.m_shared?.m_name == item.m_shared.m_name)
+                ? ObjectDB.instance.m_items.Find(p => p != null && p.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_name == item.m_shared.m_name)
                 : null;
             if (prefab != null)
                 return Utils.GetPrefabName(prefab.name);

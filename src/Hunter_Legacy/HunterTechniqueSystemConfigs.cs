@@ -1178,14 +1178,7 @@ namespace Hunter_Legacy
                     // closed.
                     rows.RemoveAt(i);
                     ExpandedActivationRows.Remove(rowKey);
-                    // The rows below move up one, and their expanded state with them.
-                    for (int j = i + 1; j <= rows.Count; j++)
-                    {
-                        if (ExpandedActivationRows.Remove("activation_" + j))
-                        {
-                            ExpandedActivationRows.Add("activation_" + (j - 1));
-                        }
-                    }
+                    ShiftExpandedRowsUp(ExpandedActivationRows, "activation_", i, rows.Count);
                     changed = true;
                     i--;
                     GUILayout.EndHorizontal();
@@ -1307,13 +1300,7 @@ namespace Hunter_Legacy
                 {
                     rows.RemoveAt(i);
                     ExpandedProgressModifierRows.Remove(rowKey);
-                    for (int j = i + 1; j <= rows.Count; j++)
-                    {
-                        if (ExpandedProgressModifierRows.Remove("progress_" + j))
-                        {
-                            ExpandedProgressModifierRows.Add("progress_" + (j - 1));
-                        }
-                    }
+                    ShiftExpandedRowsUp(ExpandedProgressModifierRows, "progress_", i, rows.Count);
                     changed = true;
                     i--;
                     GUILayout.EndHorizontal();
@@ -1429,13 +1416,7 @@ namespace Hunter_Legacy
                 {
                     rows.RemoveAt(i);
                     ExpandedOnProcRows.Remove(rowKey);
-                    for (int j = i + 1; j <= rows.Count; j++)
-                    {
-                        if (ExpandedOnProcRows.Remove("onproc_" + j))
-                        {
-                            ExpandedOnProcRows.Add("onproc_" + (j - 1));
-                        }
-                    }
+                    ShiftExpandedRowsUp(ExpandedOnProcRows, "onproc_", i, rows.Count);
                     changed = true;
                     i--;
                     GUILayout.EndHorizontal();
@@ -1564,6 +1545,21 @@ namespace Hunter_Legacy
                   newIndex == 1 ? "Archer" :
                   "Any";
             return true;
+        }
+
+        /// <summary>
+        /// After the row at removedIndex is deleted, the rows below it move up one, and their
+        /// expanded state with them. rowCount is the number of rows left.
+        /// </summary>
+        private static void ShiftExpandedRowsUp(HashSet<string> set, string keyPrefix, int removedIndex, int rowCount)
+        {
+            for (int j = removedIndex + 1; j <= rowCount; j++)
+            {
+                if (set.Remove(keyPrefix + j))
+                {
+                    set.Add(keyPrefix + (j - 1));
+                }
+            }
         }
 
         private static void SetExpandedState(HashSet<string> set, string key, bool expanded)
