@@ -1,7 +1,7 @@
 using HarmonyLib;
 using UnityEngine;
 
-namespace YourModNamespace.Patches
+namespace Hunter_Legacy.Patches
 {
 	[HarmonyPatch(typeof(Container), nameof(Container.AddDefaultItems))]
 	public static class ChestAddLoot
