@@ -437,8 +437,7 @@ namespace Hunter_Legacy
             }
 
             // The trailing 0 is passed as AttachArmor's third int argument unchanged.
-            object result = VisAttachArmorMethod.Invoke(visEquipment, new object[] { itemHash, variant, 0 });
-            return result as List<GameObject>;
+            return VisAttachArmorMethod.Invoke(visEquipment, new object[] { itemHash, variant, 0 }) as List<GameObject>;
         }
 
         private static void CallUpdateLodgroup(VisEquipment visEquipment)
@@ -548,8 +547,7 @@ namespace Hunter_Legacy
                     continue;
                 }
 
-                string itemGuid = GetItemGuid(item);
-                if (itemGuid == guid)
+                if (GetItemGuid(item) == guid)
                 {
                     return item;
                 }
@@ -589,16 +587,15 @@ namespace Hunter_Legacy
             if (HaveStatusEffectMethod != null)
             {
                 object result = HaveStatusEffectMethod.Invoke(seman, new object[] { nameHash });
-                if (result is bool flag)
+                if (result is bool hasEffect)
                 {
-                    return flag;
+                    return hasEffect;
                 }
             }
 
             if (GetStatusEffectMethod != null)
             {
-                object result = GetStatusEffectMethod.Invoke(seman, new object[] { nameHash });
-                return result != null;
+                return GetStatusEffectMethod.Invoke(seman, new object[] { nameHash }) != null;
             }
 
             return false;

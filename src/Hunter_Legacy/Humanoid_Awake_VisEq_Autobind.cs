@@ -13,15 +13,15 @@ namespace Hunter_Legacy
             try
             {
                 // Get the native field info
-                var fVis = VES_Ref.FindField(__instance.GetType(), "m_visEquipment");
-                if (fVis == null) return;
+                var visField = VES_Ref.FindField(__instance.GetType(), "m_visEquipment");
+                if (visField == null) return;
 
                 // Don't overwrite if present
-                if (fVis.GetValue(__instance) as VisEquipment != null) return;
+                if (visField.GetValue(__instance) as VisEquipment != null) return;
 
                 // Passing true includes inactive children in the search.
                 var vis = __instance.GetComponentInChildren<VisEquipment>(true);
-                if (vis != null) fVis.SetValue(__instance, vis);
+                if (vis != null) visField.SetValue(__instance, vis);
             }
             catch (Exception e)
             {

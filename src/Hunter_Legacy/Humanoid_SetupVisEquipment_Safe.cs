@@ -49,11 +49,11 @@ namespace Hunter_Legacy
             return __exception;
         }
 
-        private static void NotifyOnce(Humanoid h, string reason)
+        private static void NotifyOnce(Humanoid humanoid, string reason)
         {
             try
             {
-                var name = h ? (h.name ?? "Humanoid") : "Humanoid";
+                var name = humanoid ? (humanoid.name ?? "Humanoid") : "Humanoid";
                 // Remove the "(Clone)" bit if present
                 var idx = name.IndexOf("(Clone)", StringComparison.Ordinal);
                 if (idx >= 0) name = name.Substring(0, idx).Trim();

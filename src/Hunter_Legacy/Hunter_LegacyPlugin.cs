@@ -130,7 +130,8 @@ public class Hunter_LegacyPlugin : BaseUnityPlugin
         // and reload.
         OffhandAttack.BindConfig(Config);
 
-        // This must run before line 94 so that build pieces pick up the flag.
+        // This must run before BuildPiece.ConfigurationEnabled is set below so that build pieces
+        // pick up the flag.
         EnableGeneratedConfigs = _enableGeneratedConfigs.Value == Toggle.On;
 
         // The callback passes each group's entry to the synced config helper. Every
@@ -165,12 +166,12 @@ public class Hunter_LegacyPlugin : BaseUnityPlugin
         HunterTechniqueSystemConfigs.Initialize(Config, ConfigSync);
         HunterTechniqueSystem.Initialize(assetBundle);
 
-        // This is set before the first BuildPiece is constructed at line 256, so every piece below
+        // This is set before the first BuildPiece is constructed, so every piece below
         // sees the flag. Setting it later would leave those pieces unaffected.
         PieceManager.BuildPiece.ConfigurationEnabled = EnableGeneratedConfigs;
 
         // The custom slot system starts before any item exists. The quiver slot itself is added
-        // separately at line 1672 when AzuExtendedPlayerInventory is present.
+        // separately further down when AzuExtendedPlayerInventory is present.
         CustomSlotSystem.Initialize();
 
         PlayerAnimationSystem.Initialize(assetBundle);
@@ -362,15 +363,15 @@ public class Hunter_LegacyPlugin : BaseUnityPlugin
 
         // The munitions bench is the station for all bolts, arrows and pellets except the stone
         // pellet, which can also be made at a Workbench.
-        PieceManager.BuildPiece blacksmith =
+        PieceManager.BuildPiece munitionsBench =
             new PieceManager.BuildPiece("hunter_legacy", "MunitionsBench_DO", "assets");
-        blacksmith.RequiredItems.Add("Bronze", 6, true);
-        blacksmith.RequiredItems.Add("WoodResined_DO", 20, true);
-        blacksmith.RequiredItems.Add("BronzeNails", 20, true);
-        blacksmith.RequiredItems.Add("Feathers", 6, true);
-        blacksmith.Category.Set("Distant Origins");
+        munitionsBench.RequiredItems.Add("Bronze", 6, true);
+        munitionsBench.RequiredItems.Add("WoodResined_DO", 20, true);
+        munitionsBench.RequiredItems.Add("BronzeNails", 20, true);
+        munitionsBench.RequiredItems.Add("Feathers", 6, true);
+        munitionsBench.Category.Set("Distant Origins");
 
-        PieceManager.MaterialReplacer.RegisterGameObjectForShaderSwap(blacksmith.Prefab,
+        PieceManager.MaterialReplacer.RegisterGameObjectForShaderSwap(munitionsBench.Prefab,
             PieceManager.MaterialReplacer.ShaderType.UseUnityShader);
 
         // HunterTableExt1 to Ext3 are build pieces only; no recipe here lists them as a station.
@@ -408,28 +409,28 @@ public class Hunter_LegacyPlugin : BaseUnityPlugin
         PieceManager.MaterialReplacer.RegisterGameObjectForShaderSwap(hunterExt3_bench.Prefab,
             PieceManager.MaterialReplacer.ShaderType.UseUnityShader);
 
-        // DrawLever_DO is the first link of both crossbow evolution chains. Both Blackforest evo
-        // cores at lines 1461 and 1558 consume one.
-        ItemManager.Item tree = new ItemManager.Item("hunter_legacy", "DrawLever_DO", "assets");
-        tree.Crafting.Add("HunterTable_DO", 1);
-        tree.RequiredItems.Add("Bronze", 4);
-        tree.RequiredItems.Add("FittingsBronze_DO", 10);
-        tree.RequiredItems.Add("LeatherResined_DO", 2);
-        tree.CraftAmount = 1;
+        // DrawLever_DO is the first link of both crossbow evolution chains. Both crossbow
+        // Blackforest evo cores consume one.
+        ItemManager.Item drawLever = new ItemManager.Item("hunter_legacy", "DrawLever_DO", "assets");
+        drawLever.Crafting.Add("HunterTable_DO", 1);
+        drawLever.RequiredItems.Add("Bronze", 4);
+        drawLever.RequiredItems.Add("FittingsBronze_DO", 10);
+        drawLever.RequiredItems.Add("LeatherResined_DO", 2);
+        drawLever.CraftAmount = 1;
 
-        PieceManager.MaterialReplacer.RegisterGameObjectForShaderSwap(tree.Prefab,
+        PieceManager.MaterialReplacer.RegisterGameObjectForShaderSwap(drawLever.Prefab,
             PieceManager.MaterialReplacer.ShaderType.UseUnityShader);
 
         // EternalBowstring_DO is the first link of the bow evolution chain, consumed by
-        // BowEvoCoreBlackforest_DO at line 1351.
-        ItemManager.Item ashwood = new ItemManager.Item("hunter_legacy", "EternalBowstring_DO", "assets");
-        ashwood.Crafting.Add("HunterTable_DO", 1);
-        ashwood.RequiredItems.Add("CoarseThread_DO", 10);
-        ashwood.RequiredItems.Add("LeatherResined_DO", 3);
-        ashwood.RequiredItems.Add("AncientSeed", 1);
-        ashwood.CraftAmount = 1;
+        // BowEvoCoreBlackforest_DO.
+        ItemManager.Item eternalBowstring = new ItemManager.Item("hunter_legacy", "EternalBowstring_DO", "assets");
+        eternalBowstring.Crafting.Add("HunterTable_DO", 1);
+        eternalBowstring.RequiredItems.Add("CoarseThread_DO", 10);
+        eternalBowstring.RequiredItems.Add("LeatherResined_DO", 3);
+        eternalBowstring.RequiredItems.Add("AncientSeed", 1);
+        eternalBowstring.CraftAmount = 1;
 
-        PieceManager.MaterialReplacer.RegisterGameObjectForShaderSwap(ashwood.Prefab,
+        PieceManager.MaterialReplacer.RegisterGameObjectForShaderSwap(eternalBowstring.Prefab,
             PieceManager.MaterialReplacer.ShaderType.UseUnityShader);
 
         //Upgrades/Synthesis
@@ -516,8 +517,7 @@ public class Hunter_LegacyPlugin : BaseUnityPlugin
             PieceManager.MaterialReplacer.ShaderType.UseUnityShader);
 
         // The two gemstones are created with no recipe and no station. They exist here only as
-        // items, and they are consumed by the Dread Renegade Ashlands evo crossbows at lines 1481
-        // and 1494.
+        // items, and they are consumed by the Dread Renegade Ashlands evo crossbows.
         PieceManager.MaterialReplacer.RegisterGameObjectForShaderSwap(
             new ItemManager.Item("hunter_legacy", "GemstoneCelestine_DO", "assets").Prefab,
             PieceManager.MaterialReplacer.ShaderType.UseUnityShader);
@@ -654,42 +654,42 @@ public class Hunter_LegacyPlugin : BaseUnityPlugin
 
         // This pellet can be made at either the Workbench or the munitions bench. 4 Stone yield 20
         // pellets, which is 5 pellets per stone.
-        ItemManager.Item boltStone = new ItemManager.Item("hunter_legacy", "PelletStone_DO", "assets");
-        boltStone.Crafting.Add(ItemManager.CraftingTable.Workbench, 1);
-        boltStone.Crafting.Add("MunitionsBench_DO", 1);
-        boltStone.RequiredItems.Add("Stone", 4);
+        ItemManager.Item pelletStone = new ItemManager.Item("hunter_legacy", "PelletStone_DO", "assets");
+        pelletStone.Crafting.Add(ItemManager.CraftingTable.Workbench, 1);
+        pelletStone.Crafting.Add("MunitionsBench_DO", 1);
+        pelletStone.RequiredItems.Add("Stone", 4);
         // All ammunition here yields 20 per craft. A bolt at 2 Flint, 8 Wood and 2 Feathers
         // therefore costs 0.1 Flint per bolt.
-        boltStone.CraftAmount = 20;
+        pelletStone.CraftAmount = 20;
 
-        PieceManager.MaterialReplacer.RegisterGameObjectForShaderSwap(boltStone.Prefab,
+        PieceManager.MaterialReplacer.RegisterGameObjectForShaderSwap(pelletStone.Prefab,
             PieceManager.MaterialReplacer.ShaderType.UseUnityShader);
 
-        ItemManager.Item boltObsidian = new ItemManager.Item("hunter_legacy", "PelletObsidian_DO", "assets");
-        boltObsidian.Crafting.Add("MunitionsBench_DO", 1);
-        boltObsidian.RequiredItems.Add("Obsidian", 2);
+        ItemManager.Item pelletObsidian = new ItemManager.Item("hunter_legacy", "PelletObsidian_DO", "assets");
+        pelletObsidian.Crafting.Add("MunitionsBench_DO", 1);
+        pelletObsidian.RequiredItems.Add("Obsidian", 2);
         // Two Obsidian yield 20 pellets.
-        boltObsidian.CraftAmount = 20;
+        pelletObsidian.CraftAmount = 20;
 
-        PieceManager.MaterialReplacer.RegisterGameObjectForShaderSwap(boltObsidian.Prefab,
+        PieceManager.MaterialReplacer.RegisterGameObjectForShaderSwap(pelletObsidian.Prefab,
             PieceManager.MaterialReplacer.ShaderType.UseUnityShader);
 
-        ItemManager.Item boltMarble = new ItemManager.Item("hunter_legacy", "PelletMarble_DO", "assets");
-        boltMarble.Crafting.Add("MunitionsBench_DO", 1);
-        boltMarble.RequiredItems.Add("BlackMarble", 2);
-        boltMarble.CraftAmount = 20;
+        ItemManager.Item pelletMarble = new ItemManager.Item("hunter_legacy", "PelletMarble_DO", "assets");
+        pelletMarble.Crafting.Add("MunitionsBench_DO", 1);
+        pelletMarble.RequiredItems.Add("BlackMarble", 2);
+        pelletMarble.CraftAmount = 20;
 
-        PieceManager.MaterialReplacer.RegisterGameObjectForShaderSwap(boltMarble.Prefab,
+        PieceManager.MaterialReplacer.RegisterGameObjectForShaderSwap(pelletMarble.Prefab,
             PieceManager.MaterialReplacer.ShaderType.UseUnityShader);
 
-        ItemManager.Item boltGrausten = new ItemManager.Item("hunter_legacy", "PelletGrausten_DO", "assets");
-        boltGrausten.Crafting.Add("MunitionsBench_DO", 1);
+        ItemManager.Item pelletGrausten = new ItemManager.Item("hunter_legacy", "PelletGrausten_DO", "assets");
+        pelletGrausten.Crafting.Add("MunitionsBench_DO", 1);
         // Grausten ammo takes 6 per batch of 20, where stone takes 4 and marble or obsidian take
         // 2.
-        boltGrausten.RequiredItems.Add("Grausten", 6);
-        boltGrausten.CraftAmount = 20;
+        pelletGrausten.RequiredItems.Add("Grausten", 6);
+        pelletGrausten.CraftAmount = 20;
         
-        PieceManager.MaterialReplacer.RegisterGameObjectForShaderSwap(boltGrausten.Prefab,
+        PieceManager.MaterialReplacer.RegisterGameObjectForShaderSwap(pelletGrausten.Prefab,
             PieceManager.MaterialReplacer.ShaderType.UseUnityShader);
 
         ItemManager.Item bolt_flint = new ItemManager.Item("hunter_legacy", "BoltFlint_DO", "assets");
@@ -1630,7 +1630,7 @@ public class Hunter_LegacyPlugin : BaseUnityPlugin
 
 
         // The Dread Renegade chain branches into two Ashlands variants, spirit and frost, which
-        // use the gemstones registered at lines 405 and 408 in place of vanilla gems.
+        // use the gemstones registered above in place of vanilla gems.
         ItemManager.Item crossbow_evorenegade_ashlands_spirit =
             new ItemManager.Item("hunter_legacy", "CrossbowEvoRenegadeAshlandsSpirit_DO", "assets");
         crossbow_evorenegade_ashlands_spirit.Crafting.Add("HunterTable_DO", 3);
@@ -1856,10 +1856,9 @@ public class Hunter_LegacyPlugin : BaseUnityPlugin
         // This is called after every item and piece above is created, so the texture quality pass
         // covers all of them.
         TextureQualitySystem.Finish();
-        Assembly assembly = Assembly.GetExecutingAssembly();
         // Patches are applied last, after all prefabs, items and configs exist, so patched game
         // methods never run against content that is only partly registered.
-        _harmony.PatchAll(assembly);
+        _harmony.PatchAll(Assembly.GetExecutingAssembly());
         // The watcher starts only at the end of Awake, so edits to the file during startup do not
         // trigger a reload.
         SetupWatcher();

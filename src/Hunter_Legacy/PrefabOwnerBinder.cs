@@ -105,11 +105,11 @@ internal static class PrefabOwnerBinder_ZNetView_Awake
         if (owner == null) return;
 
         // Зафиксируем ownerUID в ZDO, чтобы Valheim/Fishsticks не считал его отсоединившимся.
-        ZDO? o = __instance.GetZDO();
-        if (o != null)
+        ZDO? zdo = __instance.GetZDO();
+        if (zdo != null)
         {
             // Claims the ZDO for this session, so the object stays owned by this peer.
-            o.SetOwner(ZDOMan.GetSessionID());
+            zdo.SetOwner(ZDOMan.GetSessionID());
         }
 
         int aoeBound = 0;

@@ -25,11 +25,11 @@ namespace Hunter_Legacy
             // GetField on the derived type.
             while (t != null)
             {
-                var fi = t.GetField(name,
+                var field = t.GetField(name,
                     System.Reflection.BindingFlags.Instance |
                     System.Reflection.BindingFlags.Public |
                     System.Reflection.BindingFlags.NonPublic);
-                if (fi != null) return fi;
+                if (field != null) return field;
                 t = t.BaseType!;
             }
             return null;
@@ -47,10 +47,10 @@ namespace Hunter_Legacy
         /// <summary>
         /// Does nothing when the field is absent.
         /// </summary>
-        public static void SetField(object obj, string name, object? val)
+        public static void SetField(object obj, string name, object? value)
         {
             if (obj == null) return;
-            FindField(obj.GetType(), name)?.SetValue(obj, val);
+            FindField(obj.GetType(), name)?.SetValue(obj, value);
         }
     }
 
