@@ -1137,9 +1137,7 @@ namespace Hunter_Legacy
                 string rowKey = "activation_" + i;
                 bool expanded = ExpandedActivationRows.Contains(rowKey);
 
-                string currentKey = BuildActivationRowKey(row);
-                EditableActivationRow defaultRow;
-                bool hasDefaultRow = defaultRowsByKey.TryGetValue(currentKey, out defaultRow);
+                bool hasDefaultRow = defaultRowsByKey.TryGetValue(BuildActivationRowKey(row), out EditableActivationRow defaultRow);
                 // A row counts as modified only when it matches a default by key but differs in
                 // another field. Rows with no matching default are custom and get no reset button.
                 bool isModifiedRow = hasDefaultRow && !EditableActivationRowsEqual(row, defaultRow);
@@ -1261,9 +1259,7 @@ namespace Hunter_Legacy
                 string rowKey = "progress_" + i;
                 bool expanded = ExpandedProgressModifierRows.Contains(rowKey);
 
-                string currentKey = BuildProgressModifierRowKey(row);
-                EditableProgressModifierRow defaultRow;
-                bool hasDefaultRow = defaultRowsByKey.TryGetValue(currentKey, out defaultRow);
+                bool hasDefaultRow = defaultRowsByKey.TryGetValue(BuildProgressModifierRowKey(row), out EditableProgressModifierRow defaultRow);
                 bool isModifiedRow = hasDefaultRow && !EditableProgressModifierRowsEqual(row, defaultRow);
                 bool isCustomRow = !hasDefaultRow;
 
@@ -1381,9 +1377,7 @@ namespace Hunter_Legacy
                 string rowKey = "onproc_" + i;
                 bool expanded = ExpandedOnProcRows.Contains(rowKey);
 
-                string currentKey = BuildOnProcRowKey(row);
-                EditableOnProcRow defaultRow;
-                bool hasDefaultRow = defaultRowsByKey.TryGetValue(currentKey, out defaultRow);
+                bool hasDefaultRow = defaultRowsByKey.TryGetValue(BuildOnProcRowKey(row), out EditableOnProcRow defaultRow);
                 bool isModifiedRow = hasDefaultRow && !EditableOnProcRowsEqual(row, defaultRow);
                 bool isCustomRow = !hasDefaultRow;
 
@@ -1553,11 +1547,11 @@ namespace Hunter_Legacy
         /// </summary>
         private static void ShiftExpandedRowsUp(HashSet<string> set, string keyPrefix, int removedIndex, int rowCount)
         {
-            for (int j = removedIndex + 1; j <= rowCount; j++)
+            for (int rowIndex = removedIndex + 1; rowIndex <= rowCount; rowIndex++)
             {
-                if (set.Remove(keyPrefix + j))
+                if (set.Remove(keyPrefix + rowIndex))
                 {
-                    set.Add(keyPrefix + (j - 1));
+                    set.Add(keyPrefix + (rowIndex - 1));
                 }
             }
         }
@@ -2137,8 +2131,7 @@ namespace Hunter_Legacy
             // Without a ConfigSync, the entry is bound locally only and is never synchronized.
             if (configSync != null)
             {
-                var registeredEntry = configSync.AddConfigEntry(entry);
-                registeredEntry.SynchronizedConfig = synchronizedSetting;
+                configSync.AddConfigEntry(entry).SynchronizedConfig = synchronizedSetting;
             }
 
             return entry;
@@ -2157,8 +2150,7 @@ namespace Hunter_Legacy
 
             if (configSync != null)
             {
-                var registeredEntry = configSync.AddConfigEntry(entry);
-                registeredEntry.SynchronizedConfig = synchronizedSetting;
+                configSync.AddConfigEntry(entry).SynchronizedConfig = synchronizedSetting;
             }
 
             return entry;
