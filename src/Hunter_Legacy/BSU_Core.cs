@@ -73,33 +73,33 @@ namespace Hunter_Legacy
 
         public static bool IsLocked(Humanoid h, string prefab)
         {
-            var k = Key(h, prefab);
-            float u;
-            return _lockUntil.TryGetValue(k, out u) && Time.time < u;
+            var key = Key(h, prefab);
+            float until;
+            return _lockUntil.TryGetValue(key, out until) && Time.time < until;
         }
 
         public static float GetLastStart(Humanoid h, string prefab)
         {
-            var k = Key(h, prefab);
-            float t;
+            var key = Key(h, prefab);
+            float startTime;
             // -999 means never started, so any time check against it has long passed.
-            return _lastStart.TryGetValue(k, out t) ? t : -999f;
+            return _lastStart.TryGetValue(key, out startTime) ? startTime : -999f;
         }
 
         public static void MarkStartedAndLock(Humanoid h, string prefab, float cooldown)
         {
-            var k = Key(h, prefab);
+            var key = Key(h, prefab);
             var now = Time.time;
-            _lastStart[k] = now;
+            _lastStart[key] = now;
             // Minimum lock is 0.1 s. A cooldown of 0.05 at time 20.0 locks until 20.1, and a
             // cooldown of 0.5 locks until 20.5.
-            _lockUntil[k] = now + Mathf.Max(0.1f, cooldown);
+            _lockUntil[key] = now + Mathf.Max(0.1f, cooldown);
         }
 
         public static void ClearLock(Humanoid h, string prefab)
         {
-            var k = Key(h, prefab);
-            _lockUntil.Remove(k);
+            var key = Key(h, prefab);
+            _lockUntil.Remove(key);
         }
     }
 
@@ -110,10 +110,10 @@ namespace Hunter_Legacy
         /// </summary>
         public static ItemDrop.ItemData GetEquippedBow(Humanoid h)
         {
-            var w = h?.GetCurrentWeapon();
-            if (w?.m_shared == null) return null;
-            if (w.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Bow) return null;
-            return w;
+            var weapon = h?.GetCurrentWeapon();
+            if (weapon?.m_shared == null) return null;
+            if (weapon.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Bow) return null;
+            return weapon;
         }
 
         public static string GetPrefabName(ItemDrop.ItemData item)
@@ -161,21 +161,20 @@ namespace Hunter_Legacy
         private static bool CallBoolNoArgs(object obj, string methodName)
         {
             if (obj == null) return false;
-            var t = obj.GetType();
 
             // Walks base types because GetMethod on a derived type does not return private methods
             // declared on a base class.
-            for (var bt = t; bt != null; bt = bt.BaseType)
+            for (var type = obj.GetType(); type != null; type = type.BaseType)
             {
-                var m = bt.GetMethod(
+                var method = type.GetMethod(
                     methodName,
                     BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic,
                     null, System.Type.EmptyTypes, null);
 
-                if (m != null && m.ReturnType == typeof(bool))
+                if (method != null && method.ReturnType == typeof(bool))
                 {
                     // A call that throws counts as false, that is, as not attacking.
-                    try { return (bool)m.Invoke(obj, System.Array.Empty<object>()); }
+                    try { return (bool)method.Invoke(obj, System.Array.Empty<object>()); }
                     catch { return false; }
                 }
             }
@@ -205,8 +204,8 @@ namespace Hunter_Legacy
 
                 if (fi != null && fi.FieldType == typeof(float))
                 {
-                    var v = (float)fi.GetValue(attackObj);
-                    if (v > 0f) return v;
+                    var cooldown = (float)fi.GetValue(attackObj);
+                    if (cooldown > 0f) return cooldown;
                 }
             }
             catch { }
@@ -250,32 +249,32 @@ namespace Hunter_Legacy
             return fi != null ? fi.GetValue(obj) : null;
         }
 
-        private static void SetField(object obj, string name, object val)
+        private static void SetField(object obj, string name, object value)
         {
             if (obj == null) return;
             var fi = FindField(obj.GetType(), name);
-            if (fi != null) fi.SetValue(obj, val);
+            if (fi != null) fi.SetValue(obj, value);
         }
 
         private static object FindFieldByTypeName(object obj, string typeName)
         {
             if (obj == null) return null;
 
-            for (var t = obj.GetType(); t != null; t = t.BaseType)
+            for (var type = obj.GetType(); type != null; type = type.BaseType)
             {
-                var fields = t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                foreach (var f in fields)
+                var fields = type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                foreach (var field in fields)
                 {
-                    var ft = f.FieldType;
-                    if (ft == null) continue;
+                    var fieldType = field.FieldType;
+                    if (fieldType == null) continue;
 
                     // Matches by simple name or by namespace suffix. It returns the first non-null
                     // field of that type, searching the most derived class first.
-                    if (ft.Name == typeName ||
-                        (ft.FullName != null && ft.FullName.EndsWith("." + typeName, System.StringComparison.Ordinal)))
+                    if (fieldType.Name == typeName ||
+                        (fieldType.FullName != null && fieldType.FullName.EndsWith("." + typeName, System.StringComparison.Ordinal)))
                     {
-                        var v = f.GetValue(obj);
-                        if (v != null) return v;
+                        var value = field.GetValue(obj);
+                        if (value != null) return value;
                     }
                 }
             }
@@ -287,21 +286,21 @@ namespace Hunter_Legacy
             var asms = System.AppDomain.CurrentDomain.GetAssemblies();
             foreach (var asm in asms)
             {
-                System.Type t = null;
+                System.Type type = null;
                 // Tries the exact full name first, then scans every type. GetTypes can throw on
                 // assemblies that fail to load, and such an assembly is skipped. Every lookup
                 // repeats this scan across all loaded assemblies.
-                try { t = asm.GetType(typeName); } catch { }
-                if (t != null) return t;
+                try { type = asm.GetType(typeName); } catch { }
+                if (type != null) return type;
 
                 try
                 {
                     var types = asm.GetTypes();
-                    foreach (var tt in types)
+                    foreach (var candidate in types)
                     {
-                        if (tt.Name == typeName) return tt;
-                        if (tt.FullName != null && tt.FullName.EndsWith("." + typeName, System.StringComparison.Ordinal))
-                            return tt;
+                        if (candidate.Name == typeName) return candidate;
+                        if (candidate.FullName != null && candidate.FullName.EndsWith("." + typeName, System.StringComparison.Ordinal))
+                            return candidate;
                     }
                 }
                 catch { }
@@ -309,12 +308,12 @@ namespace Hunter_Legacy
             return null;
         }
 
-        private static Component GetComponentByTypeName(Component c, string typeName)
+        private static Component GetComponentByTypeName(Component component, string typeName)
         {
-            if (c == null) return null;
-            var ct = FindTypeByName(typeName);
-            if (ct == null) return null;
-            try { return c.GetComponent(ct); } catch { return null; }
+            if (component == null) return null;
+            var componentType = FindTypeByName(typeName);
+            if (componentType == null) return null;
+            try { return component.GetComponent(componentType); } catch { return null; }
         }
 
         /// <summary>
@@ -332,14 +331,14 @@ namespace Hunter_Legacy
             zanim = FindFieldByTypeName(h, "ZAnimator");
             if (zanim != null) return zanim;
 
-            return (object)GetComponentByTypeName(h, "ZSyncAnimation")
-                ?? (object)GetComponentByTypeName(h, "ZAnimator");
+            return GetComponentByTypeName(h, "ZSyncAnimation")
+                ?? GetComponentByTypeName(h, "ZAnimator");
         }
 
         private static Rigidbody FindBody(Humanoid h)
         {
-            var b = GetField(h, "m_body") as Rigidbody;
-            if (b != null) return b;
+            var body = GetField(h, "m_body") as Rigidbody;
+            if (body != null) return body;
             try { return h.GetComponent<Rigidbody>(); } catch { return null; }
         }
 
@@ -351,7 +350,7 @@ namespace Hunter_Legacy
             ev = FindFieldByTypeName(h, "CharacterAnimEvent");
             if (ev != null) return ev;
 
-            return (object)GetComponentByTypeName(h, "CharacterAnimEvent");
+            return GetComponentByTypeName(h, "CharacterAnimEvent");
         }
 
         private static object FindVisEquipment(Humanoid h)
@@ -362,7 +361,7 @@ namespace Hunter_Legacy
             visEq = FindFieldByTypeName(h, "VisEquipment");
             if (visEq != null) return visEq;
 
-            return (object)GetComponentByTypeName(h, "VisEquipment");
+            return GetComponentByTypeName(h, "VisEquipment");
         }
 
         private static System.Collections.Generic.IEnumerable<System.Reflection.MethodInfo> EnumerateAttackStartMethods(object attackObj)
@@ -400,14 +399,14 @@ namespace Hunter_Legacy
                 SetField(h, "m_currentAttack", secAttack);
 
                 // Sanity resets (do NOT touch blocking except to set false explicitly)
-                var t = h.GetType();
-                var fQueue = FindField(t, "m_attackQueue");
+                var type = h.GetType();
+                var fQueue = FindField(type, "m_attackQueue");
                 if (fQueue != null) fQueue.SetValue(h, false);
 
-                var fBlock = FindField(t, "m_blocking");
+                var fBlock = FindField(type, "m_blocking");
                 if (fBlock != null) fBlock.SetValue(h, false);
 
-                var fWas = FindField(t, "m_wasAiming");
+                var fWas = FindField(type, "m_wasAiming");
                 if (fWas != null) fWas.SetValue(h, false);
             }
             catch { }
@@ -544,10 +543,10 @@ namespace Hunter_Legacy
 
             try
             {
-                var res = mi.Invoke(secAttack, args);
+                var result = mi.Invoke(secAttack, args);
                 // Void or other non-bool results count as success, and an exception counts as
                 // failure.
-                return res is bool ? (bool)res : true;
+                return result is bool started ? started : true;
             }
             catch { return false; }
         }

@@ -58,27 +58,27 @@ namespace Hunter_Legacy
 
         public static bool IsLocked(Humanoid h, string prefab)
         {
-            string k = Key(h, prefab);
+            string key = Key(h, prefab);
             // An unknown key counts as unlocked. The lock ends once Time.time reaches the stored
             // time.
-            return _lockUntil.TryGetValue(k, out float until) && Time.time < until;
+            return _lockUntil.TryGetValue(key, out float until) && Time.time < until;
         }
 
         public static float GetLastStart(Humanoid h, string prefab)
         {
-            string k = Key(h, prefab);
+            string key = Key(h, prefab);
             // A start time of -999 for an unknown key makes any elapsed-time check treat it as
             // long past.
-            return _lastStart.TryGetValue(k, out float t) ? t : -999f;
+            return _lastStart.TryGetValue(key, out float startTime) ? startTime : -999f;
         }
 
         public static void MarkStartedAndLock(Humanoid h, string prefab, float cooldown)
         {
-            string k = Key(h, prefab);
+            string key = Key(h, prefab);
             float now = Time.time;
-            _lastStart[k] = now;
+            _lastStart[key] = now;
             // The lock lasts at least 0.1 s, even when the cooldown is zero or negative.
-            _lockUntil[k] = now + Mathf.Max(0.1f, cooldown);
+            _lockUntil[key] = now + Mathf.Max(0.1f, cooldown);
         }
     }
 
@@ -242,14 +242,14 @@ namespace Hunter_Legacy
 
             try { SetField(h, "m_attackDrawTime", 0f); } catch { }
 
-            string anim = bow?.m_shared?.m_attack?.m_drawAnimationState;
-            if (string.IsNullOrEmpty(anim))
+            string drawAnimationState = bow?.m_shared?.m_attack?.m_drawAnimationState;
+            if (string.IsNullOrEmpty(drawAnimationState))
                 return;
 
             try
             {
-                ZSyncAnimation z = FindZAnim(h);
-                if (z != null) z.SetBool(anim, false);
+                ZSyncAnimation zanim = FindZAnim(h);
+                if (zanim != null) zanim.SetBool(drawAnimationState, false);
             }
             catch { }
         }
@@ -271,9 +271,9 @@ namespace Hunter_Legacy
 
                 if (fi != null && fi.FieldType == typeof(float))
                 {
-                    float v = (float)fi.GetValue(attackObj);
-                    if (v > 0f)
-                        return v;
+                    float cooldown = (float)fi.GetValue(attackObj);
+                    if (cooldown > 0f)
+                        return cooldown;
                 }
             }
             catch { }
@@ -344,8 +344,8 @@ namespace Hunter_Legacy
 
         private static ZSyncAnimation FindZAnim(Humanoid h)
         {
-            ZSyncAnimation a = GetField(h, "m_zanim") as ZSyncAnimation;
-            if (a != null) return a;
+            ZSyncAnimation zanim = GetField(h, "m_zanim") as ZSyncAnimation;
+            if (zanim != null) return zanim;
 
             try { return h.GetComponent<ZSyncAnimation>(); } catch { }
             return null;
@@ -501,10 +501,10 @@ namespace Hunter_Legacy
                     return;
 
                 MeleeWeaponTrail[] trails = leftInstance.GetComponentsInChildren<MeleeWeaponTrail>(true);
-                foreach (MeleeWeaponTrail t in trails)
+                foreach (MeleeWeaponTrail trail in trails)
                 {
-                    if (t != null)
-                        t.Emit = enabled;
+                    if (trail != null)
+                        trail.Emit = enabled;
                 }
 
                 BSU_Log.Info(

@@ -625,7 +625,7 @@ namespace Hunter_Legacy
                 }
 
                 state.OffhandReloadBlockedUntil = Time.time + OffhandReloadResumeDelay;
-                LogBlock("Offhand reload interrupted by successful main-hand attack | resumeDelayAfterAttack=" + (OffhandReloadResumeDelay).ToString("0.###"));
+                LogBlock("Offhand reload interrupted by successful main-hand attack | resumeDelayAfterAttack=" + OffhandReloadResumeDelay.ToString("0.###"));
             }
         }
 
@@ -1005,7 +1005,7 @@ namespace Hunter_Legacy
         private static bool IsConfigSyncInProgress()
         {
             var value = AppDomain.CurrentDomain.GetData(SharedConfigSyncGuardKey);
-            return value is bool && (bool)value;
+            return value is bool inProgress && inProgress;
         }
 
         private static void SetConfigSyncInProgress(bool value)
@@ -1388,7 +1388,7 @@ namespace Hunter_Legacy
                 case KeyCode.Alpha9: return "<Keyboard>/9";
             }
 
-            String name = main.ToString();
+            string name = main.ToString();
             if (name.Length == 1)
             {
                 return "<Keyboard>/" + name.ToLowerInvariant();
@@ -2266,7 +2266,7 @@ namespace Hunter_Legacy
             // A chained or queued start passes 0 as the time since the last attack; a fresh start
             // passes the accumulated idle time, which begins at 999 so the first attack counts as
             // fully rested.
-            float skillFactor = fromChainOrQueue ? 0f : state.TimeSinceLastAttack;
+            float timeSinceLastAttack = fromChainOrQueue ? 0f : state.TimeSinceLastAttack;
 
             // The animation profile must be pinned to this prefab before Attack.Start so the
             // animator already uses the offhand profile when the attack animation fires; the
@@ -2279,7 +2279,7 @@ namespace Hunter_Legacy
 
             // Only after a successful start does the humanoid's current attack point at the
             // offhand attack; before that the player's state is left as it was.
-            if (!nextAttack.Start(player, body, zanim, animEvent, visEquipment, leftItem, state.PreviousAttack, skillFactor, 0f))
+            if (!nextAttack.Start(player, body, zanim, animEvent, visEquipment, leftItem, state.PreviousAttack, timeSinceLastAttack, 0f))
             {
                 state.ExternalProfilePinned = previousExternalPinned;
                 state.ExternalProfilePrefabName = previousExternalPrefab;
@@ -2332,7 +2332,7 @@ namespace Hunter_Legacy
 
             EnsureRefs();
 
-            string lastPinned = state.PrefabName;
+            string lastLivePrefabName = state.PrefabName;
 
             // The humanoid's current attack is cleared only if it still points at this offhand
             // attack, so a newer attack is left alone.
@@ -2352,10 +2352,10 @@ namespace Hunter_Legacy
             state.PrefabName = "";
             // Pin the last live offhand prefab so the offhand animation profile
             // stays active while the animator settles after a stop/timeout.
-            if (!string.IsNullOrEmpty(lastPinned))
+            if (!string.IsNullOrEmpty(lastLivePrefabName))
             {
                 state.ExternalProfilePinned = true;
-                state.ExternalProfilePrefabName = lastPinned;
+                state.ExternalProfilePrefabName = lastLivePrefabName;
             }
             state.AnimatedActive = false;
             state.StartTime = 0f;
