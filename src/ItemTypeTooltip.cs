@@ -161,14 +161,14 @@ public static class ItemTypeTooltip
                 var def = FindDef(prefabName);
                 if (def == null)
                     return;
-                var loc = Localize(def.LocalizationKey);
-                if (string.IsNullOrEmpty(loc))
+                var label = Localize(def.LocalizationKey);
+                if (string.IsNullOrEmpty(label))
                     return;
 
                 // Rich-text tags wrap the localized label in brackets on its own centered line,
                 // e.g. "<align=center><color=#429642>[ Light ]</color></align>"; the color string
                 // is inserted as-is, so it must stay a valid hex code.
-                var tag = "<align=center><color=" + def.Color + ">[ " + loc + " ]</color></align>";
+                var tag = "<align=center><color=" + def.Color + ">[ " + label + " ]</color></align>";
                 // An empty tooltip gets the label alone, so no leading newline is left dangling.
                 if (string.IsNullOrEmpty(__result))
                     __result = tag;

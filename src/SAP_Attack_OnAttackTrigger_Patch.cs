@@ -50,8 +50,8 @@ internal static class SAP_Attack_OnAttackTrigger_Patch
 			}
 			// One projectile's ammo is left out of the count. For example, 3 projectiles remove 2
 			// more units.
-			int num = projectiles - 1;
-			if (num <= 0)
+			int extraAmmo = projectiles - 1;
+			if (extraAmmo <= 0)
 			{
 				return;
 			}
@@ -60,7 +60,7 @@ internal static class SAP_Attack_OnAttackTrigger_Patch
 			{
 				return;
 			}
-			inventory.RemoveItem(ammoItem, num);
+			inventory.RemoveItem(ammoItem, extraAmmo);
 		}
 		catch (Exception ex)
 		{

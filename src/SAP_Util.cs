@@ -15,8 +15,7 @@ internal static class SAP_Util
 		}
 		try
 		{
-			object value = FI_weapon.GetValue(atk);
-			return value as ItemDrop.ItemData;
+			return FI_weapon.GetValue(atk) as ItemDrop.ItemData;
 		}
 		catch
 		{
@@ -32,8 +31,7 @@ internal static class SAP_Util
 		}
 		try
 		{
-			object value = FI_character.GetValue(atk);
-			return value as Humanoid;
+			return FI_character.GetValue(atk) as Humanoid;
 		}
 		catch
 		{
@@ -47,29 +45,29 @@ internal static class SAP_Util
 		{
 			return null;
 		}
-		ItemDrop.ItemData itemData = null;
+		ItemDrop.ItemData ammoItem = null;
 		if (FI_ammoItem != null)
 		{
 			try
 			{
-				itemData = (FI_ammoItem.GetValue(atk) as ItemDrop.ItemData);
+				ammoItem = FI_ammoItem.GetValue(atk) as ItemDrop.ItemData;
 			}
 			catch
 			{
 			}
 		}
 		// Falls back to the last used ammo when no current ammo item is set.
-		if (itemData == null && FI_lastUsedAmmo != null)
+		if (ammoItem == null && FI_lastUsedAmmo != null)
 		{
 			try
 			{
-				itemData = (FI_lastUsedAmmo.GetValue(atk) as ItemDrop.ItemData);
+				ammoItem = FI_lastUsedAmmo.GetValue(atk) as ItemDrop.ItemData;
 			}
 			catch
 			{
 			}
 		}
-		return itemData;
+		return ammoItem;
 	}
 
 	/// <summary>
@@ -88,17 +86,17 @@ internal static class SAP_Util
 		}
 		try
 		{
-			ObjectDB instance = ObjectDB.instance;
-			if (instance != null)
+			ObjectDB objectDB = ObjectDB.instance;
+			if (objectDB != null)
 			{
-				foreach (GameObject gameObject in instance.m_items)
+				foreach (GameObject prefab in objectDB.m_items)
 				{
-					if (gameObject)
+					if (prefab)
 					{
-						ItemDrop component = gameObject.GetComponent<ItemDrop>();
-						if (((component != null) ? component.m_itemData : null)?.m_shared == item.m_shared)
+						ItemDrop itemDrop = prefab.GetComponent<ItemDrop>();
+						if (((itemDrop != null) ? itemDrop.m_itemData : null)?.m_shared == item.m_shared)
 						{
-							return gameObject.name;
+							return prefab.name;
 						}
 					}
 				}

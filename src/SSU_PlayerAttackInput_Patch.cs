@@ -14,7 +14,7 @@ internal static class SSU_PlayerAttackInput_Patch
 		bool result;
 		try
 		{
-			if (!(__instance == Player.m_localPlayer))
+			if (__instance != Player.m_localPlayer)
 			{
 				result = true;
 			}

@@ -18,9 +18,7 @@ internal static class SSU_State
 
 	public static bool IsSecondaryDrawActive(Player p)
 	{
-		int num = SSU_State.Key(p);
-		bool result;
-		return SSU_State._secondaryDrawActive.TryGetValue(num, out result) && result;
+		return _secondaryDrawActive.TryGetValue(Key(p), out bool active) && active;
 	}
 
 	/// <summary>
@@ -28,13 +26,13 @@ internal static class SSU_State
 	/// </summary>
 	public static void SetSecondaryDrawActive(Player p, bool active)
 	{
-		int key = SSU_State.Key(p);
+		int key = Key(p);
 		if (active)
 		{
-			SSU_State._secondaryDrawActive[key] = true;
+			_secondaryDrawActive[key] = true;
 			return;
 		}
-		SSU_State._secondaryDrawActive.Remove(key);
+		_secondaryDrawActive.Remove(key);
 	}
 
 	private static readonly Dictionary<int, bool> _secondaryDrawActive = new Dictionary<int, bool>();

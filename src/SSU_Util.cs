@@ -16,17 +16,17 @@ internal static class SSU_Util
 		}
 		try
 		{
-			ObjectDB instance = ObjectDB.instance;
-			if (instance != null)
+			ObjectDB objectDB = ObjectDB.instance;
+			if (objectDB != null)
 			{
-				foreach (GameObject gameObject in instance.m_items)
+				foreach (GameObject prefab in objectDB.m_items)
 				{
-					if (gameObject)
+					if (prefab)
 					{
-						ItemDrop component = gameObject.GetComponent<ItemDrop>();
-						if (((component != null) ? component.m_itemData : null)?.m_shared == item.m_shared)
+						ItemDrop itemDrop = prefab.GetComponent<ItemDrop>();
+						if (((itemDrop != null) ? itemDrop.m_itemData : null)?.m_shared == item.m_shared)
 						{
-							return gameObject.name;
+							return prefab.name;
 						}
 					}
 				}
@@ -46,7 +46,7 @@ internal static class SSU_Util
 	{
 		while (t != null)
 		{
-			FieldInfo field = t.GetField(name, SSU_Util.InstAll);
+			FieldInfo field = t.GetField(name, InstAll);
 			if (field != null)
 			{
 				return field;
@@ -66,7 +66,7 @@ internal static class SSU_Util
 		{
 			return default(T);
 		}
-		FieldInfo fieldInfo = SSU_Util.FindField(obj.GetType(), name);
+		FieldInfo fieldInfo = FindField(obj.GetType(), name);
 		if (fieldInfo == null)
 		{
 			return default(T);
@@ -74,18 +74,16 @@ internal static class SSU_Util
 		object value = fieldInfo.GetValue(obj);
 		if (value is T)
 		{
-			return (T)((object)value);
+			return (T)value;
 		}
-		T t;
 		try
 		{
-			t = (T)((object)Convert.ChangeType(value, typeof(T)));
+			return (T)Convert.ChangeType(value, typeof(T));
 		}
 		catch
 		{
-			t = default(T);
+			return default(T);
 		}
-		return t;
 	}
 
 	public static void SetField(object obj, string name, object value)
@@ -94,7 +92,7 @@ internal static class SSU_Util
 		{
 			return;
 		}
-		FieldInfo fieldInfo = SSU_Util.FindField(obj.GetType(), name);
+		FieldInfo fieldInfo = FindField(obj.GetType(), name);
 		if (fieldInfo == null)
 		{
 			return;
@@ -113,9 +111,7 @@ internal static class SSU_Util
 		}
 		try
 		{
-			object obj2 = mi.Invoke(obj, Array.Empty<object>());
-			bool flag;
-			return obj2 is bool && (flag = (bool)obj2);
+			return mi.Invoke(obj, Array.Empty<object>()) is bool result && result;
 		}
 		catch
 		{
@@ -125,7 +121,7 @@ internal static class SSU_Util
 
 	public static bool InPlaceMode(Player p)
 	{
-		return SSU_Util.CallBoolNoArgs(p, SSU_Util.MI_InPlaceMode);
+		return CallBoolNoArgs(p, MI_InPlaceMode);
 	}
 
 	/// <summary>
@@ -133,13 +129,13 @@ internal static class SSU_Util
 	/// </summary>
 	public static void CallUpdateWeaponLoading(Player p, ItemDrop.ItemData weapon, float dt)
 	{
-		if (p == null || SSU_Util.MI_UpdateWeaponLoading == null)
+		if (p == null || MI_UpdateWeaponLoading == null)
 		{
 			return;
 		}
 		try
 		{
-			SSU_Util.MI_UpdateWeaponLoading.Invoke(p, new object[] { weapon, dt });
+			MI_UpdateWeaponLoading.Invoke(p, new object[] { weapon, dt });
 		}
 		catch
 		{
@@ -148,13 +144,13 @@ internal static class SSU_Util
 
 	public static void CallUpdateAttackBowDraw(Player p, ItemDrop.ItemData weapon, float dt)
 	{
-		if (p == null || SSU_Util.MI_UpdateAttackBowDraw == null)
+		if (p == null || MI_UpdateAttackBowDraw == null)
 		{
 			return;
 		}
 		try
 		{
-			SSU_Util.MI_UpdateAttackBowDraw.Invoke(p, new object[] { weapon, dt });
+			MI_UpdateAttackBowDraw.Invoke(p, new object[] { weapon, dt });
 		}
 		catch
 		{
@@ -167,30 +163,30 @@ internal static class SSU_Util
 	/// </summary>
 	public static void HandleLoopingAbort(Player p)
 	{
-		object field = SSU_Util.GetField<object>(p, "m_currentAttack");
-		if (field == null)
+		object currentAttack = GetField<object>(p, "m_currentAttack");
+		if (currentAttack == null)
 		{
 			return;
 		}
-		if (!SSU_Util.GetField<bool>(field, "m_loopingAttack"))
+		if (!GetField<bool>(currentAttack, "m_loopingAttack"))
 		{
 			return;
 		}
-		bool field2 = SSU_Util.GetField<bool>(p, "m_currentAttackIsSecondary");
-		bool flag = SSU_Util.GetField<bool>(p, "m_attackHold");
-		bool flag2 = SSU_Util.GetField<bool>(p, "m_secondaryAttackHold");
-		if (field2 ? flag2 : flag)
+		bool isSecondary = GetField<bool>(p, "m_currentAttackIsSecondary");
+		bool attackHold = GetField<bool>(p, "m_attackHold");
+		bool secondaryAttackHold = GetField<bool>(p, "m_secondaryAttackHold");
+		if (isSecondary ? secondaryAttackHold : attackHold)
 		{
 			return;
 		}
-		MethodInfo method = field.GetType().GetMethod("Abort", SSU_Util.InstAll, null, Type.EmptyTypes, null);
-		if (method == null)
+		MethodInfo abortMethod = currentAttack.GetType().GetMethod("Abort", InstAll, null, Type.EmptyTypes, null);
+		if (abortMethod == null)
 		{
 			return;
 		}
 		try
 		{
-			method.Invoke(field, Array.Empty<object>());
+			abortMethod.Invoke(currentAttack, Array.Empty<object>());
 		}
 		catch
 		{
@@ -220,66 +216,66 @@ internal static class SSU_Util
 		{
 			return;
 		}
-		if (!SSU_Whitelist.Match(SSU_Util.GetPrefabName(currentWeapon)))
+		if (!SSU_Whitelist.Match(GetPrefabName(currentWeapon)))
 		{
 			return;
 		}
 		// Skips all attack handling while InPlaceMode reports true.
-		if (SSU_Util.InPlaceMode(p))
+		if (InPlaceMode(p))
 		{
 			return;
 		}
-		SSU_Util.CallUpdateWeaponLoading(p, currentWeapon, dt);
-		bool field = SSU_Util.GetField<bool>(p, "m_secondaryAttackHold");
-		bool field2 = SSU_Util.GetField<bool>(p, "m_attackHold");
-		bool flag = currentWeapon.m_shared.m_secondaryAttack != null;
-		bool flag4;
+		CallUpdateWeaponLoading(p, currentWeapon, dt);
+		bool secondaryAttackHold = GetField<bool>(p, "m_secondaryAttackHold");
+		bool attackHold = GetField<bool>(p, "m_attackHold");
+		bool hasSecondaryAttack = currentWeapon.m_shared.m_secondaryAttack != null;
+		bool secondaryDraw;
 		// Once started, secondary draw stays active across frames until the release check below
 		// clears it, even if primary is pressed meanwhile.
 		if (SSU_State.IsSecondaryDrawActive(p))
 		{
-			flag4 = true;
+			secondaryDraw = true;
 		}
 		else
 		{
 			// Secondary draw starts only when secondary is held and primary is not.
-			bool flag2 = flag && field && !field2;
-			if (flag2)
+			bool startSecondaryDraw = hasSecondaryAttack && secondaryAttackHold && !attackHold;
+			if (startSecondaryDraw)
 			{
 				SSU_State.SetSecondaryDrawActive(p, true);
 			}
-			flag4 = flag2;
+			secondaryDraw = startSecondaryDraw;
 		}
-		if (flag4)
+		if (secondaryDraw)
 		{
 			ItemDrop.ItemData.SharedData shared = currentWeapon.m_shared;
 			Attack attack = shared.m_attack;
 			Attack secondaryAttack = shared.m_secondaryAttack;
 			if (secondaryAttack == null)
 			{
-				SSU_Util.CallUpdateAttackBowDraw(p, currentWeapon, dt);
+				CallUpdateAttackBowDraw(p, currentWeapon, dt);
 			}
 			else
 			{
 				// Primary hold state, restored after the swapped call.
-				bool field3 = SSU_Util.GetField<bool>(p, "m_attackHold");
+				bool savedAttackHold = GetField<bool>(p, "m_attackHold");
 				try
 				{
 					// Swaps in the secondary attack and passes the secondary hold off as the
 					// primary hold, so the draw routine charges with secondary settings. The
 					// finally block restores both even if the call throws.
 					shared.m_attack = secondaryAttack;
-					SSU_Util.SetField(p, "m_attackHold", field);
-					SSU_Util.CallUpdateAttackBowDraw(p, currentWeapon, dt);
+					SetField(p, "m_attackHold", secondaryAttackHold);
+					CallUpdateAttackBowDraw(p, currentWeapon, dt);
 				}
 				finally
 				{
 					shared.m_attack = attack;
-					SSU_Util.SetField(p, "m_attackHold", field3);
+					SetField(p, "m_attackHold", savedAttackHold);
 				}
 				// Leaves secondary mode only once the secondary button is up and m_attackDrawTime
 				// is 0 or less.
-				if (!field && SSU_Util.GetField<float>(p, "m_attackDrawTime") <= 0f)
+				if (!secondaryAttackHold && GetField<float>(p, "m_attackDrawTime") <= 0f)
 				{
 					SSU_State.SetSecondaryDrawActive(p, false);
 				}
@@ -287,25 +283,25 @@ internal static class SSU_Util
 		}
 		else
 		{
-			SSU_Util.CallUpdateAttackBowDraw(p, currentWeapon, dt);
+			CallUpdateAttackBowDraw(p, currentWeapon, dt);
 		}
 		// Runs every frame after the draw, whichever mode was used.
-		SSU_Util.HandleLoopingAbort(p);
+		HandleLoopingAbort(p);
 	}
 
 	private static readonly BindingFlags InstAll = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
 
-	private static readonly MethodInfo MI_UpdateWeaponLoading = typeof(Player).GetMethod("UpdateWeaponLoading", SSU_Util.InstAll, null, new Type[]
+	private static readonly MethodInfo MI_UpdateWeaponLoading = typeof(Player).GetMethod("UpdateWeaponLoading", InstAll, null, new Type[]
 	{
 		typeof(ItemDrop.ItemData),
 		typeof(float)
 	}, null);
 
-	private static readonly MethodInfo MI_UpdateAttackBowDraw = typeof(Player).GetMethod("UpdateAttackBowDraw", SSU_Util.InstAll, null, new Type[]
+	private static readonly MethodInfo MI_UpdateAttackBowDraw = typeof(Player).GetMethod("UpdateAttackBowDraw", InstAll, null, new Type[]
 	{
 		typeof(ItemDrop.ItemData),
 		typeof(float)
 	}, null);
 
-	private static readonly MethodInfo MI_InPlaceMode = typeof(Player).GetMethod("InPlaceMode", SSU_Util.InstAll, null, Type.EmptyTypes, null);
+	private static readonly MethodInfo MI_InPlaceMode = typeof(Player).GetMethod("InPlaceMode", InstAll, null, Type.EmptyTypes, null);
 }

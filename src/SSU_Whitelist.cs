@@ -8,10 +8,10 @@ internal static class SSU_Whitelist
 	/// </summary>
 	static SSU_Whitelist()
 	{
-		foreach (string text in SSU_Whitelist._names)
+		foreach (string name in _names)
 		{
-			SSU_Whitelist.Names.Add(text);
-			SSU_Whitelist.NameHashes.Add(text.GetStableHashCode());
+			Names.Add(name);
+			NameHashes.Add(name.GetStableHashCode());
 		}
 	}
 
@@ -25,12 +25,11 @@ internal static class SSU_Whitelist
 		{
 			return false;
 		}
-		if (SSU_Whitelist.Names.Contains(prefabName))
+		if (Names.Contains(prefabName))
 		{
 			return true;
 		}
-		int stableHashCode = prefabName.GetStableHashCode();
-		return SSU_Whitelist.NameHashes.Contains(stableHashCode);
+		return NameHashes.Contains(prefabName.GetStableHashCode());
 	}
 
 	private static readonly string[] _names = new string[]

@@ -33,7 +33,7 @@ namespace Hunter_Legacy
         private const float MovementInputThreshold = 0.01f;
 
         private static readonly int AttackTagHash = Animator.StringToHash("attack");
-        private static readonly int MovementStateHash = Animator.StringToHash("Base Layer.Movement");
+        private static readonly int MovementStateHash = Animator.StringToHash(MovementStateFullPath);
         private static readonly Dictionary<int, RecoveryState> States = new Dictionary<int, RecoveryState>();
         private static bool s_initialized;
         private static bool s_isOwner;
@@ -240,7 +240,7 @@ namespace Hunter_Legacy
             }
             catch (Exception ex)
             {
-                LogWarning($"Failed to leave attack recovery for" + $" '{SafePlayerName(player)}': {ex}");
+                LogWarning($"Failed to leave attack recovery for '{SafePlayerName(player)}': {ex}");
             }
         }
 

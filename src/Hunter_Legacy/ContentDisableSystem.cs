@@ -28,12 +28,7 @@ internal static class ContentDisableSystem
 		/// </summary>
 		internal ContentGroup(Func<bool> enabled, IEnumerable<string> items, IEnumerable<string> pieces)
 		{
-			Func<bool> func = enabled;
-			if (enabled == null)
-			{
-				func = () => true;
-			}
-			Enabled = func;
+			Enabled = enabled ?? (() => true);
 			Items = new HashSet<string>(items ?? Array.Empty<string>(), StringComparer.Ordinal);
 			Pieces = new HashSet<string>(pieces ?? Array.Empty<string>(), StringComparer.Ordinal);
 		}
@@ -197,9 +192,9 @@ internal static class ContentDisableSystem
 		}
 		// Disabled if any switched-off group lists the name, even when another enabled group also
 		// lists it.
-		foreach (ContentGroup value in Groups.Values)
+		foreach (ContentGroup group in Groups.Values)
 		{
-			if (!value.Enabled() && value.Items.Contains(prefabName))
+			if (!group.Enabled() && group.Items.Contains(prefabName))
 			{
 				return true;
 			}
@@ -219,9 +214,9 @@ internal static class ContentDisableSystem
 		{
 			return false;
 		}
-		foreach (ContentGroup value in Groups.Values)
+		foreach (ContentGroup group in Groups.Values)
 		{
-			if (!value.Enabled() && value.Pieces.Contains(prefabName))
+			if (!group.Enabled() && group.Pieces.Contains(prefabName))
 			{
 				return true;
 			}
@@ -265,7 +260,7 @@ internal static class ContentDisableSystem
 	private static void ApplyObjectDBRestrictions(ObjectDB db)
 	{
 		// Unity's overloaded null check also catches a destroyed ObjectDB.
-		if (!((UnityEngine.Object)(object)db == null))
+		if (db != null)
 		{
 			// Pieces are handled before recipes, but each step stands alone, so the order carries
 			// no dependency.
@@ -278,51 +273,51 @@ internal static class ContentDisableSystem
 	{
 		// Piece tables come only from items in this database that carry m_buildPieces, typically
 		// tools like the hammer. Pieces listed only in other tables are not reached.
-		HashSet<PieceTable> hashSet = new HashSet<PieceTable>();
+		HashSet<PieceTable> pieceTables = new HashSet<PieceTable>();
 		foreach (GameObject item in db.m_items)
 		{
-			if ((UnityEngine.Object)(object)item == null)
+			if (item == null)
 			{
 				continue;
 			}
-			ItemDrop component = item.GetComponent<ItemDrop>();
-			if ((UnityEngine.Object)(object)component == null)
+			ItemDrop itemDrop = item.GetComponent<ItemDrop>();
+			if (itemDrop == null)
 			{
 				continue;
 			}
-			ItemDrop.ItemData itemData = component.m_itemData;
+			ItemDrop.ItemData itemData = itemDrop.m_itemData;
 			if (itemData != null)
 			{
 				ItemDrop.ItemData.SharedData shared = itemData.m_shared;
-				if (shared != null && (UnityEngine.Object)(object)shared.m_buildPieces != (UnityEngine.Object)null)
+				if (shared != null && shared.m_buildPieces != null)
 				{
-					hashSet.Add(component.m_itemData.m_shared.m_buildPieces);
+					pieceTables.Add(shared.m_buildPieces);
 				}
 			}
 		}
-		int num = 0;
-		foreach (PieceTable item2 in hashSet)
+		int removedCount = 0;
+		foreach (PieceTable pieceTable in pieceTables)
 		{
 			// Each table is filtered once even when several tools share it; RemoveAll returns the
 			// count removed, summed here across all tables.
-			num += item2.m_pieces.RemoveAll((GameObject prefab) => (UnityEngine.Object)(object)prefab != (UnityEngine.Object)null && IsPieceDisabled(Utils.GetPrefabName(prefab)));
+			removedCount += pieceTable.m_pieces.RemoveAll((GameObject prefab) => prefab != null && IsPieceDisabled(Utils.GetPrefabName(prefab)));
 		}
-		Log($"Removed {num} disabled piece entries");
+		Log($"Removed {removedCount} disabled piece entries");
 	}
 
 	private static void ApplyRecipeRestrictions(ObjectDB db)
 	{
 		// Recipes are matched by the name of the item they produce. A disabled material's own
 		// recipe goes away, but recipes that use it as an ingredient stay.
-		int num = db.m_recipes.RemoveAll((Recipe recipe) => (UnityEngine.Object)(object)recipe != (UnityEngine.Object)null && (UnityEngine.Object)(object)recipe.m_item != (UnityEngine.Object)null && IsItemDisabled(Utils.GetPrefabName(((Component)recipe.m_item).gameObject)));
-		Log($"Removed {num} disabled recipes");
+		int removedCount = db.m_recipes.RemoveAll((Recipe recipe) => recipe != null && recipe.m_item != null && IsItemDisabled(Utils.GetPrefabName(recipe.m_item.gameObject)));
+		Log($"Removed {removedCount} disabled recipes");
 	}
 
 	private static void FilterTraderItems(List<Trader.TradeItem> items)
 	{
 		if (items != null)
 		{
-			items.RemoveAll((Trader.TradeItem entry) => entry != null && (UnityEngine.Object)(object)entry.m_prefab != (UnityEngine.Object)null && IsItemDisabled(Utils.GetPrefabName(((Component)entry.m_prefab).gameObject)));
+			items.RemoveAll((Trader.TradeItem entry) => entry != null && entry.m_prefab != null && IsItemDisabled(Utils.GetPrefabName(entry.m_prefab.gameObject)));
 		}
 	}
 
@@ -332,7 +327,7 @@ internal static class ContentDisableSystem
 		{
 			// Entries are removed whole, so a pair such as an item with count 3 disappears
 			// entirely rather than dropping to zero.
-			drops.RemoveAll((KeyValuePair<GameObject, int> entry) => (UnityEngine.Object)(object)entry.Key != (UnityEngine.Object)null && IsItemDisabled(Utils.GetPrefabName(entry.Key)));
+			drops.RemoveAll((KeyValuePair<GameObject, int> entry) => entry.Key != null && IsItemDisabled(Utils.GetPrefabName(entry.Key)));
 		}
 	}
 

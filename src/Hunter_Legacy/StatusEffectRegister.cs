@@ -40,7 +40,7 @@ namespace Hunter_Legacy
         {
             if (__instance == null) return;
 
-            // 1) множество всех уже существующих хэшей SE в ObjectDB
+            // множество всех уже существующих хэшей SE в ObjectDB
             var existingHashes = new HashSet<int>();
             if (__instance.m_StatusEffects != null)
             {
@@ -53,7 +53,7 @@ namespace Hunter_Legacy
                 }
             }
 
-            // 2) гарантированно получаем бандл (если его ещё нет — регистрируем в PrefabManager)
+            // гарантированно получаем бандл (если его ещё нет — регистрируем в PrefabManager)
             AssetBundle bundle = null;
             try
             {
@@ -67,26 +67,26 @@ namespace Hunter_Legacy
 
             int added = 0, skipped = 0;
 
-            // 3) регистрируем целевые SE
+            // регистрируем целевые SE
             for (int i = 0; i < SE_NAMES.Count; i++)
             {
                 string name = SE_NAMES[i];
                 var hash = name.GetStableHashCode();
 
-                // 3.1 уже в списке? — пропускаем
+                // уже в списке? — пропускаем
                 if (existingHashes.Contains(hash))
                 {
                     skipped++;
                     continue;
                 }
 
-                // 3.2 пробуем достать из ObjectDB по хэшу
+                // пробуем достать из ObjectDB по хэшу
                 StatusEffect se = null;
                 // Given the check above, this lookup usually finds nothing; it is kept as an extra
                 // source.
                 try { se = __instance.GetStatusEffect(hash); } catch { /* ignore */ }
 
-                // 3.3 если нет в ObjectDB — пробуем бандл по имени
+                // если нет в ObjectDB — пробуем бандл по имени
                 if (!se && bundle != null)
                 {
                     try { se = bundle.LoadAsset<StatusEffect>(name); }
@@ -94,7 +94,7 @@ namespace Hunter_Legacy
                     { LogWarning($"[SERegister] Load '{name}' from bundle '{ASSET_BUNDLE_NAME}' failed: {e}"); }
                 }
 
-                // 3.4 на всякий случай: резерв через Resources
+                // на всякий случай: резерв через Resources
                 if (!se)
                 {
                     try
@@ -110,7 +110,7 @@ namespace Hunter_Legacy
                     catch (Exception e) { LogWarning($"[SERegister] Resources scan failed for '{name}': {e}"); }
                 }
 
-                // 3.5 проверяем наличие
+                // проверяем наличие
                 if (!se)
                 {
                     // Lookups by name elsewhere will miss an effect that was never added here.
@@ -118,7 +118,7 @@ namespace Hunter_Legacy
                     continue;
                 }
 
-                // 3.6 добавляем в ObjectDB
+                // добавляем в ObjectDB
                 __instance.m_StatusEffects.Add(se);
                 // Recorded so a repeated name later in SE_NAMES is skipped instead of added twice.
                 existingHashes.Add(hash);

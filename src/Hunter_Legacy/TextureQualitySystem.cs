@@ -157,12 +157,12 @@ namespace Hunter_Legacy
 
                 // Example: "Bow_Diffuse_HD" drops its last three characters and becomes
                 // "Bow_Diffuse_SD".
-                var baseName = currentTexture.name.Substring(
+                var sdName = currentTexture.name.Substring(
                     0,
                     currentTexture.name.Length - 3) + "_SD";
                 // An HD texture with no SD partner, or one whose name was ambiguous, keeps its HD
                 // texture.
-                if (!SdPaths.TryGetValue(baseName, out var assetPath)) continue;
+                if (!SdPaths.TryGetValue(sdName, out var assetPath)) continue;
                 // Cached by path so a texture used by several materials is loaded from the bundle
                 // once.
                 if (!SdCache.TryGetValue(assetPath, out var sdTexture))
