@@ -496,8 +496,7 @@ public static class CharacterAnimEvent_UpdateFreezeFrame_ReapplySpeedPatch
             if (__instance == null)
                 return;
 
-            Character c = __instance.GetComponentInParent<Character>();
-            Humanoid h = c as Humanoid;
+            Humanoid h = __instance.GetComponentInParent<Character>() as Humanoid;
             if (h == null)
                 return;
 
@@ -536,7 +535,7 @@ public static class CharacterAnimEvent_UpdateFreezeFrame_ReapplySpeedPatch
         try
         {
             // Humanoid inherits m_zanim from Character
-            zanim = _zanimRef((Character)h);
+            zanim = _zanimRef(h);
         }
         catch (Exception)
         {
@@ -655,8 +654,8 @@ public static class CharacterAnimEvent_UpdateFreezeFrame_ReapplySpeedPatch
                     if (extraAttackSpeedPercent != 0f)
                     {
                         total += extraAttackSpeedPercent;
-                        string phName = Utils.GetPrefabName(seRawName);
-                        DLogAttackSpeed($"AttackSpeed from StatusEffect: {seRawName} (clean={phName}) → {extraAttackSpeedPercent}%");
+                        string cleanName = Utils.GetPrefabName(seRawName);
+                        DLogAttackSpeed($"AttackSpeed from StatusEffect: {seRawName} (clean={cleanName}) → {extraAttackSpeedPercent}%");
                     }
                 }
             }
@@ -749,8 +748,8 @@ public static class CharacterAnimEvent_UpdateFreezeFrame_ReapplySpeedPatch
 
                     if (wetFromSE)
                     {
-                        string phName = Utils.GetPrefabName(seRawName);
-                        DLogWet("WetImmune from StatusEffect: " + seRawName + " (clean=" + phName + ")");
+                        string cleanName = Utils.GetPrefabName(seRawName);
+                        DLogWet("WetImmune from StatusEffect: " + seRawName + " (clean=" + cleanName + ")");
                         return true;
                     }
                 }
@@ -915,8 +914,8 @@ public static class SEMan_AddStatusEffect_BySE_WetImmunePatch
                             extraStamina += stamBonus;
                             extraEitr    += eitrBonus;
 
-                            string phName = Utils.GetPrefabName(seRawName);
-                            DLogFood($"StatusEffect matched for food stats: {seRawName} (clean={phName}) → +HP {hpBonus}, +Stamina {stamBonus}, +Eitr {eitrBonus}");
+                            string cleanName = Utils.GetPrefabName(seRawName);
+                            DLogFood($"StatusEffect matched for food stats: {seRawName} (clean={cleanName}) → +HP {hpBonus}, +Stamina {stamBonus}, +Eitr {eitrBonus}");
                         }
                     }
                 }
@@ -1276,7 +1275,7 @@ public static class SEMan_AddStatusEffect_BySE_WetImmunePatch
 
         // Status effect instances can carry a name that differs from their prefab name, so the
         // name is cleaned with GetPrefabName before the config is searched.
-        string phName = Utils.GetPrefabName(seRawName);
+        string cleanName = Utils.GetPrefabName(seRawName);
 
         for (int index = 0; index < ExtraStatsConfig.Count; index++)
         {
@@ -1285,7 +1284,7 @@ public static class SEMan_AddStatusEffect_BySE_WetImmunePatch
             if (entry.SourceType != ExtraSourceType.StatusEffect)
                 continue;
 
-            if (!string.Equals(phName, entry.PrefabName, StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(cleanName, entry.PrefabName, StringComparison.OrdinalIgnoreCase))
                 continue;
 
             switch (entry.StatType)

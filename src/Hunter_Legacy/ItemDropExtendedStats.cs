@@ -494,10 +494,9 @@ namespace Hunter_Legacy
             try
             {
                 EnsureSEManInit();
-                var ch = _semanCharacterRef(seman);
                 // The 'as' cast gives null for non-player characters, so creatures sharing SEMan
                 // get no item bonuses.
-                return ch as Player;
+                return _semanCharacterRef(seman) as Player;
             }
             catch (Exception ex)
             {
@@ -578,11 +577,11 @@ namespace Hunter_Legacy
                         if (!string.Equals(prefabName, entry.PrefabName, StringComparison.OrdinalIgnoreCase))
                             continue;
 
-                        Skills.SkillType s = ResolveSkillType(entry);
+                        Skills.SkillType entrySkill = ResolveSkillType(entry);
 
-                        // The cast value 999 acts as a wildcard: an entry resolving to it adds its
+                        // SkillType.All acts as a wildcard: an entry resolving to it adds its
                         // bonus to every requested skill.
-                        if (s == (Skills.SkillType)999 || s == requestedSkill)
+                        if (entrySkill == Skills.SkillType.All || entrySkill == requestedSkill)
                         {
                             total += entry.Value;
                             DLogSkill($"Matched {prefabName} for {requestedSkill}: +{entry.Value}");

@@ -133,8 +133,7 @@ namespace Hunter_Legacy
 
             int id = player.GetInstanceID();
 
-            PlayerState state;
-            if (!s_playerStates.TryGetValue(id, out state))
+            if (!s_playerStates.TryGetValue(id, out PlayerState state))
             {
                 state = new PlayerState();
                 s_playerStates[id] = state;
@@ -241,7 +240,7 @@ namespace Hunter_Legacy
 
             EnsureRefs();
 
-            float drawTime = s_attackDrawTimeRef((Humanoid)player);
+            float drawTime = s_attackDrawTimeRef(player);
             if (drawTime <= 0f)
                 return 0f;
 
@@ -306,10 +305,7 @@ namespace Hunter_Legacy
             if (state == null)
                 return;
 
-            MultiStageDrawDef def;
-            string prefabName;
-
-            if (!TryGetDefinition(weapon, out def, out prefabName))
+            if (!TryGetDefinition(weapon, out MultiStageDrawDef def, out string prefabName))
             {
                 ResetPlayerDrawState(player, state, "weapon-not-defined");
                 return;
@@ -396,10 +392,7 @@ namespace Hunter_Legacy
                 return;
             }
 
-            Vector3 pos;
-            Quaternion rot;
-
-            GetEffectTransform(player, effect, out pos, out rot);
+            GetEffectTransform(player, effect, out Vector3 pos, out Quaternion rot);
 
             UnityEngine.Object.Instantiate(prefab, pos, rot);
 
@@ -471,12 +464,9 @@ namespace Hunter_Legacy
             if (player == null)
                 return null;
 
-            ItemDrop.ItemData weapon = ((Humanoid)player).GetCurrentWeapon();
+            ItemDrop.ItemData weapon = player.GetCurrentWeapon();
 
-            MultiStageDrawDef def;
-            string prefabName;
-
-            if (!TryGetDefinition(weapon, out def, out prefabName))
+            if (!TryGetDefinition(weapon, out MultiStageDrawDef def, out string prefabName))
                 return null;
 
             if (!IsValidMultiStageWeapon(weapon, def))
@@ -519,12 +509,9 @@ namespace Hunter_Legacy
                 return;
             }
 
-            ItemDrop.ItemData weapon = ((Humanoid)player).GetCurrentWeapon();
+            ItemDrop.ItemData weapon = player.GetCurrentWeapon();
 
-            MultiStageDrawDef def;
-            string prefabName;
-
-            if (!TryGetDefinition(weapon, out def, out prefabName))
+            if (!TryGetDefinition(weapon, out MultiStageDrawDef def, out string prefabName))
             {
                 RestoreHudSprite();
                 return;
@@ -559,7 +546,7 @@ namespace Hunter_Legacy
                 return;
             }
 
-            float scale = Mathf.Lerp(1f, BowCrosshairScaleClosed, stageProgress);
+            float scale = Mathf.Lerp(BowCrosshairScaleOpen, BowCrosshairScaleClosed, stageProgress);
 
             hud.m_crosshairBow.gameObject.SetActive(true);
 
@@ -857,7 +844,7 @@ namespace Hunter_Legacy
                     if (__instance == null)
                         return;
 
-                    MultiStageDraw.UpdateDrawState(__instance, weapon);
+                    UpdateDrawState(__instance, weapon);
                 }
                 catch (Exception)
                 {
@@ -870,7 +857,7 @@ namespace Hunter_Legacy
         {
             static void Prefix(Humanoid __instance, bool secondaryAttack)
             {
-                MultiStageDraw.s_preparingAttackStart = null;
+                s_preparingAttackStart = null;
 
                 try
                 {
@@ -881,14 +868,14 @@ namespace Hunter_Legacy
                     if (player == null)
                         return;
 
-                    MultiStageDraw.ShotContext context = MultiStageDraw.BuildReleasedShotContext(player);
+                    ShotContext context = BuildReleasedShotContext(player);
                     if (context == null)
                         return;
 
-                    MultiStageDraw.s_preparingAttackStart = context;
+                    s_preparingAttackStart = context;
 
-                    MultiStageDraw.LogDamage(
-                        "Heavy bow release prepared | player=" + MultiStageDraw.SafePlayerName(player) +
+                    LogDamage(
+                        "Heavy bow release prepared | player=" + SafePlayerName(player) +
                         " | prefab=" + context.PrefabName +
                         " | raw=" + context.RawProgress.ToString("0.###") +
                         " | multiplier=x" + context.DamageMultiplier.ToString("0.###")
@@ -896,13 +883,13 @@ namespace Hunter_Legacy
                 }
                 catch (Exception)
                 {
-                    MultiStageDraw.s_preparingAttackStart = null;
+                    s_preparingAttackStart = null;
                 }
             }
 
             static void Postfix()
             {
-                MultiStageDraw.s_preparingAttackStart = null;
+                s_preparingAttackStart = null;
             }
         }
 
@@ -932,7 +919,7 @@ namespace Hunter_Legacy
                     if (!__result || __instance == null || character == null || weapon == null)
                         return;
 
-                    MultiStageDraw.ShotContext context = MultiStageDraw.s_preparingAttackStart;
+                    ShotContext context = s_preparingAttackStart;
                     if (context == null)
                         return;
 
@@ -945,9 +932,9 @@ namespace Hunter_Legacy
                     if (!__instance.m_bowDraw)
                         return;
 
-                    MultiStageDraw.s_attackContexts[__instance] = context;
+                    s_attackContexts[__instance] = context;
 
-                    MultiStageDraw.LogDamage(
+                    LogDamage(
                         "Attack context bound | prefab=" + context.PrefabName +
                         " | multiplier=x" + context.DamageMultiplier.ToString("0.###")
                     );
@@ -963,21 +950,20 @@ namespace Hunter_Legacy
         {
             static void Prefix(Attack __instance)
             {
-                MultiStageDraw.s_activeProjectileBurst = null;
+                s_activeProjectileBurst = null;
 
                 if (__instance == null)
                     return;
 
-                MultiStageDraw.ShotContext context;
-                if (MultiStageDraw.s_attackContexts.TryGetValue(__instance, out context))
+                if (s_attackContexts.TryGetValue(__instance, out ShotContext context))
                 {
-                    MultiStageDraw.s_activeProjectileBurst = context;
+                    s_activeProjectileBurst = context;
                 }
             }
 
             static void Postfix()
             {
-                MultiStageDraw.s_activeProjectileBurst = null;
+                s_activeProjectileBurst = null;
             }
         }
 
@@ -988,7 +974,7 @@ namespace Hunter_Legacy
             {
                 try
                 {
-                    MultiStageDraw.ShotContext context = MultiStageDraw.s_activeProjectileBurst;
+                    ShotContext context = s_activeProjectileBurst;
                     if (context == null || hitData == null)
                         return;
 
@@ -1002,8 +988,8 @@ namespace Hunter_Legacy
 
                     hitData.m_damage.Modify(multiplier);
 
-                    MultiStageDraw.LogDamage(
-                        "Final projectile damage scaled | player=" + MultiStageDraw.SafePlayerName(player) +
+                    LogDamage(
+                        "Final projectile damage scaled | player=" + SafePlayerName(player) +
                         " | prefab=" + context.PrefabName +
                         " | raw=" + context.RawProgress.ToString("0.###") +
                         " | multiplier=x" + multiplier.ToString("0.###")
@@ -1023,7 +1009,7 @@ namespace Hunter_Legacy
                 if (__instance == null)
                     return;
 
-                MultiStageDraw.s_attackContexts.Remove(__instance);
+                s_attackContexts.Remove(__instance);
             }
         }
 
@@ -1034,11 +1020,11 @@ namespace Hunter_Legacy
             {
                 try
                 {
-                    MultiStageDraw.UpdateMultiStageHud(__instance, player);
+                    UpdateMultiStageHud(__instance, player);
                 }
                 catch (Exception)
                 {
-                    MultiStageDraw.RestoreHudSprite();
+                    RestoreHudSprite();
                 }
             }
         }
@@ -1054,9 +1040,9 @@ namespace Hunter_Legacy
                         return;
 
                     if (Player.m_localPlayer == __instance)
-                        MultiStageDraw.RestoreHudSprite();
+                        RestoreHudSprite();
 
-                    MultiStageDraw.RemovePlayerState(__instance);
+                    RemovePlayerState(__instance);
                 }
                 catch
                 {
